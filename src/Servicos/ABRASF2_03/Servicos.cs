@@ -1,0 +1,666 @@
+namespace NFSeGarlerex.Servicos.ABRASF2_03
+{
+    using System;
+    using System.Security.Cryptography.X509Certificates;
+
+    internal class Servicos
+    {
+        internal string NFSeCancelaNFSe(string cdMunicipio, string XML, out string msgResultado, out int cStat, string certificado, string versaoDados, int tpAmbiente, string proxy, string usuario, string senha, string licencaDll)
+        {
+            cStat = -9999;
+            msgResultado = "";
+            string str2 = "";
+            if (string.IsNullOrEmpty(certificado))
+            {
+                cStat = -1;
+                msgResultado = "Obrigatório informar o certificado digital.";
+                return "";
+            }
+            string str3 = "";
+            string str4 = "";
+            string soap = "";
+            int storeLocation = 0;
+            X509Certificate2 certificateToUse = null;
+            if (cdMunicipio == "3550407")
+            {
+                str3 = "http://tempuri.org/INFSEGeracao/CancelarNfse";
+                str4 = "";
+                if (tpAmbiente == 2)
+                {
+                    str4 = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
+                }
+                else
+                {
+                    if (tpAmbiente != 1)
+                    {
+                        cStat = -5;
+                        msgResultado = "parâmetro iTpAmbiente inválido.";
+                        return "";
+                    }
+                    str4 = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
+                }
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                msgResultado = "";
+                var env = new CriaEnvelopeSoap();
+                soap = env.CriarEnvelopeSoapCancelarNFSe(XML, versaoDados, versaoDados, "");
+                var req = new Requisicao();
+                storeLocation = 0;
+                certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
+                str2 = req.SendRequest(str4, str3, certificateToUse, soap, out msgResultado, out cStat, proxy, usuario, senha);
+            }
+            else if (cdMunicipio == "3533403")
+            {
+                str3 = "http://nfse.abrasf.org.br/CancelarNfse";
+                str4 = "";
+                if (tpAmbiente == 2)
+                {
+                    str4 = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";   // Homologação
+                }
+                else
+                {
+                    if (tpAmbiente != 1)
+                    {
+                        cStat = -5;
+                        msgResultado = "parâmetro iTpAmbiente inválido.";
+                        return "";
+                    }
+                    str4 = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";     // Produção
+                }
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                msgResultado = "";
+                CriaEnvelopeSoap soap2 = new CriaEnvelopeSoap();
+                soap = soap2.CriarEnvelopeSoapCancelarNFSe(XML, versaoDados, versaoDados, "");
+                Requisicao req = new Requisicao();
+                storeLocation = 0;
+                certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
+                str2 = req.SendRequest(str4, str3, certificateToUse, soap, out msgResultado, out cStat, proxy, usuario, senha);
+            }
+            else if ((cdMunicipio == "3518800") || (cdMunicipio == "3525904"))
+            {
+                str3 = "http://nfse.abrasf.org.br/CancelarNfse";
+                if (tpAmbiente == 2)
+                {
+                    str4 = "https://v2-ws-homologacao.giss.com.br/service-ws/nf/nfse-ws?wsdl";
+                }
+                else
+                {
+                    if (tpAmbiente != 1)
+                    {
+                        cStat = -5;
+                        msgResultado = "parâmetro iTpAmbiente inválido.";
+                        return "";
+                    }
+                    if (cdMunicipio == "3518800")
+                    {
+                        str4 = "https://ws-guarulhos.giss.com.br/service-ws/nf/nfse-ws";        // Produção
+                    }
+                    else if (cdMunicipio == "3525904")
+                    {
+                        str4 = "https://ws-jundiai.giss.com.br/service-ws/nf/nfse-ws";          // Produção
+                    }
+                }
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                if (str4 == "")
+                {
+                    cStat = -7;
+                    msgResultado = "Munícípio (" + cdMunicipio + ") não possui ambiente informado (" + tpAmbiente + ").";
+                    return "";
+                }
+                msgResultado = "";
+                CriaEnvelopeSoap soap3 = new CriaEnvelopeSoap();
+                soap = soap3.CriarEnvelopeSoapCancelarNFSe(XML, versaoDados, versaoDados, cdMunicipio);
+                Requisicao req = new Requisicao();
+                X509Certificate2 certificate = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
+                str2 = req.SendRequest(str4, str3, certificate, soap, out msgResultado, out cStat, proxy, usuario, senha);
+            }
+            else
+            {
+                msgResultado = "Munícípio (" + cdMunicipio + ") não é suportado.";
+                cStat = -8;
+            }
+            return str2;
+        }
+
+        internal string NFSerecepcaoRps(string cdMunicipio, string XML, out string msgResultado, out int cStat, string certificado, string versaoDados, int tpAmbiente, string proxy, string usuario, string senha, string licencaDll)
+        {
+            cStat = 0;
+            msgResultado = "";
+            string str2 = "";
+            string str3 = "";
+            if (string.IsNullOrEmpty(certificado))
+            {
+                cStat = -1;
+                msgResultado = "Obrigatório informar o certificado digital.";
+                return "";
+            }
+            try
+            {
+                if (cdMunicipio == "3550407")
+                {
+                    string str4 = "http://tempuri.org/INFSEGeracao/RecepcionarLoteRps";
+                    if (tpAmbiente == 2)
+                    {
+                        str3 = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
+                    }
+                    else
+                    {
+                        if (tpAmbiente != 1)
+                        {
+                            cStat = -5;
+                            msgResultado = "parâmetro iTpAmbiente inválido.";
+                            return "";
+                        }
+                        str3 = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
+                    }
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                    msgResultado = "";
+                    var str5 = new CriaEnvelopeSoap().CriarEnvelopeSoapRecepciona(XML, versaoDados, versaoDados, "");
+                    var req = new Requisicao();
+                    var storeLocation = 0;
+                    var certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
+                    str2 = req.SendRequest(str3, str4, certificateToUse, str5, out msgResultado, out cStat, proxy, usuario, senha);
+                }
+                else if ((cdMunicipio == "3518800") || (cdMunicipio == "3525904"))
+                {
+                    string str4 = "http://nfse.abrasf.org.br/RecepcionarLoteRps";
+                    if (tpAmbiente == 2)
+                    {
+                        str3 = "https://v2-ws-homologacao.giss.com.br/service-ws/nf/nfse-ws";
+                    }
+                    else
+                    {
+                        if (tpAmbiente != 1)
+                        {
+                            cStat = -5;
+                            msgResultado = "parâmetro iTpAmbiente inválido.";
+                            return "";
+                        }
+                        if (cdMunicipio == "3518800")
+                        {
+                            str3 = "https://ws-guarulhos.giss.com.br/service-ws/nf/nfse-ws";
+                        }
+                        else if (cdMunicipio == "3525904")
+                        {
+                            str3 = "https://ws-jundiai.giss.com.br/service-ws/nf/nfse-ws";
+                        }
+                    }
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                    if (str3 == "")
+                    {
+                        cStat = -7;
+                        msgResultado = "Munícípio (" + cdMunicipio + ") não possui ambiente informado (" + tpAmbiente + ").";
+                        return "";
+                    }
+                    msgResultado = "";
+                    CriaEnvelopeSoap soap2 = new CriaEnvelopeSoap();
+                    var str5 = soap2.CriarEnvelopeSoapRecepciona(XML, versaoDados, versaoDados, cdMunicipio);
+                    var req = new Requisicao();
+                    var storeLocation = 0;
+                    X509Certificate2 certificate = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
+                    str2 = req.SendRequest(str3, str4, certificate, str5, out msgResultado, out cStat, proxy, usuario, senha);
+                }
+                else
+                {
+                    msgResultado = "Munícípio (" + cdMunicipio + ") não é suportado.";
+                    cStat = -8;
+                }
+            }
+            catch (System.Net.WebException exception)
+            {
+                msgResultado = exception.Message + ". Webservice não respondeu.";
+                cStat = -6;
+            }
+            return str2;
+        }
+
+        internal string NFSerecepcaoRpsSincrono(string cdMunicipio, string XML, out string msgResultado, out int cStat, out string retSoapEnviadaWs, string versao, int tpAmbiente, string proxy, string usuario, string senha, string certificado)
+        {
+            retSoapEnviadaWs = "";
+            msgResultado = "Erro não inesperado.";
+            cStat = -9999;
+            string str2 = "";
+            string str3 = "";
+            string str4 = "";
+            int storeLocation = 0;
+            CriaEnvelopeSoap env = null;
+            X509Certificate2 certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
+            if (cdMunicipio == "3550407")
+            {
+                str3 = "http://tempuri.org/INFSEGeracao/EnviarLoteRpsSincrono";
+                if (tpAmbiente == 2) // Homolog
+                {
+                    str4 = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
+                }
+                else
+                {
+                    if (tpAmbiente != 1)
+                    {
+                        cStat = -5;
+                        msgResultado = "parâmetro iTpAmbiente inválido.";
+                        return "";
+                    }
+                    str4 = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc"; // Produção
+                }
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                msgResultado = "";
+                env = new CriaEnvelopeSoap();
+                retSoapEnviadaWs = env.CriarEnvelopeSoapEnviarLoteRpsSincrono(XML, versao, versao, 0);
+                Requisicao req = new Requisicao();
+                str2 = req.SendRequest(str4, str3, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+            }
+            else if (cdMunicipio == "3533403")
+            {
+                str3 = "http://nfse.abrasf.org.br/RecepcionarLoteRpsSincrono";
+                if (tpAmbiente == 2) // Homolog
+                {
+                    str4 = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";
+                }
+                else
+                {
+                    if (tpAmbiente != 1)
+                    {
+                        cStat = -5;
+                        msgResultado = "parâmetro iTpAmbiente inválido.";
+                        return "";
+                    }
+                    str4 = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";
+                }
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                msgResultado = "";
+                env = new CriaEnvelopeSoap();
+                retSoapEnviadaWs = env.CriarEnvelopeSoapEnviarLoteRpsSincrono(XML, versao, versao, 0);
+                Requisicao req = new Requisicao();
+                str2 = req.SendRequest(str4, str3, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+            }
+            else if (cdMunicipio == "3506003")
+            {
+                str3 = "NotaFiscalNacionalGerar";
+                if (tpAmbiente == 2) // Homolog
+                {
+                    str4 = "https://homologacao.siltecnologia.com.br/tbbauru/services/NotaFiscalNacional";
+                }
+                else
+                {
+                    if (tpAmbiente != 1)
+                    {
+                        cStat = -5;
+                        msgResultado = "parâmetro iTpAmbiente inválido.";
+                        return "";
+                    }
+                    str4 = "https://tributario.bauru.sp.gov.br/services/NotaFiscalNacional"; // Produção
+                }
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                if (str4 == "")
+                {
+                    cStat = -7;
+                    msgResultado = "Munícípio (" + cdMunicipio + ") não possui ambiente informado (" + tpAmbiente + ").";
+                    return "";
+                }
+                msgResultado = "";
+                env = new CriaEnvelopeSoap();
+                retSoapEnviadaWs = env.CriarEnvelopeSoapNotaFiscalNacionalSincrono(XML, "1.00", "1.00");
+                Requisicao req = new Requisicao();
+                str2 = req.SendRequest(str4, str3, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+            }
+            else if (cdMunicipio == "3530805")
+            {
+                str3 = "RecepcionarLoteRpsSincrono";
+                if (tpAmbiente == 2)
+                {
+                    str4 = "https://testemogimirimabrasf.meumunicipio.online/ws/nfs";
+                }
+                else
+                {
+                    if (tpAmbiente != 1)
+                    {
+                        cStat = -5;
+                        msgResultado = "parâmetro iTpAmbiente inválido.";
+                        return "";
+                    }
+                    str4 = "https://abrasfmogimirim.meumunicipio.online/ws/nfs";
+                }
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                if (str4 == "")
+                {
+                    cStat = -7;
+                    msgResultado = "Munícípio (" + cdMunicipio + ") não possui ambiente informado (" + tpAmbiente + ").";
+                    return "";
+                }
+                msgResultado = "";
+                env = new CriaEnvelopeSoap();
+                retSoapEnviadaWs = env.CriarEnvelopeSoapEnviarLoteRpsSincrono(XML, "2.04", "2.04", tpAmbiente);
+                Requisicao req = new Requisicao();
+                str2 = req.SendRequest(str4, str3, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+            }
+            else if (cdMunicipio == "3522604")
+            {
+                str3 = "RecepcionarLoteRpsSincrono";
+                if (tpAmbiente == 2)
+                {
+                    str4 = "https://testemogimirimabrasf.meumunicipio.online/ws/nfs";
+                }
+                else
+                {
+                    if (tpAmbiente != 1)
+                    {
+                        cStat = -5;
+                        msgResultado = "parâmetro iTpAmbiente inválido.";
+                        return "";
+                    }
+                    str4 = "https://abrasfmogimirim.meumunicipio.online/ws/nfs";
+                }
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                if (str4 == "")
+                {
+                    cStat = -7;
+                    msgResultado = "Munícípio (" + cdMunicipio + ") não possui ambiente informado (" + tpAmbiente + ").";
+                    return "";
+                }
+                msgResultado = "";
+                env = new CriaEnvelopeSoap();
+                retSoapEnviadaWs = env.CriarEnvelopeSoapEnviarLoteRpsSincrono(
+                    XML,
+                    "2.04",
+                    "2.04",
+                    tpAmbiente
+                );
+                Requisicao req = new Requisicao();
+                str2 = req.SendRequest(str4, str3, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+            }
+            else
+            {
+                msgResultado = "Munícípio (" + cdMunicipio + ") não é suportado.";
+                cStat = -8;
+            }
+            if (cStat == -9999)
+            {
+                return "";
+            }
+            return str2;
+        }
+
+        internal string ConsultarNfseServicoPrestado(string cdMunicipio, string certificado, int tpAmbiente, string XMLConsulta, string versaoDados, out int cStat, out string msgResultado, string proxy, string usuario, string senha, string licenca)
+        {
+            msgResultado = "Erro não inesperado.";
+            cStat = -9999;
+            string resposta = "";
+            try
+            {
+                string SOAPAction = null;
+                string URLCidade = null;
+                switch (cdMunicipio)
+                {
+                    case "3550407":
+                        SOAPAction = "http://tempuri.org/INFSEConsultas/ConsultarNfseServicoPrestado";
+                        if (tpAmbiente == 2)
+                        {
+                            URLCidade = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
+                        }
+                        else if (tpAmbiente == 1)
+                        {
+                            URLCidade = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
+                        }
+                        else
+                        {
+                            cStat = -5;
+                            msgResultado = "parâmetro iTpAmbiente inválido.";
+                            return resposta;
+                        }
+                        break;
+                    case "3506003":
+                        SOAPAction = "http://nfse.abrasf.org.br/Abrasf23/consultarNfseServicoPrestado";
+                        if (tpAmbiente == 2)
+                        {
+                            URLCidade = "https://homologacao.siltecnologia.com.br/tbbauru/services/Abrasf23";
+                        }
+                        else if (tpAmbiente == 1)
+                        {
+                            URLCidade = "https://tributario.bauru.sp.gov.br/services/Abrasf23";
+                        }
+                        else
+                        {
+                            cStat = -5;
+                            msgResultado = "parâmetro iTpAmbiente inválido.";
+                            return resposta;
+                        }
+                        break;
+                    default:
+                        msgResultado = "Munícípio (" + cdMunicipio + ") não é suportado.";
+                        cStat = -8;
+                        return resposta;
+                }
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                msgResultado = "";
+                CriaEnvelopeSoap soap = new CriaEnvelopeSoap();
+                string UrlSoapEnvelope = soap.CriarEnvelopeSoapConsultarNfseServicoPrestado(XMLConsulta, cdMunicipio, versaoDados, versaoDados);
+                X509Certificate2 certificate = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStat, ref certificado);
+                var req = new Requisicao();
+                resposta = req.SendRequest(URLCidade, SOAPAction, certificate, UrlSoapEnvelope, out msgResultado, out cStat, proxy, usuario, senha);
+            }
+            catch (Exception exception)
+            {
+                cStat = -6;
+                msgResultado = exception.Message;
+            }
+            return resposta;
+        }
+
+        internal string ConsultarRPS(string cdMunicipio, string certificado, int tpAmbiente, string XMLConsulta, string versaoDados, out int cStat, out string msgResultado, string proxy, string usuario, string senha, string licenca)
+        {
+            msgResultado = "Erro não inesperado.";
+            cStat = -9999;
+            string resposta = "";
+            try
+            {
+                string SOAPAction = string.Empty;
+                string URLCidade = string.Empty;
+
+                if (cdMunicipio == "3550407" || cdMunicipio == "3533403" || cdMunicipio == "3530805" || cdMunicipio == "3525904" || cdMunicipio == "3518800")
+                {
+                    if (cdMunicipio == "3550407")
+                    {
+                        SOAPAction = "http://tempuri.org/INFSEConsultas/ConsultarLoteRps";
+                        URLCidade = "";
+                        if (tpAmbiente == 2)
+                        {
+                            URLCidade = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
+                        }
+                        else if (tpAmbiente == 1)
+                        {
+                            URLCidade = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
+                        }
+                        else
+                        {
+                            cStat = -5;
+                            msgResultado = "parâmetro iTpAmbiente inválido.";
+                            return resposta;
+                        }
+                    }
+                    else if (cdMunicipio == "3533403")
+                    {
+                        SOAPAction = "http://nfse.abrasf.org.br/RecepcionarLoteRpsSincrono";
+                        if (tpAmbiente == 2)
+                        {
+                            URLCidade = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";
+                        }
+                        else if (tpAmbiente == 1)
+                        {
+                            URLCidade = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";
+                        }
+                        else
+                        {
+                            cStat = -5;
+                            msgResultado = "parâmetro iTpAmbiente inválido.";
+                            return "";
+                        }
+                    }
+                    else if (cdMunicipio == "3530805")
+                    {
+                        SOAPAction = "ConsultarLoteRps";
+                        if (tpAmbiente == 2)
+                        {
+                            URLCidade = "https://testemogimirimabrasf.meumunicipio.online/ws/nfs";
+                        }
+                        else if (tpAmbiente == 1)
+                        {
+                            URLCidade = "https://abrasfmogimirim.meumunicipio.online/ws/nfs";
+                        }
+                        else
+                        {
+                            cStat = -5;
+                            msgResultado = "parâmetro iTpAmbiente inválido.";
+                            return "";
+                        }
+                    }
+                    else if ((cdMunicipio == "3525904") || (cdMunicipio == "3518800"))
+                    {
+                        SOAPAction = "http://nfse.abrasf.org.br/ConsultarLoteRps";
+                        if (tpAmbiente == 2)
+                        {
+                            URLCidade = "https://v2-ws-homologacao.giss.com.br/service-ws/nf/nfse-ws?wsdl";
+                        }
+                        else if (tpAmbiente == 1)
+                        {
+                            if (cdMunicipio == "3525904")
+                            {
+                                URLCidade = "https://ws-jundiai.giss.com.br/service-ws/nf/nfse-ws";
+                            }
+                            else if (cdMunicipio == "3518800")
+                            {
+                                URLCidade = "https://ws-guarulhos.giss.com.br/service-ws/nf/nfse-ws";
+                            }
+                            else
+                            {
+                                cStat = -5;
+                                msgResultado = "parâmetro iTpAmbiente inválido.";
+                                return "";
+                            }
+                        }
+                    }
+
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                    msgResultado = "";
+                    CriaEnvelopeSoap soap = new CriaEnvelopeSoap();
+                    string UrlSoapEnvelope = soap.CriarEnvelopeSoapConsulta(XMLConsulta, cdMunicipio, versaoDados, versaoDados);
+                    X509Certificate2 certificate = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStat, ref certificado);
+                    var req = new Requisicao();
+                    resposta = req.SendRequest(URLCidade, SOAPAction, certificate, UrlSoapEnvelope, out msgResultado, out cStat, proxy, usuario, senha);
+                }
+                else
+                {
+                    msgResultado = "Munícípio (" + cdMunicipio + ") não é suportado.";
+                    cStat = -8;
+                }
+            }
+            catch (Exception exception)
+            {
+                cStat = -6;
+                msgResultado = exception.Message;
+            }
+            return resposta;
+        }
+
+        internal string ConsultarNfseRpsEnvio(string cdMunicipio, string XML, out string msgResultado, out int cStat, out string retSoapEnviadaWs, string versao, int tpAmbiente, string proxy, string usuario, string senha, string certificado)
+        {
+            retSoapEnviadaWs = "";
+            msgResultado = "Erro não inesperado.";
+            cStat = -9999;
+            string str2 = "";
+            string str3 = "";
+            string str4 = "";
+            int storeLocation = 0;
+            CriaEnvelopeSoap env = null;
+            X509Certificate2 certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
+            if (cdMunicipio == "3533403")
+            {
+                str3 = "http://nfse.abrasf.org.br/ConsultarNfsePorRps";
+                if (tpAmbiente == 2) // Homolog
+                {
+                    str4 = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";
+                }
+                else if (tpAmbiente == 1) // Produção
+                {
+                    str4 = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";
+                }
+                else
+                {
+                    cStat = -5;
+                    msgResultado = "parâmetro iTpAmbiente inválido.";
+                    return "";
+                }
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                msgResultado = "";
+                env = new CriaEnvelopeSoap();
+                retSoapEnviadaWs = env.CriarEnvelopeSoapConsultarNfseRpsEnvio(XML, versao, versao);
+                Requisicao req = new Requisicao();
+                str2 = req.SendRequest(str4, str3, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+            }
+            else
+            {
+                msgResultado = "Munícípio (" + cdMunicipio + ") não é suportado.";
+                cStat = -8;
+            }
+            if (cStat == -9999)
+            {
+                return "";
+            }
+            return str2;
+        }
+
+        internal string CancelamentoNFB(string cdMunicipio, string XML, out string msgResultado, out int cStat, out string retSoapEnviadaWs, string versao, int tpAmbiente, string proxy, string usuario, string senha, string certificado)
+        {
+            msgResultado = "Erro não inesperado.";
+            cStat = -9999;
+            string resposta = "";
+            retSoapEnviadaWs = "";
+            CriaEnvelopeSoap env = null;
+            try
+            {
+                string SOAPAction = null;
+                string URLCidade = null;
+                if (cdMunicipio == "3506003")
+                {
+                    SOAPAction = "NotaFiscalNacionalCancelar";
+                    if (tpAmbiente == 2) // Homolog
+                    {
+                        URLCidade = "https://homologacao.siltecnologia.com.br/tbbauru/services/NotaFiscalNacional";
+                    }
+                    else
+                    {
+                        if (tpAmbiente != 1)
+                        {
+                            cStat = -5;
+                            msgResultado = "parâmetro iTpAmbiente inválido.";
+                            return "";
+                        }
+                        URLCidade = "https://tributario.bauru.sp.gov.br/services/NotaFiscalNacional"; // Produção
+                    }
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                    if (URLCidade == "")
+                    {
+                        cStat = -7;
+                        msgResultado = "Munícípio (" + cdMunicipio + ") não possui ambiente informado (" + tpAmbiente + ").";
+                        return "";
+                    }
+                    msgResultado = "";
+                    env = new CriaEnvelopeSoap();
+                    retSoapEnviadaWs = env.CriarEnvelopeSoapNotaFiscalNacional(XML, "1.00", "1.00", "1.00");
+                    X509Certificate2 certificate = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStat, ref certificado);
+                    Requisicao req = new Requisicao();
+                    resposta = req.SendRequest(URLCidade, SOAPAction, certificate, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+                }
+                else
+                {
+                    msgResultado = "Munícípio (" + cdMunicipio + ") não é suportado.";
+                    cStat = -8;
+                }
+            }
+            catch (Exception exception)
+            {
+                cStat = -6;
+                msgResultado = exception.Message;
+            }
+            return resposta;
+        }
+    }
+}

@@ -260,7 +260,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             //Se for válido, grava em disco local
             retXMLgerado = sLoteXML;
 
-            if (!ManipulaArquivos.GravarArquivo(out msgResulGravacao, sLoteXML, pathArquivoXML))
+            if (!ManipulaArquivo.gravarArquivo(out msgResulGravacao, sLoteXML, pathArquivoXML))
             {
                 cStatGravacao = -2;
                 return false;

@@ -26,6 +26,11 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             var handler = new WebRequestHandler();
 
             if (certificado != null) handler.ClientCertificates.Add(certificado);
+            if (!string.IsNullOrWhiteSpace(proxy))
+            {
+                handler.Proxy = new WebProxy(proxy) { Credentials = new NetworkCredential(usuario, senha) };
+                handler.UseProxy = true;
+            }
 
             var client = new System.Net.Http.HttpClient(handler);
             // With Expect: 100-continue disabled, the body is sent together with the headers.

@@ -91,7 +91,7 @@ namespace NFSeGarlerex.Servicos.NFB
                 CNPJCPFPrestador = ManipulaXML.BuscaConteudoTag(xml, "CPF", "prest");
             }
 
-            if (!ValidaLicenca.ValidarLicenca(licencaDll, tpAmbiente, ValidaLicenca.Produto.NFSeLibrary, out msgResultado, out cdResultado, exibirErro: true, nrCPFCNPJ: CNPJCPFPrestador))
+            if (!ValidaLicenca.ValidarLicenca(licencaDll, tpAmbiente, ValidaLicenca.Produto.NFSeLibrary, out msgResultado, out cdResultado, consultaWS: true, cnpjCpf: CNPJCPFPrestador))
             {
                 return false;
             }

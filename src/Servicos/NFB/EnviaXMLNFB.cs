@@ -34,7 +34,7 @@ namespace NFSeGarlerex.Servicos.NFB
             #endregion
 
             #region Validar Licença
-            if (!ValidaLicenca.ValidarLicenca(licencaDll, tpAmbiente, ValidaLicenca.Produto.NFSeLibrary, out msgResultado, out cdResultado, exibirErro: true, nrCPFCNPJ: CNPJPrestador))
+            if (!ValidaLicenca.ValidarLicenca(licencaDll, tpAmbiente, ValidaLicenca.Produto.NFSeLibrary, out msgResultado, out cdResultado, consultaWS: true, cnpjCpf: CNPJPrestador))
             {
                 return false;
             }

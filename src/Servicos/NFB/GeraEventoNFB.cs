@@ -36,7 +36,7 @@ namespace NFSeGarlerex.Servicos.NFB
            
 
             #region Validar Licença
-            if (!ValidaLicenca.ValidarLicenca(licencaDll, tipoAmb, ValidaLicenca.Produto.NFSeLibrary, out msgResultado, out cStat, exibirErro: true, nrCPFCNPJ: CNPJCPFAutor))
+            if (!ValidaLicenca.ValidarLicenca(licencaDll, tipoAmb, ValidaLicenca.Produto.NFSeLibrary, out msgResultado, out cStat, consultaWS: true, cnpjCpf: CNPJCPFAutor))
             {
                 return "";
             }

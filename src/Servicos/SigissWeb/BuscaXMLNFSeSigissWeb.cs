@@ -112,7 +112,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                     if (pathXML != "")
                     {
                         //Grava o retorno em um arquivo xml;
-                        if(!ManipulaArquivos.GravarArquivo(out msgResulGravacao, taskEnvioNFSeSigissWeb.Result.mensagem, pathXML)) cStatGravacao = -92;
+                        if(!ManipulaArquivo.gravarArquivo(out msgResulGravacao, taskEnvioNFSeSigissWeb.Result.mensagem, pathXML)) cStatGravacao = -92;
                     }
                     // The XML leaves only as the return value, because retMensagem is replaced by
                     // a fixed text.

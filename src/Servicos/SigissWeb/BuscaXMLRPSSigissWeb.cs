@@ -106,7 +106,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                     if (pathXML != "")
                     {
                         //Grava o retorno em um arquivo xml;
-                        if (!ManipulaArquivos.GravarArquivo(out msgResulGravacao, taskEnvioNFSeSigissWeb.Result.mensagem, pathXML)) cStatGravacao = -92;
+                        if (!ManipulaArquivo.gravarArquivo(out msgResulGravacao, taskEnvioNFSeSigissWeb.Result.mensagem, pathXML)) cStatGravacao = -92;
                     }
                     retMensagem = "XML obtido com sucesso.";
                     return taskEnvioNFSeSigissWeb.Result.mensagem;

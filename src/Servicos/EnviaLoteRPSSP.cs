@@ -64,17 +64,13 @@ namespace NFSeGarlerex.Servicos
                 return "";
             }
 
-            X509Certificate2 cert = null;
-            if (System.String.IsNullOrEmpty(certificado))
+            // The certificate comes from the store by its name; with no name given it is picked and
+            // certificado is filled in by ref. A null result stops the call.
+            X509Certificate2 cert = PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cdResultado, ref certificado);
+            if (cert == null)
             {
-                // With no name given, the certificate comes from the store and certificado is
-                // filled in by ref. A null result stops the call.
-                cert = PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cdResultado, ref certificado);
-                if (cert == null)
-                {
-                    msgResultado = "NFSeEnviaLoteRPSSP: " + msgResultado;
-                    return "";
-                }
+                msgResultado = "NFSeEnviaLoteRPSSP: " + msgResultado;
+                return "";
             }
 
             string wsProducao;

@@ -292,7 +292,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 return true;
             }
 
-            if (Municipios.IndexOf(codMunicipio) == -1 && Provedores.IndexOf(Provedores) == -1)
+            if (Municipios.IndexOf(codMunicipio) == -1 && Provedores.IndexOf(provedor) == -1)
             {
                 msgResultado = $"{NOME_FUNCAO}: provedor e código município informado não é suportado.";
                 cStat = -5;

@@ -130,7 +130,7 @@ namespace NFSeGarlerex.Servicos.NFB
             AssinaXML _assinar = new AssinaXML();
             // The signature is placed after infPedReg. A nonzero cdResultado returns false with
             // the signer's message.
-            string xmlAssinadoMsg = _assinar.AssinarXMLAddAposElemento(XmlEnviado.OuterXml, "infPedReg", certificado, out cdResultado, out msgResultado);
+            XMLEnviadoWS = _assinar.AssinarXMLAddAposElemento(XmlEnviado.OuterXml, "infPedReg", certificado, out cdResultado, out msgResultado);
             if (cdResultado != 0)
                 return false;
 

@@ -69,7 +69,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
             {
                 Encoding utf8 = Encoding.UTF8;
                 byte[] data = utf8.GetBytes(retMensagem);
-                return false;
+                return true;
             }
             else
             {

@@ -66,11 +66,10 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 url = "https://wshml.sigissweb.com/rest/login";
             }
 
-            // The body is the anonymous type's ToString text. For example, login "u1" and senha
-            // "s1" give "{ login = u1, senha = s1 }".
+            // The body is the JSON of login and senha, e.g. {"login":"u1","senha":"s1"}.
             var cr = new { login = usuario, senha = pw };
             // There is no token yet, so "" goes in the bearer slot.
-            Task<ResultadoRequisicaoSigissWeb> taskEnvioNFSeSigissWeb = RequisitarWebServerAsync(url, cr.ToString(), RequisicaoSigissWeb.verbo.Post, "", proxy, usuarioProxy, senhaProxy);
+            Task<ResultadoRequisicaoSigissWeb> taskEnvioNFSeSigissWeb = RequisitarWebServerAsync(url, Newtonsoft.Json.JsonConvert.SerializeObject(cr), RequisicaoSigissWeb.verbo.Post, "", proxy, usuarioProxy, senhaProxy);
             retMensagem = taskEnvioNFSeSigissWeb.Result.mensagem;
             cStat = taskEnvioNFSeSigissWeb.Result.cStat;
 

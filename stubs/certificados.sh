@@ -85,3 +85,7 @@ instala() {
 instala Trust "CN=AC TESTE NFSE" ca.crt
 cert-sync --quiet --user ca.crt >/dev/null
 instala My "$EMPRESA" -p "$SENHA" empresa.pfx
+# The code opens the store as "MY" (Windows spelling); Mono's store folder is "My" and the
+# file system is case-sensitive (MONO_IOMAP maps backslashes only): both names, one folder.
+LOJAS="${XDG_CONFIG_HOME:-$HOME/.config}/.mono/certs"
+[ -e "$LOJAS/MY" ] || ln -s My "$LOJAS/MY"

@@ -161,9 +161,17 @@ namespace Prefeituras
             foreach (var servico in Servicos)
             {
                 Resposta r;
-                lock (servico)
+                try
                 {
-                    r = servico.Tratar(pedido);
+                    lock (servico)
+                    {
+                        r = servico.Tratar(pedido);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // A fault of the stand-in itself: answered as a server error, never retried.
+                    return Resposta.Texto(500, "text/plain; charset=utf-8", servico.GetType().Name + ": " + ex);
                 }
                 if (r != null) return r;
             }

@@ -88,4 +88,4 @@ instala My "$EMPRESA" -p "$SENHA" empresa.pfx
 # The code opens the store as "MY" (Windows spelling); Mono's store folder is "My" and the
 # file system is case-sensitive (MONO_IOMAP maps backslashes only): both names, one folder.
 LOJAS="${XDG_CONFIG_HOME:-$HOME/.config}/.mono/certs"
-[ -e "$LOJAS/MY" ] || ln -s My "$LOJAS/MY"
+[ -e "$LOJAS/MY" ] || [ -L "$LOJAS/MY" ] || ln -s My "$LOJAS/MY"

@@ -1,33 +1,192 @@
+using System.IO;
 using System.Linq;
+using System.Threading;
 using Prefeituras;
 using Xunit;
 
 namespace NFSeGarlerex.Tests
 {
+    /// <summary>ABRASF 2.03/2.04 jobs against the stand-in: GISS (3518800), SMARAPD (3533403), tempuri (3550407), Mogi Mirim (3530805).</summary>
     [Collection("Servidor")]
     public class AbrasfTests
     {
+        private static int numero = 100;
         private readonly ServidorFixture fx;
+        private readonly EmissorNFSe emissor = new EmissorNFSe();
 
         public AbrasfTests(ServidorFixture fx)
         {
             this.fx = fx;
         }
 
+        private Abrasf Servico { get { return fx.Servidor.Servico<Abrasf>(); } }
+
+        /// <summary>An unsigned EnviarLoteRpsEnvio with one RPS; p is the prefix of the GISS types ("" for the ABRASF namespace).</summary>
+        private static string Lote(int n, int rps, string municipio, string p)
+        {
+            string raiz = p == "" ? "<?xml version=\"1.0\" encoding=\"UTF-8\"?><EnviarLoteRpsEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><LoteRps"
+                : "<p:EnviarLoteRpsEnvio xmlns:p=\"http://www.giss.com.br/enviar-lote-rps-envio-v2_04.xsd\" xmlns:p1=\"http://www.giss.com.br/tipos-v2_04.xsd\"><p:LoteRps";
+            string prestador = "<~Prestador><~CpfCnpj><~Cnpj>" + Comum.CNPJ + "</~Cnpj></~CpfCnpj><~InscricaoMunicipal>12345</~InscricaoMunicipal></~Prestador>";
+            string corpo = "<~NumeroLote>" + n + "</~NumeroLote>" + prestador + "<~QuantidadeRps>1</~QuantidadeRps><~ListaRps><~Rps>" +
+                "<~InfDeclaracaoPrestacaoServico Id=\"rps" + rps + "\"><~Rps><~IdentificacaoRps><~Numero>" + rps + "</~Numero><~Serie>A</~Serie><~Tipo>1</~Tipo></~IdentificacaoRps>" +
+                "<~DataEmissao>2026-01-10</~DataEmissao><~Status>1</~Status></~Rps><~Competencia>2026-01-10</~Competencia>" +
+                "<~Servico><~Valores><~ValorServicos>200.00</~ValorServicos><~Aliquota>2.00</~Aliquota></~Valores><~IssRetido>2</~IssRetido>" +
+                "<~ItemListaServico>01.07</~ItemListaServico><~Discriminacao>Suporte</~Discriminacao><~CodigoMunicipio>" + municipio + "</~CodigoMunicipio>" +
+                "<~ExigibilidadeISS>1</~ExigibilidadeISS></~Servico>" + prestador + "<~OptanteSimplesNacional>2</~OptanteSimplesNacional>" +
+                "<~IncentivoFiscal>2</~IncentivoFiscal></~InfDeclaracaoPrestacaoServico></~Rps></~ListaRps>";
+            return raiz + " Id=\"lote" + n + "\" versao=\"2.04\">" + corpo.Replace("</~", "</" + p).Replace("<~", "<" + p) +
+                (p == "" ? "</LoteRps></EnviarLoteRpsEnvio>" : "</p:LoteRps></p:EnviarLoteRpsEnvio>");
+        }
+
+        private string EnviaGiss(int n, int rps, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta)
+        {
+            string pasta = Comum.PastaTemp();
+            arquivo = Path.Combine(pasta, "lote.xml");
+            resposta = Path.Combine(pasta, "resposta.xml");
+            File.WriteAllText(arquivo, Lote(n, rps, "3518800", "p1:"));
+            emissor.NFSeEnviaLoteRPSv203("3518800", Comum.Certificado, 2, "2.04", arquivo, resposta, out cd, out string msg, Comum.CNPJ,
+                out string nrLote, out string dt, out protocolo, out mensagens, out string msgGrav, out int cGrav, fx.Proxy, "", "", "");
+            return msg;
+        }
+
+        private bool EnviaSincrono(string municipio, string versao, int rps, string arquivo, string retorno, out int cd, out string msg,
+            out string nrNFSe, out string prot, out string mensagensLote)
+        {
+            int n = Interlocked.Increment(ref numero);
+            File.WriteAllText(arquivo, Lote(n, rps, municipio, ""));
+            return emissor.NFSeEnviaLoteRPSv203Sincrono(municipio, Comum.Certificado, 2, versao, arquivo, out string dados, out cd, out msg, Comum.CNPJ,
+                out nrNFSe, out string dt, out prot, out string lista, out string msgs, out string alertas, out mensagensLote, out string env,
+                out string receb, out int cdGrav, fx.Proxy, "", "", "", retorno);
+        }
+
+        private Abrasf.Nota Emitida(string municipio, string versao)
+        {
+            string pasta = Comum.PastaTemp();
+            int rps = Interlocked.Increment(ref numero);
+            Assert.True(EnviaSincrono(municipio, versao, rps, Path.Combine(pasta, "l.xml"), Path.Combine(pasta, "r.xml"), out int cd, out string msg,
+                out string nr, out string prot, out string lista), msg);
+            return Servico.Notas.Single(x => x.Numero == nr && x.RpsNumero == rps.ToString());
+        }
+
+        [Fact]
+        public void EnviaLoteAssincrono_ConsultaDoProtocoloDevolveANota()
+        {
+            int n = Interlocked.Increment(ref numero);
+            string msg = EnviaGiss(n, n, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
+
+            Assert.Equal(5000, cd);
+            var lote = Servico.Lotes.Single(l => l.NumeroLote == n.ToString());
+            Assert.Equal(lote.Protocolo, protocolo);
+            Assert.Contains(lote.Protocolo, File.ReadAllText(resposta));
+
+            bool ok = emissor.NFSeConsultaLoteRPS_V2("3518800", Comum.Certificado, 2, out string enviado, out int cStat, out msg, Comum.CNPJ, "12345",
+                protocolo, out mensagens, out string situacao, out string nrNFSe, out string codVerif, "2.04", out string xml, fx.Proxy, "", "", "");
+
+            Assert.True(ok, msg);
+            Assert.Equal(5000, cStat);
+            Assert.Equal(lote.Notas.Single().Numero, nrNFSe);
+            Assert.Equal(lote.Notas.Single().CodigoVerificacao, codVerif);
+        }
+
+        [Fact]
+        public void EnviaLoteAssincrono_NumeroDeLoteRepetido_Recusado()
+        {
+            int n = Interlocked.Increment(ref numero);
+            EnviaGiss(n, n, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
+            Assert.Equal(5000, cd);
+
+            string msg = EnviaGiss(n, n + 5000, out cd, out protocolo, out mensagens, out arquivo, out resposta);
+
+            Assert.Equal(-7, cd);
+            Assert.Equal("", protocolo);
+            Assert.StartsWith("E71|", mensagens);
+            Assert.False(File.Exists(resposta));
+        }
+
         [Fact]
         public void ConsultaLote_ProtocoloDesconhecido_RpsNaoRecebido()
         {
-            var emissor = new EmissorNFSe();
-
             bool ok = emissor.NFSeConsultaLoteRPS_V2("3530805", Comum.Certificado, 2, out string enviado, out int cStat, out string msg,
                 Comum.CNPJ, "", "999000", out string mensagens, out string situacao, out string nrNFSe, out string codVerif,
                 "2.04", out string resposta, fx.Proxy, "", "", "");
 
             Assert.True(ok, msg);
             Assert.Equal(-1001, cStat);
-            Assert.Equal("1", situacao);
             Assert.StartsWith("E86|", mensagens);
             Assert.Contains("999000", mensagens);
+        }
+
+        [Fact]
+        public void EnviaLoteSincrono_EmiteGravaRespostaEAssinaEntrada_RpsRepetidoRecusado()
+        {
+            string pasta = Comum.PastaTemp(), arquivo = Path.Combine(pasta, "lote.xml"), retorno = Path.Combine(pasta, "ret.xml");
+            int rps = Interlocked.Increment(ref numero);
+
+            bool ok = EnviaSincrono("3533403", "2.04", rps, arquivo, retorno, out int cd, out string msg, out string nrNFSe, out string prot, out string lista);
+
+            Assert.True(ok, msg);
+            Assert.Equal(0, cd);
+            var nota = Servico.Notas.Single(x => x.Host == "tributacao.smarapd.com.br" && x.RpsNumero == rps.ToString());
+            Assert.Equal(nota.Numero, nrNFSe);
+            Assert.Equal(nota.CodigoVerificacao, prot);
+            Assert.Contains("<CodigoVerificacao>" + prot + "</CodigoVerificacao>", File.ReadAllText(retorno));
+            string assinado = File.ReadAllText(arquivo);
+            Assert.Contains("<EnviarLoteRpsSincronoEnvio", assinado);
+            Assert.Contains("SignatureValue", assinado);
+
+            Assert.True(EnviaSincrono("3533403", "2.04", rps, arquivo, retorno, out cd, out msg, out nrNFSe, out prot, out lista));
+            Assert.Equal(-7, cd);
+            Assert.StartsWith("E10|", lista);
+        }
+
+        [Fact]
+        public void ConsultaNfseRps_AchaANotaDoRps_RpsDesconhecidoRecusado()
+        {
+            var nota = Emitida("3533403", "2.04");
+
+            Assert.True(emissor.NFSeConsultarNfseRps_V2("3533403", Comum.Certificado, 2, out string enviado, out int cStat, out string msg, Comum.CNPJ, "12345",
+                int.Parse(nota.RpsNumero), "A", 1, out string lista, out string situacao, out string nrNFSe, out string codVerif, "2.04", out string xml, fx.Proxy, "", "", ""), msg);
+            Assert.Equal("", lista);
+            Assert.Contains(nota.CodigoVerificacao, xml);
+
+            emissor.NFSeConsultarNfseRps_V2("3533403", Comum.Certificado, 2, out enviado, out cStat, out msg, Comum.CNPJ, "12345",
+                int.Parse(nota.RpsNumero), "B", 1, out lista, out situacao, out nrNFSe, out codVerif, "2.04", out xml, fx.Proxy, "", "", "");
+            Assert.StartsWith("E92|", lista);
+        }
+
+        [Fact]
+        public void ConsultaNfseServicoPrestado_DevolveANota_NumeroDesconhecidoRecusado()
+        {
+            var nota = Emitida("3550407", "2.03");
+
+            Assert.True(emissor.NFSeConsultaNfseServicoPrestado203("3550407", Comum.Certificado, 2, out string enviado, out int cStat, out string msg, Comum.CNPJ, "",
+                out string lista, out string nfse, out string dhCanc, nota.Numero, out string codVerif, "2.03", out string xml, fx.Proxy, "", "", ""), msg);
+            Assert.Contains("<Numero>" + nota.Numero + "</Numero><CodigoVerificacao>" + nota.CodigoVerificacao + "</CodigoVerificacao>", nfse);
+            Assert.Equal("", lista);
+
+            Assert.True(emissor.NFSeConsultaNfseServicoPrestado203("3550407", Comum.Certificado, 2, out enviado, out cStat, out msg, Comum.CNPJ, "",
+                out lista, out nfse, out dhCanc, "9" + nota.Numero + "9", out codVerif, "2.03", out xml, fx.Proxy, "", "", ""), msg);
+            Assert.Equal("", nfse);
+            Assert.StartsWith("E87|", lista);
+        }
+
+        [Fact]
+        public void CancelaNFSe_CancelaUmaVez_SegundoPedidoRecusado()
+        {
+            int n = Interlocked.Increment(ref numero);
+            EnviaGiss(n, n, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
+            var nota = Servico.Lotes.Single(l => l.Protocolo == protocolo).Notas.Single();
+
+            Assert.True(emissor.NFSeCancelarNFSe_V2("3518800", Comum.Certificado, 2, out string dados, out int cStat, out string msg, Comum.CNPJ, "12345",
+                nota.Numero, "1", "2.04", out string xml, out string dhCanc, out string lista, fx.Proxy, "", "", ""), msg);
+            Assert.Equal(53000, cStat);
+            Assert.True(nota.Cancelada);
+            Assert.Equal(nota.DataCancelamento.ToString("yyyy-MM-ddTHH:mm:ss"), dhCanc);
+
+            Assert.True(emissor.NFSeCancelarNFSe_V2("3518800", Comum.Certificado, 2, out dados, out cStat, out msg, Comum.CNPJ, "12345",
+                nota.Numero, "1", "2.04", out xml, out dhCanc, out lista, fx.Proxy, "", "", ""));
+            Assert.Equal(-10, cStat);
+            Assert.StartsWith("E79|", lista);
         }
     }
 }

@@ -1,6 +1,9 @@
+using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.Xml;
 using System.Xml;
+using Prefeituras;
 using Xunit;
 
 namespace NFSeGarlerex.Tests
@@ -110,6 +113,140 @@ namespace NFSeGarlerex.Tests
 
             Assert.True(ok);
             Assert.Equal(5506, cStat);
+        }
+    }
+
+    /// <summary>The NFSe_Util services through the stand-in server (ABRASF 2.04 envelope).</summary>
+    [Collection("Servidor")]
+    public class NFSeUtilServidorTests
+    {
+        readonly ServidorFixture fx;
+        static readonly Random sorteio = new Random();
+
+        public NFSeUtilServidorTests(ServidorFixture fx)
+        {
+            this.fx = fx;
+        }
+
+        static string Numero()
+        {
+            lock (sorteio) return sorteio.Next(100000, 999999999).ToString();
+        }
+
+        static string Rps(string nrRps)
+        {
+            return "<Rps><InfDeclaracaoPrestacaoServico Id=\"rps" + nrRps + "\"><Rps><IdentificacaoRps><Numero>" + nrRps + "</Numero><Serie>A</Serie><Tipo>1</Tipo>"
+                + "</IdentificacaoRps><DataEmissao>2026-01-10</DataEmissao><Status>1</Status></Rps><Competencia>2026-01-10</Competencia><Servico><Valores>"
+                + "<ValorServicos>100.00</ValorServicos></Valores><IssRetido>2</IssRetido><ItemListaServico>01.01</ItemListaServico><Discriminacao>Teste</Discriminacao>"
+                + "<CodigoMunicipio>3550407</CodigoMunicipio><ExigibilidadeISS>1</ExigibilidadeISS></Servico><Prestador><CpfCnpj><Cnpj>" + Comum.CNPJ + "</Cnpj>"
+                + "</CpfCnpj><InscricaoMunicipal>12345</InscricaoMunicipal></Prestador><OptanteSimplesNacional>2</OptanteSimplesNacional>"
+                + "<IncentivoFiscal>2</IncentivoFiscal></InfDeclaracaoPrestacaoServico></Rps>";
+        }
+
+        static string Arquivo(string pasta, string envio, string conteudo)
+        {
+            string arquivo = Path.Combine(pasta, envio + ".xml");
+            File.WriteAllText(arquivo, "<" + envio + " xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + conteudo + "</" + envio + ">");
+            return arquivo;
+        }
+
+        static string Lote(string nrLote, string nrRps)
+        {
+            return "<LoteRps Id=\"lote" + nrLote + "\" versao=\"2.04\"><NumeroLote>" + nrLote + "</NumeroLote><Prestador><CpfCnpj><Cnpj>" + Comum.CNPJ
+                + "</Cnpj></CpfCnpj></Prestador><QuantidadeRps>1</QuantidadeRps><ListaRps>" + Rps(nrRps) + "</ListaRps></LoteRps>";
+        }
+
+        [Fact]
+        public void EnviaLote_ConsultaPorProtocoloEPorRps()
+        {
+            var emissor = new EmissorNFSe();
+            string pasta = Comum.PastaTemp(), nrLote = Numero(), nrRps = Numero(), saida = Path.Combine(pasta, "saida.xml");
+
+            string xml = emissor.NFSeEnviaLoteRPS("3550407", Comum.Certificado, 2, "2.04", Arquivo(pasta, "EnviarLoteRpsEnvio", Lote(nrLote, nrRps)), saida,
+                out int cStat, out string msg, Comum.CNPJ, out string lote, out string dtRecebimento, out string protocolo, out string mensagens, fx.Proxy, "", "", "");
+
+            Assert.True(cStat == 5000, msg);
+            Assert.Equal(nrLote, lote);
+            Abrasf.Lote guardado = fx.Servidor.Servico<Abrasf>().Lotes.Single(l => l.NumeroLote == nrLote);
+            Assert.Equal(guardado.Protocolo, protocolo);
+            Assert.Contains(guardado.DataRecebimento.ToString("yyyy-MM-ddTHH:mm:ss"), dtRecebimento);
+
+            string enviado = "";
+            bool ok = emissor.NFSeConsultaLoteRPS("3550407", Comum.Certificado, 2, "2.04", ref enviado, out string resposta, out cStat, out msg,
+                Comum.CNPJ, "12345", protocolo, out mensagens, fx.Proxy, "", "", "");
+
+            Assert.True(ok, msg);
+            Assert.Contains("<Protocolo>" + protocolo + "</Protocolo>", enviado);
+            Assert.Contains("<CodigoVerificacao>" + guardado.Notas[0].CodigoVerificacao + "</CodigoVerificacao>", resposta);
+
+            ok = emissor.NFSeConsultaNFSeRPS("3550407", Comum.Certificado, 2, "2.04", ref enviado, Arquivo(pasta, "x", ""), saida, out cStat, out msg,
+                out resposta, Comum.CNPJ, "12345", nrRps, "A", "1", out mensagens, fx.Proxy, "", "", "");
+
+            Assert.True(ok, msg);
+            Assert.Contains("<Numero>" + nrRps + "</Numero>", enviado);
+            Assert.Contains("<Numero>" + guardado.Notas[0].Numero + "</Numero>", resposta);
+        }
+
+        [Fact]
+        public void Consultas_Emulador3102605_VaoAo2222222()
+        {
+            var emissor = new EmissorNFSe();
+            string pasta = Comum.PastaTemp(), enviado = "";
+
+            bool ok = emissor.NFSeConsultaLoteRPS("3102605", Comum.Certificado, 2, "2.04", ref enviado, out string resposta, out int cStat, out string msg,
+                Comum.CNPJ, "12345", "999000", out string mensagens, fx.Proxy, "", "", "");
+
+            Assert.False(ok);
+            Assert.StartsWith("E86|", mensagens);
+
+            ok = emissor.NFSeConsultaNFSeRPS("3102605", Comum.Certificado, 2, "2.04", ref enviado, Arquivo(pasta, "x", ""), Path.Combine(pasta, "saida.xml"),
+                out cStat, out msg, out resposta, Comum.CNPJ, "12345", "77", "A", "1", out mensagens, fx.Proxy, "", "", "");
+
+            Assert.False(ok);
+            Assert.StartsWith("E92|RPS 77", mensagens);
+        }
+
+        [Fact]
+        public void EnviaLoteSincrono_EmiteNFSe_ReenvioRecusado()
+        {
+            var emissor = new EmissorNFSe();
+            string pasta = Comum.PastaTemp(), nrLote = Numero(), dados = "";
+            string entrada = Arquivo(pasta, "EnviarLoteRpsSincronoEnvio", Lote(nrLote, Numero()));
+
+            string xml = emissor.NFSeEnviaLoteRPSSincrono_V2("3550407", Comum.Certificado, 2, "2.04", entrada, Path.Combine(pasta, "saida.xml"), ref dados,
+                out int cStat, out string msg, Comum.CNPJ, out string lote, out string dtRecebimento, out string protocolo, out string listaNFSe,
+                out string mensagens, out string alertas, out string mensagensLote, out string soapTx, out string soapRx, fx.Proxy, "", "", "");
+
+            Assert.True(cStat == 5000, msg);
+            Assert.Equal(nrLote, lote);
+            Abrasf.Lote guardado = fx.Servidor.Servico<Abrasf>().Lotes.Single(l => l.NumeroLote == nrLote);
+            Assert.Contains("<Numero>" + guardado.Notas[0].Numero + "</Numero>", listaNFSe);
+            Assert.Contains("Signature", dados);
+            Assert.Contains("RecepcionarLoteRpsSincronoRequest", soapTx);
+            Assert.Contains(protocolo, soapRx);
+
+            xml = emissor.NFSeEnviaLoteRPSSincrono_V2("3550407", Comum.Certificado, 2, "2.04", entrada, Path.Combine(pasta, "saida.xml"), ref dados,
+                out cStat, out msg, Comum.CNPJ, out lote, out dtRecebimento, out protocolo, out listaNFSe,
+                out mensagens, out alertas, out mensagensLote, out soapTx, out soapRx, fx.Proxy, "", "", "");
+
+            Assert.Equal("", xml);
+            Assert.NotEqual(5000, cStat);
+            Assert.StartsWith("E71|", mensagensLote);
+        }
+
+        [Fact]
+        public void GeraNFSe_EmiteEGravaResposta()
+        {
+            string pasta = Comum.PastaTemp(), nrRps = Numero(), saida = Path.Combine(pasta, "saida.xml");
+
+            string xml = new EmissorNFSe().NFSeGeraNFSe_V2("3550407", Comum.Certificado, 2, "2.04", Arquivo(pasta, "GerarNfseEnvio", Rps(nrRps)), saida,
+                out int cStat, out string msg, out string listaNFSe, out string alertas, out string mensagens, out string soapTx, out string soapRx, fx.Proxy, "", "", "");
+
+            Assert.True(cStat == 5000, msg);
+            Abrasf.Nota nota = fx.Servidor.Servico<Abrasf>().Notas.Single(n => n.RpsNumero == nrRps);
+            Assert.Contains("<CodigoVerificacao>" + nota.CodigoVerificacao + "</CodigoVerificacao>", listaNFSe);
+            Assert.Contains("GerarNfseRequest", soapTx);
+            Assert.Equal(xml, File.ReadAllText(saida));
         }
     }
 }

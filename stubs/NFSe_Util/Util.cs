@@ -417,7 +417,7 @@ namespace NFSe_Util
             listaMensagemAlertaRetorno = Mensagens(resposta, "ListaMensagemAlertaRetorno");
             listaMensagemRetorno = Mensagens(resposta, "ListaMensagemRetorno");
             listaMensagemRetornoLote = Mensagens(resposta, "ListaMensagemRetornoLote");
-            return Concluir(resposta, ref cStat, ref msg, (listaMensagemRetorno + "|" + listaMensagemRetornoLote).Trim('|'));
+            return Concluir(resposta, ref cStat, ref msg, Mensagens(resposta, "ListaMensagemRetorno", "ListaMensagemRetornoLote"));
         }
 
         public string GerarNFSeEnvio_v2(string cdMunicipio, string certificado, int tpAmbiente, string versao, ref string envio,
@@ -442,7 +442,8 @@ namespace NFSe_Util
             string tx, rx;
             XmlDocument resposta = Requisitar(cdMunicipio, certificado, tpAmbiente, versao, "ConsultarLoteRps", null, ref xmlEnvio,
                                               proxy, usuario, senha, out cStat, out msg, out tx, out rx);
-            listaMensagemRetorno = Mensagens(resposta, "ListaMensagemRetorno");
+            // Os erros do lote processado (ListaMensagemRetornoLote) também recusam a consulta.
+            listaMensagemRetorno = Mensagens(resposta, "ListaMensagemRetorno", "ListaMensagemRetornoLote");
             return Concluir(resposta, ref cStat, ref msg, listaMensagemRetorno);
         }
 
@@ -624,18 +625,17 @@ namespace NFSe_Util
             return resposta.OuterXml;
         }
 
-        static string Texto(XmlNode no, string nome)
+        static string Texto(XmlDocument doc, string nome)
         {
-            XmlDocument doc = no as XmlDocument ?? no?.OwnerDocument;
-            XmlNode achado = doc?.GetElementsByTagName(nome, "*").Item(0);
-            return achado?.InnerText ?? "";
+            XmlNode achado = doc == null ? null : doc.GetElementsByTagName(nome, "*").Item(0);
+            return achado == null ? "" : achado.InnerText;
         }
 
-        /// <summary>"Codigo|Mensagem|Correcao" de cada MensagemRetorno das listas com o nome, unidos por "|".</summary>
-        static string Mensagens(XmlDocument resposta, string lista)
+        /// <summary>"Codigo|Mensagem|Correcao" de cada MensagemRetorno das listas com esses nomes, unidos por "|".</summary>
+        static string Mensagens(XmlDocument resposta, params string[] listas)
         {
             if (resposta == null) return "";
-            return string.Join("|", resposta.GetElementsByTagName(lista, "*").Cast<XmlElement>()
+            return string.Join("|", listas.SelectMany(lista => resposta.GetElementsByTagName(lista, "*").Cast<XmlElement>())
                 .SelectMany(l => l.GetElementsByTagName("MensagemRetorno", "*").Cast<XmlElement>())
                 .Select(m => Filho(m, "Codigo") + "|" + Filho(m, "Mensagem") + "|" + Filho(m, "Correcao")));
         }

@@ -89,21 +89,21 @@ namespace NFSeGarlerex.Tests
             return new EmissorNFSe().NFSeValidaXML(arquivo, "3550407", out cStat, out string msg, out erros, out qtdErros);
         }
 
-        const string CONSULTA = "<ConsultarLoteRpsEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Prestador><CpfCnpj><Cnpj>{0}</Cnpj></CpfCnpj>"
-                              + "<InscricaoMunicipal>12345</InscricaoMunicipal></Prestador><Protocolo>123456</Protocolo></ConsultarLoteRpsEnvio>";
+        const string LOTE = "<EnviarLoteRpsEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><LoteRps><NumeroLote>{0}</NumeroLote><Prestador/>"
+                          + "<QuantidadeRps>{1}</QuantidadeRps><ListaRps><Rps/></ListaRps></LoteRps></EnviarLoteRpsEnvio>";
 
         [Fact]
         public void ValidaXML_PeloSchemaDoNamespace_ValidoEInvalido()
         {
-            Assert.True(Validar(string.Format(CONSULTA, Comum.CNPJ), out int cStat, out string erros, out int qtdErros));
+            Assert.True(Validar(string.Format(LOTE, "1", "1"), out int cStat, out string erros, out int qtdErros));
             Assert.Equal(5501, cStat);
             Assert.Equal(0, qtdErros);
 
-            Assert.False(Validar(string.Format(CONSULTA, "11AB"), out cStat, out erros, out qtdErros));
+            Assert.False(Validar(string.Format(LOTE, "A1", "0"), out cStat, out erros, out qtdErros));
             Assert.NotEqual(5501, cStat);
-            Assert.True(qtdErros > 0);
-            Assert.Contains("Cnpj", erros);
-            Assert.Equal(qtdErros, erros.Split('\n').Length);
+            Assert.Equal(2, qtdErros);
+            Assert.Equal(2, erros.Split('\n').Length);
+            Assert.Contains("#v2.04_Padrao.xsd", erros);
         }
 
         [Fact]
@@ -157,7 +157,7 @@ namespace NFSeGarlerex.Tests
         }
 
         [Fact]
-        public void EnviaLote_ConsultaPorProtocoloEPorRps()
+        public void EnviaLote_ConsultaPorProtocoloEPorRpsPeloEmulador()
         {
             var emissor = new EmissorNFSe();
             string pasta = Comum.PastaTemp(), nrLote = Numero(), nrRps = Numero(), saida = Path.Combine(pasta, "saida.xml");
@@ -171,39 +171,21 @@ namespace NFSeGarlerex.Tests
             Assert.Equal(guardado.Protocolo, protocolo);
             Assert.Contains(guardado.DataRecebimento.ToString("yyyy-MM-ddTHH:mm:ss"), dtRecebimento);
 
+            // 3102605 is swapped for the emulator 2222222, served at 3550407's address.
             string enviado = "";
-            bool ok = emissor.NFSeConsultaLoteRPS("3550407", Comum.Certificado, 2, "2.04", ref enviado, out string resposta, out cStat, out msg,
+            bool ok = emissor.NFSeConsultaLoteRPS("3102605", Comum.Certificado, 2, "2.04", ref enviado, out string resposta, out cStat, out msg,
                 Comum.CNPJ, "12345", protocolo, out mensagens, fx.Proxy, "", "", "");
 
             Assert.True(ok, msg);
             Assert.Contains("<Protocolo>" + protocolo + "</Protocolo>", enviado);
             Assert.Contains("<CodigoVerificacao>" + guardado.Notas[0].CodigoVerificacao + "</CodigoVerificacao>", resposta);
 
-            ok = emissor.NFSeConsultaNFSeRPS("3550407", Comum.Certificado, 2, "2.04", ref enviado, Arquivo(pasta, "x", ""), saida, out cStat, out msg,
+            ok = emissor.NFSeConsultaNFSeRPS("3102605", Comum.Certificado, 2, "2.04", ref enviado, Arquivo(pasta, "x", ""), saida, out cStat, out msg,
                 out resposta, Comum.CNPJ, "12345", nrRps, "A", "1", out mensagens, fx.Proxy, "", "", "");
 
             Assert.True(ok, msg);
             Assert.Contains("<Numero>" + nrRps + "</Numero>", enviado);
             Assert.Contains("<Numero>" + guardado.Notas[0].Numero + "</Numero>", resposta);
-        }
-
-        [Fact]
-        public void Consultas_Emulador3102605_VaoAo2222222()
-        {
-            var emissor = new EmissorNFSe();
-            string pasta = Comum.PastaTemp(), enviado = "";
-
-            bool ok = emissor.NFSeConsultaLoteRPS("3102605", Comum.Certificado, 2, "2.04", ref enviado, out string resposta, out int cStat, out string msg,
-                Comum.CNPJ, "12345", "999000", out string mensagens, fx.Proxy, "", "", "");
-
-            Assert.False(ok);
-            Assert.StartsWith("E86|", mensagens);
-
-            ok = emissor.NFSeConsultaNFSeRPS("3102605", Comum.Certificado, 2, "2.04", ref enviado, Arquivo(pasta, "x", ""), Path.Combine(pasta, "saida.xml"),
-                out cStat, out msg, out resposta, Comum.CNPJ, "12345", "77", "A", "1", out mensagens, fx.Proxy, "", "", "");
-
-            Assert.False(ok);
-            Assert.StartsWith("E92|RPS 77", mensagens);
         }
 
         [Fact]

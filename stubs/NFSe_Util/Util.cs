@@ -60,35 +60,18 @@ namespace NFSe_Util
         }
 
         #region Certificado
-        public int PegaNomeCertificado(ref string nome, out string msg)
+        /// <summary>Uma cópia dos certificados do repositório MY do usuário (Close esvazia a coleção da store), nenhum quando ele não existe.</summary>
+        static X509Certificate2Collection Certificados()
         {
-            nome = (nome ?? "").Trim();
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
             try
             {
-                if (nome != "")
-                {
-                    X509Certificate2Collection achados = store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, nome, false);
-                    if (achados.Count == 0)
-                    {
-                        msg = "Certificado '" + nome + "' não encontrado no repositório do usuário.";
-                        return 5403;
-                    }
-                    msg = "Certificado encontrado: " + achados[0].Subject;
-                    return 5401;
-                }
-
-                List<X509Certificate2> comChave = store.Certificates.Cast<X509Certificate2>().Where(c => c.HasPrivateKey).ToList();
-                if (comChave.Count != 1)
-                {
-                    msg = comChave.Count == 0 ? "Nenhum certificado com chave privada no repositório do usuário."
-                        : "Há " + comChave.Count + " certificados com chave privada no repositório do usuário: informe o nome.";
-                    return 5403;
-                }
-                nome = comChave[0].Subject;
-                msg = "Certificado selecionado: " + nome;
-                return 5402;
+                store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
+                return new X509Certificate2Collection(store.Certificates);
+            }
+            catch (Exception)
+            {
+                return new X509Certificate2Collection();
             }
             finally
             {
@@ -96,15 +79,39 @@ namespace NFSe_Util
             }
         }
 
-        /// <summary>O certificado com chave privada cujo subject é o nome, ou null com o motivo.</summary>
+        public int PegaNomeCertificado(ref string nome, out string msg)
+        {
+            nome = (nome ?? "").Trim();
+            if (nome != "")
+            {
+                X509Certificate2Collection achados = Certificados().Find(X509FindType.FindBySubjectDistinguishedName, nome, false);
+                if (achados.Count == 0)
+                {
+                    msg = "Certificado '" + nome + "' não encontrado no repositório do usuário.";
+                    return 5403;
+                }
+                msg = "Certificado encontrado: " + achados[0].Subject;
+                return 5401;
+            }
+
+            List<X509Certificate2> comChave = Certificados().Cast<X509Certificate2>().Where(c => c.HasPrivateKey).ToList();
+            if (comChave.Count != 1)
+            {
+                msg = comChave.Count == 0 ? "Nenhum certificado com chave privada no repositório do usuário."
+                    : "Há " + comChave.Count + " certificados com chave privada no repositório do usuário: informe o nome.";
+                return 5403;
+            }
+            nome = comChave[0].Subject;
+            msg = "Certificado selecionado: " + nome;
+            return 5402;
+        }
+
+        /// <summary>O certificado com chave privada cujo subject é o nome, ou null com o motivo (5403).</summary>
         static X509Certificate2 PegarCertificado(string nome, out int cStat, out string msg)
         {
             cStat = 5403;
-            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
-            X509Certificate2 cert = store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, (nome ?? "").Trim(), false)
+            X509Certificate2 cert = Certificados().Find(X509FindType.FindBySubjectDistinguishedName, (nome ?? "").Trim(), false)
                 .Cast<X509Certificate2>().FirstOrDefault(c => c.HasPrivateKey);
-            store.Close();
             msg = cert == null ? "Certificado '" + nome + "' com chave privada não encontrado no repositório do usuário." : "";
             return cert;
         }
@@ -125,6 +132,7 @@ namespace NFSe_Util
 
         public string Assinar(string xml, string tag, string id, string certificado, out int cStat, out string msg)
         {
+            id = id ?? "";
             XmlDocument doc = new XmlDocument();
             try
             {
@@ -160,7 +168,7 @@ namespace NFSe_Util
             {
                 foreach (XmlElement alvo in alvos)
                 {
-                    SignedXmlId assinador = new SignedXmlId(doc, id ?? "");
+                    SignedXmlId assinador = new SignedXmlId(doc, id);
                     assinador.SigningKey = cert.PrivateKey;
                     assinador.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
                     Reference referencia = new Reference(string.IsNullOrEmpty(tag) ? "" : "#" + alvo.GetAttribute(id));

@@ -604,7 +604,8 @@ namespace NFSe_Util
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(File.ReadAllText(arquivo));
             XmlElement mun = doc.DocumentElement.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.FirstChild != null && e.FirstChild.InnerText.Trim() == cdMunicipio);
-            XmlElement ambiente = mun == null ? null : mun[tpAmbiente == 1 ? "producao" : "homologacao"];
+            string nomeAmbiente = tpAmbiente == 1 ? "producao" : tpAmbiente == 2 ? "homologacao" : null;
+            XmlElement ambiente = mun == null || nomeAmbiente == null ? null : mun[nomeAmbiente];
             if (ambiente == null || ambiente[servico] == null || ambiente[servico].InnerText.Trim() == "")
             {
                 msg = "Serviço " + servico + " do município '" + cdMunicipio + "' não encontrado em wsNFSE.xml para o ambiente " + tpAmbiente + ".";

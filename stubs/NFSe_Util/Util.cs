@@ -60,35 +60,18 @@ namespace NFSe_Util
         }
 
         #region Certificado
-        public int PegaNomeCertificado(ref string nome, out string msg)
+        /// <summary>Uma cópia dos certificados do repositório MY do usuário (Close esvazia a coleção da store), nenhum quando ele não existe.</summary>
+        static X509Certificate2Collection Certificados()
         {
-            nome = (nome ?? "").Trim();
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
             try
             {
-                if (nome != "")
-                {
-                    X509Certificate2Collection achados = store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, nome, false);
-                    if (achados.Count == 0)
-                    {
-                        msg = "Certificado '" + nome + "' não encontrado no repositório do usuário.";
-                        return 5403;
-                    }
-                    msg = "Certificado encontrado: " + achados[0].Subject;
-                    return 5401;
-                }
-
-                List<X509Certificate2> comChave = store.Certificates.Cast<X509Certificate2>().Where(c => c.HasPrivateKey).ToList();
-                if (comChave.Count != 1)
-                {
-                    msg = comChave.Count == 0 ? "Nenhum certificado com chave privada no repositório do usuário."
-                        : "Há " + comChave.Count + " certificados com chave privada no repositório do usuário: informe o nome.";
-                    return 5403;
-                }
-                nome = comChave[0].Subject;
-                msg = "Certificado selecionado: " + nome;
-                return 5402;
+                store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
+                return new X509Certificate2Collection(store.Certificates);
+            }
+            catch (Exception)
+            {
+                return new X509Certificate2Collection();
             }
             finally
             {
@@ -96,15 +79,39 @@ namespace NFSe_Util
             }
         }
 
-        /// <summary>O certificado com chave privada cujo subject é o nome, ou null com o motivo.</summary>
+        public int PegaNomeCertificado(ref string nome, out string msg)
+        {
+            nome = (nome ?? "").Trim();
+            if (nome != "")
+            {
+                X509Certificate2Collection achados = Certificados().Find(X509FindType.FindBySubjectDistinguishedName, nome, false);
+                if (achados.Count == 0)
+                {
+                    msg = "Certificado '" + nome + "' não encontrado no repositório do usuário.";
+                    return 5403;
+                }
+                msg = "Certificado encontrado: " + achados[0].Subject;
+                return 5401;
+            }
+
+            List<X509Certificate2> comChave = Certificados().Cast<X509Certificate2>().Where(c => c.HasPrivateKey).ToList();
+            if (comChave.Count != 1)
+            {
+                msg = comChave.Count == 0 ? "Nenhum certificado com chave privada no repositório do usuário."
+                    : "Há " + comChave.Count + " certificados com chave privada no repositório do usuário: informe o nome.";
+                return 5403;
+            }
+            nome = comChave[0].Subject;
+            msg = "Certificado selecionado: " + nome;
+            return 5402;
+        }
+
+        /// <summary>O certificado com chave privada cujo subject é o nome, ou null com o motivo (5403).</summary>
         static X509Certificate2 PegarCertificado(string nome, out int cStat, out string msg)
         {
             cStat = 5403;
-            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
-            X509Certificate2 cert = store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, (nome ?? "").Trim(), false)
+            X509Certificate2 cert = Certificados().Find(X509FindType.FindBySubjectDistinguishedName, (nome ?? "").Trim(), false)
                 .Cast<X509Certificate2>().FirstOrDefault(c => c.HasPrivateKey);
-            store.Close();
             msg = cert == null ? "Certificado '" + nome + "' com chave privada não encontrado no repositório do usuário." : "";
             return cert;
         }
@@ -125,6 +132,7 @@ namespace NFSe_Util
 
         public string Assinar(string xml, string tag, string id, string certificado, out int cStat, out string msg)
         {
+            id = id ?? "";
             XmlDocument doc = new XmlDocument();
             try
             {
@@ -160,7 +168,7 @@ namespace NFSe_Util
             {
                 foreach (XmlElement alvo in alvos)
                 {
-                    SignedXmlId assinador = new SignedXmlId(doc, id ?? "");
+                    SignedXmlId assinador = new SignedXmlId(doc, id);
                     assinador.SigningKey = cert.PrivateKey;
                     assinador.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
                     Reference referencia = new Reference(string.IsNullOrEmpty(tag) ? "" : "#" + alvo.GetAttribute(id));
@@ -417,7 +425,7 @@ namespace NFSe_Util
             listaMensagemAlertaRetorno = Mensagens(resposta, "ListaMensagemAlertaRetorno");
             listaMensagemRetorno = Mensagens(resposta, "ListaMensagemRetorno");
             listaMensagemRetornoLote = Mensagens(resposta, "ListaMensagemRetornoLote");
-            return Concluir(resposta, ref cStat, ref msg, (listaMensagemRetorno + "|" + listaMensagemRetornoLote).Trim('|'));
+            return Concluir(resposta, ref cStat, ref msg, Mensagens(resposta, "ListaMensagemRetorno", "ListaMensagemRetornoLote"));
         }
 
         public string GerarNFSeEnvio_v2(string cdMunicipio, string certificado, int tpAmbiente, string versao, ref string envio,
@@ -442,7 +450,8 @@ namespace NFSe_Util
             string tx, rx;
             XmlDocument resposta = Requisitar(cdMunicipio, certificado, tpAmbiente, versao, "ConsultarLoteRps", null, ref xmlEnvio,
                                               proxy, usuario, senha, out cStat, out msg, out tx, out rx);
-            listaMensagemRetorno = Mensagens(resposta, "ListaMensagemRetorno");
+            // Os erros do lote processado (ListaMensagemRetornoLote) também recusam a consulta.
+            listaMensagemRetorno = Mensagens(resposta, "ListaMensagemRetorno", "ListaMensagemRetornoLote");
             return Concluir(resposta, ref cStat, ref msg, listaMensagemRetorno);
         }
 
@@ -595,7 +604,8 @@ namespace NFSe_Util
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(File.ReadAllText(arquivo));
             XmlElement mun = doc.DocumentElement.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.FirstChild != null && e.FirstChild.InnerText.Trim() == cdMunicipio);
-            XmlElement ambiente = mun == null ? null : mun[tpAmbiente == 1 ? "producao" : "homologacao"];
+            string nomeAmbiente = tpAmbiente == 1 ? "producao" : tpAmbiente == 2 ? "homologacao" : null;
+            XmlElement ambiente = mun == null || nomeAmbiente == null ? null : mun[nomeAmbiente];
             if (ambiente == null || ambiente[servico] == null || ambiente[servico].InnerText.Trim() == "")
             {
                 msg = "Serviço " + servico + " do município '" + cdMunicipio + "' não encontrado em wsNFSE.xml para o ambiente " + tpAmbiente + ".";
@@ -624,18 +634,17 @@ namespace NFSe_Util
             return resposta.OuterXml;
         }
 
-        static string Texto(XmlNode no, string nome)
+        static string Texto(XmlDocument doc, string nome)
         {
-            XmlDocument doc = no as XmlDocument ?? no?.OwnerDocument;
-            XmlNode achado = doc?.GetElementsByTagName(nome, "*").Item(0);
-            return achado?.InnerText ?? "";
+            XmlNode achado = doc == null ? null : doc.GetElementsByTagName(nome, "*").Item(0);
+            return achado == null ? "" : achado.InnerText;
         }
 
-        /// <summary>"Codigo|Mensagem|Correcao" de cada MensagemRetorno das listas com o nome, unidos por "|".</summary>
-        static string Mensagens(XmlDocument resposta, string lista)
+        /// <summary>"Codigo|Mensagem|Correcao" de cada MensagemRetorno das listas com esses nomes, unidos por "|".</summary>
+        static string Mensagens(XmlDocument resposta, params string[] listas)
         {
             if (resposta == null) return "";
-            return string.Join("|", resposta.GetElementsByTagName(lista, "*").Cast<XmlElement>()
+            return string.Join("|", listas.SelectMany(lista => resposta.GetElementsByTagName(lista, "*").Cast<XmlElement>())
                 .SelectMany(l => l.GetElementsByTagName("MensagemRetorno", "*").Cast<XmlElement>())
                 .Select(m => Filho(m, "Codigo") + "|" + Filho(m, "Mensagem") + "|" + Filho(m, "Correcao")));
         }

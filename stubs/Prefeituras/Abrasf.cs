@@ -252,7 +252,7 @@ namespace Prefeituras
         private Lote NovoLote(string host, string numeroLote, string cnpj)
         {
             var agora = DateTime.Now;
-            int seq = Lotes.Count(l => l.Host == host) + 1;
+            int seq = Lotes.Count + 1;
             return new Lote { Host = host, NumeroLote = numeroLote, Cnpj = cnpj, DataRecebimento = agora, Protocolo = agora.ToString("yyyyMMdd") + seq.ToString("D7") };
         }
 

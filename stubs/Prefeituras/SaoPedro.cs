@@ -107,7 +107,7 @@ namespace Prefeituras
 
             var nota = new Nota { Host = host, IdDps = id, DataProcessamento = agora };
             nota.Numero = (Notas.Count(n => n.Host == host) + 1).ToString();
-            nota.Chave = Chave(Abrasf.Texto(inf, "cLocEmi"), ambiente, cnpj != "" ? "2" : "1", (cnpj != "" ? cnpj : cpf).PadLeft(14, '0'), nota.Numero, agora);
+            nota.Chave = Sil.Chave(Abrasf.Texto(inf, "cLocEmi"), ambiente, cnpj != "" ? "2" : "1", (cnpj != "" ? cnpj : cpf).PadLeft(14, '0'), nota.Numero, agora);
             nota.CodAutenticidade = Resumo(nota.Chave + id).Substring(0, 16);
             nota.NFSe = new XElement(Sil.NsNfse + "NFSe", new XAttribute("versao", "1.00"),
                 new XElement(Sil.NsNfse + "infNFSe", new XAttribute("Id", "NFS" + nota.Chave),
@@ -194,25 +194,6 @@ namespace Prefeituras
             {
                 return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(texto))).Replace("-", "");
             }
-        }
-
-        /// <summary>
-        /// National access key (50 digits): municipality (7), generating environment (1),
-        /// registration type (1), CNPJ/CPF (14), NFS-e number (13), yyMM (4), numeric code (9),
-        /// modulo-11 check digit (1).
-        /// </summary>
-        private static string Chave(string municipio, string ambiente, string tipoInscricao, string inscricao, string numero, DateTime data)
-        {
-            string codigo = (Convert.ToUInt64(Resumo(municipio + inscricao + numero + data.Ticks).Substring(0, 15), 16) % 1000000000UL).ToString("D9");
-            string chave = municipio.PadLeft(7, '0') + ambiente + tipoInscricao + inscricao + numero.PadLeft(13, '0') + data.ToString("yyMM") + codigo;
-            int soma = 0, peso = 2;
-            for (int i = chave.Length - 1; i >= 0; i--)
-            {
-                soma += (chave[i] - '0') * peso;
-                peso = peso == 9 ? 2 : peso + 1;
-            }
-            int resto = soma % 11;
-            return chave + (resto < 2 ? 0 : 11 - resto);
         }
     }
 }

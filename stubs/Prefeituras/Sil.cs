@@ -75,7 +75,7 @@ namespace Prefeituras
             var nota = new Nota { Host = host, IdDps = id, Cnpj = cnpj != "" ? cnpj : cpf, DataProcessamento = DateTime.Now, Dps = dps };
             nota.Numero = (Notas.Count(n => n.Host == host) + 1).ToString();
             string municipio = Abrasf.Texto(inf, "cLocEmi");
-            nota.Chave = Chave(municipio.PadLeft(7, '0'), cnpj != "" ? "2" : "1", nota.Cnpj.PadLeft(14, '0'), nota.Numero, nota.DataProcessamento);
+            nota.Chave = Chave(municipio, "1", cnpj != "" ? "2" : "1", nota.Cnpj.PadLeft(14, '0'), nota.Numero, nota.DataProcessamento);
             Notas.Add(nota);
 
             return new XElement("Retorno",
@@ -145,7 +145,7 @@ namespace Prefeituras
         /// registration type (1), CNPJ/CPF (14), NFS-e number (13), year and month (4), numeric
         /// code (9), check digit (1, modulo 11).
         /// </summary>
-        private static string Chave(string municipio, string tipoInscricao, string inscricao, string numero, DateTime data)
+        internal static string Chave(string municipio, string ambiente, string tipoInscricao, string inscricao, string numero, DateTime data)
         {
             string semente = municipio + inscricao + numero + data.Ticks;
             string codigo;
@@ -153,7 +153,7 @@ namespace Prefeituras
             {
                 codigo = (BitConverter.ToUInt32(sha.ComputeHash(Encoding.UTF8.GetBytes(semente)), 0) % 1000000000u).ToString("D9");
             }
-            string chave = municipio + "1" + tipoInscricao + inscricao + numero.PadLeft(13, '0') + data.ToString("yyMM") + codigo;
+            string chave = municipio.PadLeft(7, '0') + ambiente + tipoInscricao + inscricao + numero.PadLeft(13, '0') + data.ToString("yyMM") + codigo;
             int soma = 0, peso = 2;
             for (int i = chave.Length - 1; i >= 0; i--)
             {

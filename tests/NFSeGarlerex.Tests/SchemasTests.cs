@@ -11,9 +11,8 @@ namespace NFSeGarlerex.Tests
             "<Prestador><CpfCnpj><Cnpj>" + Comum.CNPJ + "</Cnpj></CpfCnpj><InscricaoMunicipal>12345</InscricaoMunicipal></Prestador>" +
             "</InfDeclaracaoPrestacaoServico>";
 
-        // 201: GerarNfseEnvio (2.01), 203: lote (2.03), 204: GISS, Mogi Mirim and the standard 2.04 schema.
+        // 203: the 2.03 schema; 204: GISS, Mogi Mirim and the standard 2.04 schema (201 is signed: AssinaturaTests).
         [Theory]
-        [InlineData("201", "3550407", "GerarNfseEnvio")]
         [InlineData("203", "3550407", "<EnviarLoteRpsEnvio")]
         [InlineData("204", "3525904", "<p:EnviarLoteRpsEnvio")]
         [InlineData("204", "3530805", "<EnviarLoteRpsEnvio")]

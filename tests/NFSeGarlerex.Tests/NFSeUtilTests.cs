@@ -89,7 +89,8 @@ namespace NFSeGarlerex.Tests
             return new EmissorNFSe().NFSeValidaXML(arquivo, "3550407", out cStat, out string msg, out erros, out qtdErros);
         }
 
-        const string LOTE = "<EnviarLoteRpsEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><LoteRps><NumeroLote>{0}</NumeroLote><Prestador/>"
+        const string LOTE = "<EnviarLoteRpsEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><LoteRps><NumeroLote>{0}</NumeroLote>"
+                          + "<Prestador><CpfCnpj><Cnpj>" + Comum.CNPJ + "</Cnpj></CpfCnpj></Prestador>"
                           + "<QuantidadeRps>{1}</QuantidadeRps><ListaRps><Rps/></ListaRps></LoteRps></EnviarLoteRpsEnvio>";
 
         [Fact]

@@ -98,28 +98,38 @@ namespace Prefeituras
 
         private XElement RecepcionarLote(string host, XElement envio)
         {
-            var erros = new List<string[]>();
-            XElement loteRps = Filho(envio, "LoteRps");
-            string numeroLote = Texto(loteRps, "NumeroLote");
-            string cnpj = CpfCnpj(loteRps);
-            var declaracoes = envio.Descendants().Where(e => e.Name.LocalName == "InfDeclaracaoPrestacaoServico").ToList();
-
-            ConferirLote(host, loteRps, numeroLote, cnpj, declaracoes.Count, erros);
-            if (erros.Count > 0) return Elemento("EnviarLoteRpsResposta", ListaMensagens("ListaMensagemRetorno", erros));
-
-            var lote = NovoLote(host, numeroLote, cnpj);
-            // Processed on receipt: a query of the protocol finds the NFS-e or the lot's errors.
-            lote.Notas = Emitir(host, declaracoes, lote.Protocolo, lote.Erros);
-            Lotes.Add(lote);
+            Lote lote;
+            XElement recusa = ReceberLote(host, envio, "EnviarLoteRpsResposta", "ListaMensagemRetorno", out lote);
+            if (recusa != null) return recusa;
 
             return Elemento("EnviarLoteRpsResposta",
-                Elemento("NumeroLote", numeroLote),
+                Elemento("NumeroLote", lote.NumeroLote),
                 Elemento("DataRecebimento", Data(lote.DataRecebimento)),
                 Elemento("Protocolo", lote.Protocolo));
         }
 
         private XElement RecepcionarLoteSincrono(string host, XElement envio)
         {
+            Lote lote;
+            XElement recusa = ReceberLote(host, envio, "EnviarLoteRpsSincronoResposta", "ListaMensagemRetornoLote", out lote);
+            if (recusa != null) return recusa;
+            if (lote.Erros.Count > 0) return Elemento("EnviarLoteRpsSincronoResposta", ListaMensagens("ListaMensagemRetorno", lote.Erros));
+
+            return Elemento("EnviarLoteRpsSincronoResposta",
+                Elemento("NumeroLote", lote.NumeroLote),
+                Elemento("DataRecebimento", Data(lote.DataRecebimento)),
+                Elemento("Protocolo", lote.Protocolo),
+                Elemento("ListaNfse", lote.Notas.Select(CompNfse)));
+        }
+
+        /// <summary>
+        /// Checks the batch and, when it fits, keeps it with its protocol and issues its RPS on
+        /// receipt (a query of the protocol finds the NFS-e or the lot's errors). A batch that
+        /// doesn't fit gets the reply raiz with its errors in listaErros, and lote stays null.
+        /// </summary>
+        private XElement ReceberLote(string host, XElement envio, string raiz, string listaErros, out Lote lote)
+        {
+            lote = null;
             var erros = new List<string[]>();
             XElement loteRps = Filho(envio, "LoteRps");
             string numeroLote = Texto(loteRps, "NumeroLote");
@@ -127,18 +137,12 @@ namespace Prefeituras
             var declaracoes = envio.Descendants().Where(e => e.Name.LocalName == "InfDeclaracaoPrestacaoServico").ToList();
 
             ConferirLote(host, loteRps, numeroLote, cnpj, declaracoes.Count, erros);
-            if (erros.Count > 0) return Elemento("EnviarLoteRpsSincronoResposta", ListaMensagens("ListaMensagemRetornoLote", erros));
+            if (erros.Count > 0) return Elemento(raiz, ListaMensagens(listaErros, erros));
 
-            var lote = NovoLote(host, numeroLote, cnpj);
+            lote = NovoLote(host, numeroLote, cnpj);
             lote.Notas = Emitir(host, declaracoes, lote.Protocolo, lote.Erros);
             Lotes.Add(lote);
-            if (lote.Erros.Count > 0) return Elemento("EnviarLoteRpsSincronoResposta", ListaMensagens("ListaMensagemRetorno", lote.Erros));
-
-            return Elemento("EnviarLoteRpsSincronoResposta",
-                Elemento("NumeroLote", numeroLote),
-                Elemento("DataRecebimento", Data(lote.DataRecebimento)),
-                Elemento("Protocolo", lote.Protocolo),
-                Elemento("ListaNfse", lote.Notas.Select(CompNfse)));
+            return null;
         }
 
         private XElement GerarNfse(string host, XElement envio)

@@ -247,7 +247,8 @@ namespace Prefeituras
                 return;
             }
             string quantidade = Texto(loteRps, "QuantidadeRps");
-            if (quantidade != qtdRps.ToString())
+            int numero;
+            if (!int.TryParse(quantidade, NumberStyles.None, CultureInfo.InvariantCulture, out numero) || numero != qtdRps)
                 erros.Add(Mensagem("E69", "QuantidadeRps (" + quantidade + ") difere do número de RPS do lote (" + qtdRps + ").", "Informe a quantidade de RPS do lote."));
             if (Lotes.Any(l => l.Host == host && l.Cnpj == cnpj && l.NumeroLote == numeroLote))
                 erros.Add(Mensagem("E71", "Lote " + numeroLote + " já foi recebido para o prestador " + cnpj + ".", "Envie o lote com outro número."));

@@ -21,19 +21,26 @@ namespace NFSeGarlerex.Tests
 
         private Abrasf Servico { get { return fx.Servidor.Servico<Abrasf>(); } }
 
-        /// <summary>An unsigned EnviarLoteRpsEnvio with one RPS; p is the prefix of the GISS types ("" for the ABRASF namespace).</summary>
-        private static string Lote(int n, int rps, string municipio, string p)
+        private const string Prestador = "<~Prestador><~CpfCnpj><~Cnpj>" + Comum.CNPJ + "</~Cnpj></~CpfCnpj><~InscricaoMunicipal>12345</~InscricaoMunicipal></~Prestador>";
+
+        /// <summary>One RPS (series A), each tag written with ~ where its prefix goes.</summary>
+        private static string Declaracao(int rps, string municipio)
         {
-            string raiz = p == "" ? "<?xml version=\"1.0\" encoding=\"UTF-8\"?><EnviarLoteRpsEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><LoteRps"
-                : "<p:EnviarLoteRpsEnvio xmlns:p=\"http://www.giss.com.br/enviar-lote-rps-envio-v2_04.xsd\" xmlns:p1=\"http://www.giss.com.br/tipos-v2_04.xsd\"><p:LoteRps";
-            string prestador = "<~Prestador><~CpfCnpj><~Cnpj>" + Comum.CNPJ + "</~Cnpj></~CpfCnpj><~InscricaoMunicipal>12345</~InscricaoMunicipal></~Prestador>";
-            string corpo = "<~NumeroLote>" + n + "</~NumeroLote>" + prestador + "<~QuantidadeRps>1</~QuantidadeRps><~ListaRps><~Rps>" +
-                "<~InfDeclaracaoPrestacaoServico Id=\"rps" + rps + "\"><~Rps><~IdentificacaoRps><~Numero>" + rps + "</~Numero><~Serie>A</~Serie><~Tipo>1</~Tipo></~IdentificacaoRps>" +
+            return "<~InfDeclaracaoPrestacaoServico Id=\"rps" + rps + "\"><~Rps><~IdentificacaoRps><~Numero>" + rps + "</~Numero><~Serie>A</~Serie><~Tipo>1</~Tipo></~IdentificacaoRps>" +
                 "<~DataEmissao>2026-01-10</~DataEmissao><~Status>1</~Status></~Rps><~Competencia>2026-01-10</~Competencia>" +
                 "<~Servico><~Valores><~ValorServicos>200.00</~ValorServicos><~Aliquota>2.00</~Aliquota></~Valores><~IssRetido>2</~IssRetido>" +
                 "<~ItemListaServico>01.07</~ItemListaServico><~Discriminacao>Suporte</~Discriminacao><~CodigoMunicipio>" + municipio + "</~CodigoMunicipio>" +
-                "<~ExigibilidadeISS>1</~ExigibilidadeISS></~Servico>" + prestador + "<~OptanteSimplesNacional>2</~OptanteSimplesNacional>" +
-                "<~IncentivoFiscal>2</~IncentivoFiscal></~InfDeclaracaoPrestacaoServico></~Rps></~ListaRps>";
+                "<~ExigibilidadeISS>1</~ExigibilidadeISS></~Servico>" + Prestador + "<~OptanteSimplesNacional>2</~OptanteSimplesNacional>" +
+                "<~IncentivoFiscal>2</~IncentivoFiscal></~InfDeclaracaoPrestacaoServico>";
+        }
+
+        /// <summary>An unsigned EnviarLoteRpsEnvio with the RPS rps, rps + 1...; p is the prefix of the GISS types ("" for the ABRASF namespace).</summary>
+        private static string Lote(int n, int rps, string municipio, string p, int quantidade = 1)
+        {
+            string raiz = p == "" ? "<?xml version=\"1.0\" encoding=\"UTF-8\"?><EnviarLoteRpsEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><LoteRps"
+                : "<p:EnviarLoteRpsEnvio xmlns:p=\"http://www.giss.com.br/enviar-lote-rps-envio-v2_04.xsd\" xmlns:p1=\"http://www.giss.com.br/tipos-v2_04.xsd\"><p:LoteRps";
+            string corpo = "<~NumeroLote>" + n + "</~NumeroLote>" + Prestador + "<~QuantidadeRps>" + quantidade + "</~QuantidadeRps><~ListaRps>" +
+                string.Concat(Enumerable.Range(rps, quantidade).Select(r => "<~Rps>" + Declaracao(r, municipio) + "</~Rps>")) + "</~ListaRps>";
             return raiz + " Id=\"lote" + n + "\" versao=\"2.04\">" + corpo.Replace("</~", "</" + p).Replace("<~", "<" + p) +
                 (p == "" ? "</LoteRps></EnviarLoteRpsEnvio>" : "</p:LoteRps></p:EnviarLoteRpsEnvio>");
         }
@@ -49,23 +56,27 @@ namespace NFSeGarlerex.Tests
             return msg;
         }
 
-        private bool EnviaSincrono(string municipio, string versao, int rps, string arquivo, string retorno, out int cd, out string msg,
-            out string nrNFSe, out string prot, out string mensagensLote)
+        private bool EnviaSincrono(string municipio, string versao, string arquivo, string retorno, out int cd, out string msg,
+            out string nrNFSe, out string prot, out string notas, out string mensagensLote)
         {
-            int n = Interlocked.Increment(ref numero);
-            File.WriteAllText(arquivo, Lote(n, rps, municipio, ""));
             return emissor.NFSeEnviaLoteRPSv203Sincrono(municipio, Comum.Certificado, 2, versao, arquivo, out string dados, out cd, out msg, Comum.CNPJ,
-                out nrNFSe, out string dt, out prot, out string lista, out string msgs, out string alertas, out mensagensLote, out string env,
+                out nrNFSe, out string dt, out prot, out notas, out string msgs, out string alertas, out mensagensLote, out string env,
                 out string receb, out int cdGrav, fx.Proxy, "", "", "", retorno);
         }
 
+        /// <summary>One RPS in a batch written by NFSeGeraLoteRPSv2 and sent by NFSeEnviaLoteRPSv203Sincrono, as a caller does.</summary>
         private Abrasf.Nota Emitida(string municipio, string versao)
         {
-            string pasta = Comum.PastaTemp();
-            int rps = Interlocked.Increment(ref numero);
-            Assert.True(EnviaSincrono(municipio, versao, rps, Path.Combine(pasta, "l.xml"), Path.Combine(pasta, "r.xml"), out int cd, out string msg,
-                out string nr, out string prot, out string lista), msg);
-            return Servico.Notas.Single(x => x.Numero == nr && x.RpsNumero == rps.ToString());
+            string pasta = Comum.PastaTemp(), rps = Path.Combine(pasta, "rps.xml"), lote = Path.Combine(pasta, "l.xml"), certificado = Comum.Certificado;
+            int numeroRps = Interlocked.Increment(ref numero);
+            File.WriteAllText(rps, Declaracao(numeroRps, municipio).Replace("~", "").Replace(" Id=", " xmlns=\"http://www.abrasf.org.br/nfse.xsd\" Id="));
+            Assert.True(emissor.NFSeGeraLoteRPSv2(municipio, rps, "SIL", ref certificado, lote, numeroRps.ToString(), out string xml, out string msg,
+                out int cd, out string msgGrav, out int cdGrav, versao.Replace(".", "")), msg);
+
+            Assert.True(EnviaSincrono(municipio, versao, lote, Path.Combine(pasta, "r.xml"), out cd, out msg, out string nr, out string prot,
+                out string notas, out string lista), msg);
+            Assert.Equal(0, cd);
+            return Servico.Notas.Single(x => x.Numero == nr && x.RpsNumero == numeroRps.ToString());
         }
 
         [Fact]
@@ -120,21 +131,25 @@ namespace NFSeGarlerex.Tests
         public void EnviaLoteSincrono_EmiteGravaRespostaEAssinaEntrada_RpsRepetidoRecusado()
         {
             string pasta = Comum.PastaTemp(), arquivo = Path.Combine(pasta, "lote.xml"), retorno = Path.Combine(pasta, "ret.xml");
-            int rps = Interlocked.Increment(ref numero);
+            int rps = Interlocked.Add(ref numero, 2) - 1;
+            File.WriteAllText(arquivo, Lote(rps, rps, "3533403", "", 2));
 
-            bool ok = EnviaSincrono("3533403", "2.04", rps, arquivo, retorno, out int cd, out string msg, out string nrNFSe, out string prot, out string lista);
+            bool ok = EnviaSincrono("3533403", "2.04", arquivo, retorno, out int cd, out string msg, out string nrNFSe, out string prot, out string notas, out string lista);
 
             Assert.True(ok, msg);
             Assert.Equal(0, cd);
-            var nota = Servico.Notas.Single(x => x.Host == "tributacao.smarapd.com.br" && x.RpsNumero == rps.ToString());
-            Assert.Equal(nota.Numero, nrNFSe);
-            Assert.Equal(nota.CodigoVerificacao, prot);
-            Assert.Contains("<CodigoVerificacao>" + prot + "</CodigoVerificacao>", File.ReadAllText(retorno));
+            var emitidas = Servico.Notas.Where(x => x.Host == "tributacao.smarapd.com.br" && (x.RpsNumero == rps.ToString() || x.RpsNumero == (rps + 1).ToString())).ToList();
+            Assert.Equal(2, emitidas.Count);
+            Assert.Equal(emitidas[0].Numero, nrNFSe);
+            Assert.Equal(emitidas[0].CodigoVerificacao, prot);
+            Assert.Equal(2, notas.Split('|').Count(n => n.Contains("<CodigoVerificacao>")));
+            Assert.Contains("<CodigoVerificacao>" + emitidas[1].CodigoVerificacao + "</CodigoVerificacao>", File.ReadAllText(retorno));
             string assinado = File.ReadAllText(arquivo);
             Assert.Contains("<EnviarLoteRpsSincronoEnvio", assinado);
             Assert.Contains("SignatureValue", assinado);
 
-            Assert.True(EnviaSincrono("3533403", "2.04", rps, arquivo, retorno, out cd, out msg, out nrNFSe, out prot, out lista));
+            File.WriteAllText(arquivo, Lote(Interlocked.Increment(ref numero), rps, "3533403", "", 2));
+            Assert.True(EnviaSincrono("3533403", "2.04", arquivo, retorno, out cd, out msg, out nrNFSe, out prot, out notas, out lista));
             Assert.Equal(-7, cd);
             Assert.StartsWith("E10|", lista);
         }
@@ -146,11 +161,15 @@ namespace NFSeGarlerex.Tests
 
             Assert.True(emissor.NFSeConsultarNfseRps_V2("3533403", Comum.Certificado, 2, out string enviado, out int cStat, out string msg, Comum.CNPJ, "12345",
                 int.Parse(nota.RpsNumero), "A", 1, out string lista, out string situacao, out string nrNFSe, out string codVerif, "2.04", out string xml, fx.Proxy, "", "", ""), msg);
+            Assert.Equal(5000, cStat);
+            Assert.Equal(nota.Numero, nrNFSe);
+            Assert.Equal(nota.CodigoVerificacao, codVerif);
             Assert.Equal("", lista);
-            Assert.Contains(nota.CodigoVerificacao, xml);
 
             emissor.NFSeConsultarNfseRps_V2("3533403", Comum.Certificado, 2, out enviado, out cStat, out msg, Comum.CNPJ, "12345",
                 int.Parse(nota.RpsNumero), "B", 1, out lista, out situacao, out nrNFSe, out codVerif, "2.04", out xml, fx.Proxy, "", "", "");
+            Assert.NotEqual(5000, cStat);
+            Assert.Equal("", nrNFSe);
             Assert.StartsWith("E92|", lista);
         }
 
@@ -162,6 +181,7 @@ namespace NFSeGarlerex.Tests
             Assert.True(emissor.NFSeConsultaNfseServicoPrestado203("3550407", Comum.Certificado, 2, out string enviado, out int cStat, out string msg, Comum.CNPJ, "",
                 out string lista, out string nfse, out string dhCanc, nota.Numero, out string codVerif, "2.03", out string xml, fx.Proxy, "", "", ""), msg);
             Assert.Contains("<Numero>" + nota.Numero + "</Numero><CodigoVerificacao>" + nota.CodigoVerificacao + "</CodigoVerificacao>", nfse);
+            Assert.Equal(nota.CodigoVerificacao, codVerif);
             Assert.Equal("", lista);
 
             Assert.True(emissor.NFSeConsultaNfseServicoPrestado203("3550407", Comum.Certificado, 2, out enviado, out cStat, out msg, Comum.CNPJ, "",

@@ -88,10 +88,16 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             xmlResposta = iservicos.ConsultarNfseRpsEnvio(cdMunicipio, sXmlEnviadoWs.ToString(), out msgResultado, out cStat, out xmlEnviadoWs,
                 versaoXML, tpAmbiente, proxy, usuario, senha, certificado);
 
-            // Service codes 1 to 4 are mapped to this library's codes: 1 to -1001, 2 to -1002, 3
-            // to -1003 and 4 to 5000. Any other value keeps the service's cStat, and only the
-            // message is replaced.
-            switch (cStat)
+            // This runs for every outcome, so the service's messages reach listaMensagemRetorno
+            // even when the query failed.
+            TrataRetornoConsultarNfseRpsEnvio_V2(xmlResposta, out listaMensagemErroRetorno, out listaMensagemRetorno, out situacaoRPS);
+
+            // The reply's situation 1 to 4 is mapped to this library's codes: 1 to -1001, 2 to
+            // -1002, 3 to -1003 and 4 to 5000; a reply that holds the note counts as 4. Any other
+            // value keeps the service's cStat, and only the message is replaced.
+            int situacao;
+            if (listaMensagemErroRetorno == "") { int.TryParse(situacaoRPS, out situacao); } else { situacao = 4; }
+            switch (situacao)
             {
                 case 1:
                     cStat = -1001;
@@ -110,17 +116,13 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     msgResultado = "RPS Processado com Sucesso.";
                     // The verification code and invoice number are read from InfNfse only on
                     // success.
-                    CodVerificacao = ManipulaXML.BuscaConteudoTag(xmlResposta, "CodigoVerificacao", "InfNfse");
-                    nrNFSe = ManipulaXML.BuscaConteudoTag(xmlResposta, "Numero", "InfNfse");
+                    CodVerificacao = ManipulaXML.BuscaConteudoTag(listaMensagemErroRetorno, "CodigoVerificacao", "InfNfse");
+                    nrNFSe = ManipulaXML.BuscaConteudoTag(listaMensagemErroRetorno, "Numero", "InfNfse");
                     break;
                 default:
                     msgResultado = "Erro desconhecido."; 
                     break;
             }
-
-            // This runs for every outcome, so the service's messages reach listaMensagemRetorno
-            // even when the query failed.
-            TrataRetornoConsultarNfseRpsEnvio_V2(xmlResposta, out listaMensagemErroRetorno, out listaMensagemRetorno, out situacaoRPS);
 
             return true;
         }

@@ -109,6 +109,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 msgResultado = "Erro ao tratar retonor do webservice";
                 cStat = -11;
             }
+            CodVerificacao = ManipulaXML.BuscaConteudoTag(sNFSeXML, "CodigoVerificacao", "InfNfse");
 
             return true;
         }

@@ -201,15 +201,16 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 }
             }
 
-            // When an invoice comes back, the protocol and number are taken from InfNfse, and the
-            // signed batch replaces the input file. The result of that write is not checked.
+            // When an invoice comes back, the protocol and number are taken from InfNfse of the
+            // first one (lsNFSe lists several as "A|B|"), and the signed batch replaces the input
+            // file. The result of that write is not checked.
             if (lsNFSe != "")
             {
                 cdResult = 5000;
                 msgResult = "NFSe gerada com sucesso.";
                 ManipulaArquivo.gravarArquivo(out msgResul, msgDados, pathEntr);
-                prot = ManipulaXML.BuscaConteudoTag(lsNFSe, "CodigoVerificacao", "InfNfse");
-                nrNFSe = ManipulaXML.BuscaConteudoTag(lsNFSe, "Numero", "InfNfse");
+                prot = ManipulaXML.BuscaConteudoTag(lsNFSe.Split('|')[0], "CodigoVerificacao", "InfNfse");
+                nrNFSe = ManipulaXML.BuscaConteudoTag(lsNFSe.Split('|')[0], "Numero", "InfNfse");
             }
             // Final code: 0 when a receipt date or protocol exists, otherwise -7. Both cases
             // return true.

@@ -258,7 +258,8 @@ namespace NFSeGarlerex.Servicos.NFB
             if (cdMunicipio == "3506003") //Bauru
             {
                 ABRASF2_03.Servicos servicos = new ABRASF2_03.Servicos();
-                return servicos.CancelamentoNFB(cdMunicipio, msgDados, out msgResultado, out cStat, out retornoXMLWS, versaoXML, tipoAmb,proxy, usuarioProxy, senhaProxy, certificado);
+                retornoXMLWS = servicos.CancelamentoNFB(cdMunicipio, msgDados, out msgResultado, out cStat, out _, versaoXML, tipoAmb,proxy, usuarioProxy, senhaProxy, certificado);
+                return retornoXMLWS;
             }
             return "";
             #endregion

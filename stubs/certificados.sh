@@ -11,16 +11,16 @@ SENHA=1234
 EMPRESA="CN=EMPRESA TESTE NFSE LTDA:11222333000181"
 PBE=(-certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1)
 
-# Hosts and IPs of the services the code names (src/), plus this machine.
+# Hosts of the services the code names (src/) over https, plus this machine.
 HOSTS="nfe.prefeitura.sp.gov.br smarapd.novaodessa.sp.gov.br tributacao.smarapd.com.br
 v2-ws-homologacao.giss.com.br ws-guarulhos.giss.com.br ws-jundiai.giss.com.br
 wshml.sigissweb.com wshml2.sigissweb.com wsararas.sigissweb.com wsconchal.sigissweb.com
 wscordeiro.sigissweb.com wsitirapina.sigissweb.com wsleme.sigissweb.com
 wssantabarbara.sigissweb.com wssantagertrudes.sigissweb.com wssumare.sigissweb.com
 wsvalinhos.sigissweb.com nfse.saopedro.sp.gov.br homologacao.siltecnologia.com.br
-webservices.sil.com tributario.bauru.sp.gov.br abrasfmogimirim.meumunicipio.online
+tributario.bauru.sp.gov.br abrasfmogimirim.meumunicipio.online
 testemogimirimabrasf.meumunicipio.online reformatributaria.cidade360.cloud localhost"
-IPS="200.159.89.202 127.0.0.1"
+IPS="127.0.0.1"
 
 mkdir -p "$PASTA"
 cd "$PASTA"

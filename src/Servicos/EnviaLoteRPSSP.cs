@@ -76,8 +76,7 @@ namespace NFSeGarlerex.Servicos
             string wsProducao;
             string xmlRet;
 
-            // The licence is checked with this flag false, where the other senders pass true.
-            if (!ValidaLicenca.ValidarLicenca(licencaDll, tipoAmbiente, ValidaLicenca.Produto.NFSeLibrary, out msgResultado, out cdResultado, false, CNPJPrestador))
+            if (!ValidaLicenca.ValidarLicenca(licencaDll, tipoAmbiente, ValidaLicenca.Produto.NFSeLibrary, out msgResultado, out cdResultado, true, CNPJPrestador))
             {
                 msgResultado = "NFSeEnviaLoteRPSSP:  " + msgResultado;
                 return "";

@@ -2,13 +2,15 @@
 // tempuri Services.svc (3550407), GISS (3518800, 3525904), SMARAPD (3533403), Mogi Mirim
 // (3530805, 3522604) and the ABRASF 2.04 standard envelope (nfseCabecMsg/nfseDadosMsg, sent by
 // NFSe_Util). Batches get a protocol, RPS become numbered NFS-e with a verification code, queries
-// find them and cancellations are checked, all kept in memory per host.
+// find them and cancellations are checked, all kept in memory per host. Batches and cancellations
+// whose signatures are missing or do not verify get E160.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace Prefeituras
@@ -20,7 +22,7 @@ namespace Prefeituras
 
         public class Nota
         {
-            public string Host, Numero, CodigoVerificacao, Cnpj, InscricaoMunicipal, Protocolo;
+            public string Host, Numero, CodigoVerificacao, Cnpj, InscricaoMunicipal;
             public string RpsNumero, RpsSerie, RpsTipo, CodigoMunicipio, CodigoCancelamento;
             public DateTime DataEmissao, DataCancelamento;
             public bool Cancelada;
@@ -55,9 +57,15 @@ namespace Prefeituras
             if (dados == null) return null;
 
             XElement envio;
+            XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             try
             {
-                envio = XElement.Parse(dados.Value.Trim());
+                string texto = dados.Value.Trim();
+                envio = XElement.Parse(texto);
+                // Unqualified (tempuri) bodies are read in the ABRASF namespace, which their signatures cover.
+                if (envio.Name.Namespace == XNamespace.None)
+                    texto = texto.Insert(texto.IndexOf("<" + envio.Name.LocalName) + envio.Name.LocalName.Length + 1, " xmlns=\"" + NsAbrasf.NamespaceName + "\"");
+                doc.LoadXml(texto);
             }
             catch (Exception ex)
             {
@@ -66,7 +74,12 @@ namespace Prefeituras
             if (!Envios.Contains(envio.Name.LocalName)) return null;
 
             XElement resposta;
-            switch (envio.Name.LocalName)
+            string nomeEnvio = envio.Name.LocalName;
+            // Batches and cancellations are refused unless they are signed and every signature verifies.
+            if ((nomeEnvio.StartsWith("EnviarLoteRps") || nomeEnvio == "CancelarNfseEnvio") && Assinaturas.Conferir(doc) == null)
+                resposta = Elemento(nomeEnvio.Replace("Envio", "Resposta"), ListaMensagens("ListaMensagemRetorno", new List<string[]> {
+                    Mensagem("E160", "Assinatura digital ausente ou inválida.", "Assine o XML com o certificado do prestador.") }));
+            else switch (nomeEnvio)
             {
                 case "EnviarLoteRpsEnvio": resposta = RecepcionarLote(pedido.Host, envio); break;
                 case "EnviarLoteRpsSincronoEnvio": resposta = RecepcionarLoteSincrono(pedido.Host, envio); break;
@@ -140,7 +153,7 @@ namespace Prefeituras
             if (erros.Count > 0) return Elemento(raiz, ListaMensagens(listaErros, erros));
 
             lote = NovoLote(host, numeroLote, cnpj);
-            lote.Notas = Emitir(host, declaracoes, lote.Protocolo, lote.Erros);
+            lote.Notas = Emitir(host, declaracoes, lote.Erros);
             Lotes.Add(lote);
             return null;
         }
@@ -154,7 +167,7 @@ namespace Prefeituras
                 erros.Add(Mensagem("E69", "GerarNfseEnvio deve conter um RPS (recebidos " + declaracoes.Count + ").", "Envie um RPS por chamada."));
                 return Elemento("GerarNfseResposta", ListaMensagens("ListaMensagemRetorno", erros));
             }
-            var notas = Emitir(host, declaracoes, "", erros);
+            var notas = Emitir(host, declaracoes, erros);
             if (erros.Count > 0) return Elemento("GerarNfseResposta", ListaMensagens("ListaMensagemRetorno", erros));
             return Elemento("GerarNfseResposta", Elemento("ListaNfse", notas.Select(CompNfse)));
         }
@@ -262,7 +275,7 @@ namespace Prefeituras
         }
 
         /// <summary>Issues one NFS-e per RPS, or none when any RPS is refused (erros filled).</summary>
-        private List<Nota> Emitir(string host, List<XElement> declaracoes, string protocolo, List<string[]> erros)
+        private List<Nota> Emitir(string host, List<XElement> declaracoes, List<string[]> erros)
         {
             var novas = new List<Nota>();
             foreach (var inf in declaracoes)
@@ -272,7 +285,6 @@ namespace Prefeituras
                 var nota = new Nota
                 {
                     Host = host,
-                    Protocolo = protocolo,
                     RpsNumero = Texto(ident, "Numero"),
                     RpsSerie = Texto(ident, "Serie"),
                     RpsTipo = Texto(ident, "Tipo"),

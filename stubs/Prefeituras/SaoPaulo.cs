@@ -21,7 +21,6 @@ using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
@@ -35,8 +34,6 @@ namespace Prefeituras
         public class Nota
         {
             public string InscricaoPrestador, NumeroNFe, CodigoVerificacao, SerieRPS, NumeroRPS, NumeroLote;
-            public DateTime DataEmissao;
-            public XElement Rps;
         }
 
         public readonly List<Nota> Notas = new List<Nota>();
@@ -81,7 +78,7 @@ namespace Prefeituras
             string versao = (string)cabecalho.Attribute("Versao") ?? "";
             if (versao != versaoSchema) erros.Add(Erro("1002", "VersaoSchema " + versaoSchema + " difere da versão do Cabecalho (" + versao + ").", null));
 
-            X509Certificate2 cert = CertificadoDoLote(doc);
+            X509Certificate2 cert = Assinaturas.Conferir(doc);
             if (cert == null) erros.Add(Erro("1003", "Assinatura digital do lote ausente ou inválida.", null));
 
             List<XElement> rpss = pedido.Elements("RPS").ToList();
@@ -122,9 +119,7 @@ namespace Prefeituras
                     InscricaoPrestador = Abrasf.Texto(chaveRps, "InscricaoPrestador"),
                     SerieRPS = Abrasf.Texto(chaveRps, "SerieRPS"),
                     NumeroRPS = Abrasf.Texto(chaveRps, "NumeroRPS"),
-                    NumeroLote = numeroLote,
-                    DataEmissao = DateTime.Now,
-                    Rps = rps
+                    NumeroLote = numeroLote
                 };
                 nota.NumeroNFe = (Notas.Count(n => n.InscricaoPrestador == nota.InscricaoPrestador) + 1).ToString();
                 nota.CodigoVerificacao = Codigo(nota.InscricaoPrestador + nota.NumeroNFe + Abrasf.Texto(rps, "Assinatura"));
@@ -137,25 +132,6 @@ namespace Prefeituras
                     new XElement(chaveRps)));
             }
             return Retorno(true, numeroLote, chaves);
-        }
-
-        /// <summary>The certificate of the batch's enveloped signature, or null when it is missing or does not verify.</summary>
-        private static X509Certificate2 CertificadoDoLote(XmlDocument doc)
-        {
-            XmlElement assinatura = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl).OfType<XmlElement>().FirstOrDefault();
-            if (assinatura == null) return null;
-            try
-            {
-                var signedXml = new SignedXml(doc);
-                signedXml.LoadXml(assinatura);
-                KeyInfoX509Data dados = signedXml.KeyInfo.OfType<KeyInfoX509Data>().FirstOrDefault();
-                X509Certificate2 cert = dados == null ? null : dados.Certificates.OfType<X509Certificate2>().FirstOrDefault();
-                return cert != null && signedXml.CheckSignature(cert, true) ? cert : null;
-            }
-            catch (CryptographicException)
-            {
-                return null;
-            }
         }
 
         private static bool AssinaturaConfere(XElement rps, X509Certificate2 cert)

@@ -19,7 +19,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
@@ -36,7 +35,6 @@ namespace Prefeituras
         public class Nota
         {
             public string Host, Chave, Numero, IdDps, CodAutenticidade;
-            public DateTime DataProcessamento;
             public XElement NFSe;
         }
 
@@ -100,12 +98,12 @@ namespace Prefeituras
             if (id != esperado) erros.Add(Erro("E0003", "Id da DPS (" + id + ") difere do formado pelos seus campos (" + esperado + ")."));
             if (Abrasf.Texto(inf, "tpAmb") != ambiente)
                 erros.Add(Erro("E0004", "Ambiente da DPS (" + Abrasf.Texto(inf, "tpAmb") + ") difere do ambiente do serviço (" + ambiente + ")."));
-            if (!AssinaturaConfere(doc, id)) erros.Add(Erro("E0714", "Assinatura digital da DPS ausente ou inválida."));
+            if (Assinaturas.Conferir(doc, id) == null) erros.Add(Erro("E0714", "Assinatura digital da DPS ausente ou inválida."));
             Nota anterior = Notas.FirstOrDefault(n => n.Host == host && n.IdDps == id);
             if (anterior != null) erros.Add(Erro("E0014", "DPS " + id + " já foi convertida na NFS-e " + anterior.Numero + "."));
             if (erros.Count > 0) return Item(id, null, erros);
 
-            var nota = new Nota { Host = host, IdDps = id, DataProcessamento = agora };
+            var nota = new Nota { Host = host, IdDps = id };
             nota.Numero = (Notas.Count(n => n.Host == host) + 1).ToString();
             nota.Chave = Sil.Chave(Abrasf.Texto(inf, "cLocEmi"), ambiente, cnpj != "" ? "2" : "1", (cnpj != "" ? cnpj : cpf).PadLeft(14, '0'), nota.Numero, agora);
             nota.CodAutenticidade = Resumo(nota.Chave + id).Substring(0, 16);
@@ -121,23 +119,6 @@ namespace Prefeituras
                     dps));
             Notas.Add(nota);
             return Item(id, nota, new JObject[0]);
-        }
-
-        /// <summary>The signature must reference #id and verify with the certificate it carries.</summary>
-        private static bool AssinaturaConfere(XmlDocument doc, string id)
-        {
-            XmlElement assinatura = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl).OfType<XmlElement>().FirstOrDefault();
-            if (assinatura == null) return false;
-            try
-            {
-                var signedXml = new SignedXml(doc);
-                signedXml.LoadXml(assinatura);
-                return signedXml.SignedInfo.References.OfType<Reference>().Any(r => r.Uri == "#" + id) && signedXml.CheckSignature();
-            }
-            catch (CryptographicException)
-            {
-                return false;
-            }
         }
 
         private static JObject Item(string id, Nota nota, IEnumerable<JObject> erros)

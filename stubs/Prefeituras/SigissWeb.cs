@@ -2,7 +2,8 @@
 // login and sending and wshml2 for the rest in homologação, which share one state: a host's name
 // less its trailing digits is its base).
 //   POST rest/login {"login": .., "senha": ..}: 200 with a new token as the whole body when the
-//     login was registered with that senha through Cadastrar (tests register theirs), else 401.
+//     login was registered with that senha through Cadastrar (tests register theirs; Program takes
+//     login=senha on its command line), else 401.
 //   With the header Authorization: <token> (an optional "Bearer " is dropped), a missing or unknown
 //     token giving 401:
 //   POST rest/nfes, body the RPS XML: any root, with the children numero_rps, serie_rps,

@@ -1,12 +1,14 @@
 // Stand-in for SIL's NotaFiscalNacional SOAP service (Bauru, 3506003): NotaFiscalNacionalGerar
 // turns a signed DPS into a national NFS-e (access key, number), NotaFiscalNacionalCancelar takes
 // the e101101 cancellation event, NotaFiscalNacionalConsultar returns the NFS-e XML by key.
+// The DPS and the event are refused unless signed, every signature verifying (E0714, E1235).
 // Each reply is ns2:{Operacao}Response/return holding the escaped Retorno XML.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace Prefeituras
@@ -34,9 +36,11 @@ namespace Prefeituras
 
             XElement xml = operacao.Elements().FirstOrDefault(e => e.Name.LocalName == "xml");
             XElement envio;
+            XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             try
             {
                 envio = XElement.Parse((xml == null ? "" : xml.Value).Trim());
+                doc.LoadXml((xml == null ? "" : xml.Value).Trim());
             }
             catch (Exception ex)
             {
@@ -46,19 +50,19 @@ namespace Prefeituras
             XElement retorno;
             switch (nome)
             {
-                case "NotaFiscalNacionalGerar": retorno = Gerar(pedido.Host, envio); break;
-                case "NotaFiscalNacionalCancelar": retorno = Cancelar(pedido.Host, envio); break;
+                case "NotaFiscalNacionalGerar": retorno = Gerar(pedido.Host, envio, doc); break;
+                case "NotaFiscalNacionalCancelar": retorno = Cancelar(pedido.Host, envio, doc); break;
                 case "NotaFiscalNacionalConsultar": retorno = Consultar(pedido.Host, envio); break;
                 default: return Abrasf.Falha("Operação desconhecida: " + nome);
             }
             return Retorno(nome, retorno);
         }
 
-        private XElement Gerar(string host, XElement dps)
+        private XElement Gerar(string host, XElement dps, XmlDocument doc)
         {
             XElement inf = dps.DescendantsAndSelf().FirstOrDefault(e => e.Name.LocalName == "infDPS");
             if (inf == null) return Erro("E0001 - Elemento infDPS não encontrado.");
-            if (!dps.Descendants().Any(e => e.Name.LocalName == "Signature")) return Erro("E0714 - DPS sem assinatura digital.");
+            if (Assinaturas.Conferir(doc) == null) return Erro("E0714 - DPS sem assinatura digital válida.");
 
             string ambiente = Abrasf.Texto(inf, "tpAmb");
             string ambienteHost = host.StartsWith("homologacao.") ? "2" : "1";
@@ -84,11 +88,11 @@ namespace Prefeituras
                 new XElement("nNFSe", nota.Numero));
         }
 
-        private XElement Cancelar(string host, XElement evento)
+        private XElement Cancelar(string host, XElement evento, XmlDocument doc)
         {
             XElement infPedReg = evento.Descendants().FirstOrDefault(e => e.Name.LocalName == "infPedReg");
             if (infPedReg == null) return Erro("E1801 - Pedido de registro de evento (infPedReg) não encontrado.");
-            if (!evento.Descendants().Any(e => e.Name.LocalName == "Signature")) return Erro("E1235 - Evento sem assinatura digital.");
+            if (Assinaturas.Conferir(doc) == null) return Erro("E1235 - Evento sem assinatura digital válida.");
             if (Abrasf.Filho(infPedReg, "e101101") == null) return Erro("E1802 - Evento não suportado: somente e101101 (cancelamento).");
 
             string chave = Abrasf.Texto(infPedReg, "chNFSe");

@@ -45,12 +45,12 @@ namespace NFSeGarlerex.Tests
                 (p == "" ? "</LoteRps></EnviarLoteRpsEnvio>" : "</p:LoteRps></p:EnviarLoteRpsEnvio>");
         }
 
-        private string EnviaGiss(int n, int rps, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta)
+        private string EnviaGiss(string lote, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta)
         {
             string pasta = Comum.PastaTemp();
             arquivo = Path.Combine(pasta, "lote.xml");
             resposta = Path.Combine(pasta, "resposta.xml");
-            File.WriteAllText(arquivo, Lote(n, rps, "3518800", "p1:"));
+            File.WriteAllText(arquivo, lote);
             emissor.NFSeEnviaLoteRPSv203("3518800", Comum.Certificado, 2, "2.04", arquivo, resposta, out cd, out string msg, Comum.CNPJ,
                 out string nrLote, out string dt, out protocolo, out mensagens, out string msgGrav, out int cGrav, fx.Proxy, "", "", "");
             return msg;
@@ -83,7 +83,7 @@ namespace NFSeGarlerex.Tests
         public void EnviaLoteAssincrono_ConsultaDoProtocoloDevolveANota()
         {
             int n = Interlocked.Increment(ref numero);
-            string msg = EnviaGiss(n, n, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
+            string msg = EnviaGiss(Lote(n, n, "3518800", "p1:"), out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
 
             Assert.Equal(5000, cd);
             var lote = Servico.Lotes.Single(l => l.NumeroLote == n.ToString());
@@ -100,17 +100,18 @@ namespace NFSeGarlerex.Tests
         }
 
         [Fact]
-        public void EnviaLoteAssincrono_NumeroDeLoteRepetido_Recusado()
+        public void EnviaLoteAssincrono_NumeroDeLoteRepetidoEQuantidadeErrada_RecusadoComAsDuasMensagens()
         {
             int n = Interlocked.Increment(ref numero);
-            EnviaGiss(n, n, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
+            EnviaGiss(Lote(n, n, "3518800", "p1:"), out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
             Assert.Equal(5000, cd);
 
-            string msg = EnviaGiss(n, n + 5000, out cd, out protocolo, out mensagens, out arquivo, out resposta);
+            string msg = EnviaGiss(Lote(n, n + 5000, "3518800", "p1:").Replace("QuantidadeRps>1<", "QuantidadeRps>2<"), out cd, out protocolo, out mensagens, out arquivo, out resposta);
 
             Assert.Equal(-7, cd);
             Assert.Equal("", protocolo);
-            Assert.StartsWith("E71|", mensagens);
+            // Codigo|Mensagem|Correcao|ContextoTecnico each, and a "|" after each one when there are several.
+            Assert.Matches(@"^E69\|[^|]+\|[^|]+\|\|E71\|[^|]+\|[^|]+\|\|$", mensagens);
             Assert.False(File.Exists(resposta));
         }
 
@@ -194,7 +195,7 @@ namespace NFSeGarlerex.Tests
         public void CancelaNFSe_CancelaUmaVez_SegundoPedidoRecusado()
         {
             int n = Interlocked.Increment(ref numero);
-            EnviaGiss(n, n, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
+            EnviaGiss(Lote(n, n, "3518800", "p1:"), out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
             var nota = Servico.Lotes.Single(l => l.Protocolo == protocolo).Notas.Single();
 
             Assert.True(emissor.NFSeCancelarNFSe_V2("3518800", Comum.Certificado, 2, out string dados, out int cStat, out string msg, Comum.CNPJ, "12345",

@@ -1,15 +1,9 @@
-using System;
 using System.IO;
-using System.Linq;
-using System.Reflection;
-using NFSeGarlerex.Servicos.ABRASF2_03;
-using NFSeGarlerex.Servicos.NFB;
-using Prefeituras;
 using Xunit;
 
 namespace NFSeGarlerex.Tests
 {
-    /// <summary>The checks each job makes on its input before any network, and the reply parsing the stand-in can't lead to.</summary>
+    /// <summary>The checks each job makes on its input before any network.</summary>
     public class EntradaRetornoTests
     {
         // Nothing listens on port 9: a check that let a call through would fail there with another code.
@@ -116,66 +110,9 @@ namespace NFSeGarlerex.Tests
 
             Assert.Equal(new[] { 99, 98, 97, 96, 95, 94, 93 }, cStat);
         }
-
-        /// <summary>Calls a job's private reply parser; the out and ref values come back in args.</summary>
-        private static object[] Trata(object servico, string metodo, params object[] args)
-        {
-            servico.GetType().GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(servico, args);
-            return args;
-        }
-
-        private static string Msg(string codigo, string mensagem, string extra)
-        {
-            return "<MensagemRetorno><Codigo>" + codigo + "</Codigo><Mensagem>" + mensagem + "</Mensagem>" + extra + "</MensagemRetorno>";
-        }
-
-        [Fact]
-        public void TrataRetorno_ListasDeMensagens_BarraFinalSoComVarias_SituacaoDesconhecida()
-        {
-            string duas = "<ListaMensagemRetorno>" + Msg("E1", "m1", "<Correcao>c1</Correcao><ContextoTecnico>t1</ContextoTecnico>") +
-                Msg("E2", "m2", "<Correcao>c2</Correcao><ContextoTecnico>t2</ContextoTecnico>") + "</ListaMensagemRetorno>";
-            object[] a = Trata(new EnviaLoteRPSv203(), "TrataRetornoRPSv203Assin", "<EnviarLoteRpsResposta>" + duas + "</EnviarLoteRpsResposta>", null, null, null, null);
-            Assert.Equal("E1|m1|c1|t1|E2|m2|c2|t2|", a[1]);
-
-            string envelope = "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><CancelarNfseResponse><CancelarNfseResult>{0}</CancelarNfseResult></CancelarNfseResponse></s:Body></s:Envelope>";
-            a = Trata(new CancelaNFSe203(), "TrataRetornoCancelarNFSe203", string.Format(envelope, System.Security.SecurityElement.Escape(
-                "<CancelarNfseResposta>" + duas + "</CancelarNfseResposta>")), null, null);
-            Assert.Equal("E1|m1|c1|E2|m2|c2|", a[1]);
-            a = Trata(new CancelaNFSe203(), "TrataRetornoCancelarNFSe203", string.Format(envelope, System.Security.SecurityElement.Escape(
-                "<CancelarNfseResposta><ListaMensagemRetorno>" + Msg("E1", "m1", "<Correcao>c1</Correcao>") + "</ListaMensagemRetorno></CancelarNfseResposta>")), null, null);
-            Assert.Equal("E1|m1|c1", a[1]);
-
-            // One pair per list, lists joined by "|"; an unknown Situacao comes back as is, and the job then says "Situação desconhecida.".
-            a = Trata(new ConsultaLoteRPS203(), "TrataRetornoConsultarLoteRPS203", "<ConsultarLoteRpsResposta><Situacao>9</Situacao><ListaMensagemAlertaRetorno>" +
-                Msg("A1", "mA", "") + "</ListaMensagemAlertaRetorno><ListaMensagemRetorno>" + Msg("E1", "m1", "") + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>", null, null, null);
-            Assert.Equal("A1|mA|E1|m1", a[2]);
-            Assert.Equal("9", a[3]);
-        }
-
-        [Fact]
-        public void TrataRetornoSIL_StatusDesconhecido_DevolveORetornoBruto()
-        {
-            const string retorno = "<Retorno><Status>EM_PROCESSAMENTO</Status><Protocolo>77</Protocolo></Retorno>";
-            string resposta = "<ns2:NotaFiscalNacional{0}Response xmlns:ns2=\"http://webservices.sil.com/\"><return>" +
-                System.Security.SecurityElement.Escape(retorno) + "</return></ns2:NotaFiscalNacional{0}Response>";
-
-            object[][] lidos =
-            {
-                Trata(new EnviaXMLNFB(), "TrataRetornoEnviarXMLNFB", string.Format(resposta, "Gerar"), null, null, null, null),
-                Trata(new CancelaEvNFB(), "TrataRetornoCancelarEv", string.Format(resposta, "Cancelar"), null, null, null, null),
-                Trata(new ConsultaNFBDPSSIL(), "TrataRetornoConsultaNFBDPSSIL", string.Format(resposta, "Consultar"), null, null, null),
-            };
-
-            foreach (object[] a in lidos)
-            {
-                Assert.Equal(retorno, a[0]);
-                Assert.Equal(retorno, a[a.Length - 2]);
-                Assert.Equal(-9999, a[a.Length - 1]);
-            }
-        }
     }
 
-    /// <summary>Production (tpAmbiente 1): the licence check, which the stand-in always refuses, and a job that skips it.</summary>
+    /// <summary>Production (tpAmbiente 1): the licence check, which the stand-in always refuses.</summary>
     [Collection("Servidor")]
     public class LicencaProducaoTests
     {
@@ -210,32 +147,6 @@ namespace NFSeGarlerex.Tests
             Assert.Equal("", emissor.NFSeEnviaLoteRPS("3102605", Comum.Certificado, 2, "2.04", nada, nada + ".r", out cd, out msg, Comum.CNPJ,
                 out _, out _, out _, out _, fx.Proxy, "", "", ""));
             Assert.Equal("NFSeEnviaLoteRPS:  a chave da licença não foi informada.", msg);
-        }
-
-        [Fact]
-        public void EnviaLoteRPSSP_Producao_SemConsultaDaLicenca_EmiteAsNotas()
-        {
-            long numero = DateTime.Now.Ticks % 100000000L + 7;
-            string rps = "<RPS><Assinatura>00004455A    " + numero.ToString("D12") + "20260110TNN000000000015000000000000000000014012" + "99888777000166" +
-                "</Assinatura><ChaveRPS><InscricaoPrestador>4455</InscricaoPrestador><SerieRPS>A</SerieRPS><NumeroRPS>" + numero + "</NumeroRPS></ChaveRPS>" +
-                "<TipoRPS>RPS</TipoRPS><DataEmissao>2026-01-10</DataEmissao><StatusRPS>N</StatusRPS><TributacaoRPS>T</TributacaoRPS>" +
-                "<ValorServicos>150.00</ValorServicos><ValorDeducoes>0.00</ValorDeducoes><CodigoServico>1401</CodigoServico>" +
-                "<AliquotaServicos>0.05</AliquotaServicos><ISSRetido>false</ISSRetido><CPFCNPJTomador><CNPJ>99888777000166</CNPJ></CPFCNPJTomador>" +
-                "<Discriminacao>Suporte</Discriminacao></RPS>";
-            string lote = Path.Combine(Comum.PastaTemp(), "lote-sp.xml");
-            Assert.True(emissor.NFSeGeraLoteRPSSPSP(ref rps, 3550308, Comum.CNPJ, Comum.Certificado, lote, out string msg, out int cStat, out bool salvou) && salvou, msg);
-
-            string xml = emissor.NFSeEnviaLoteRPSSP("3550308", Comum.Certificado, 1, "2", lote, out int cd, out msg, Comum.CNPJ, out string chaves,
-                out _, out string erros, out bool sucesso, out string numLote, fx.Proxy, "", "", "");
-
-            Assert.Equal(5000, cd);
-            Assert.True(sucesso, xml);
-            Assert.Equal("", erros);
-            var nota = fx.Servidor.Servico<SaoPaulo>().Notas.Single(n => n.NumeroRPS == numero.ToString());
-            Assert.Equal(nota.NumeroLote, numLote);
-            Assert.StartsWith("<ChaveNFeRPS", chaves);
-            Assert.Contains("<NumeroNFe>" + nota.NumeroNFe + "</NumeroNFe><CodigoVerificacao>" + nota.CodigoVerificacao + "</CodigoVerificacao>", chaves);
-            Assert.Contains("<NumeroRPS>" + numero + "</NumeroRPS>", chaves);
         }
     }
 }

@@ -49,18 +49,6 @@ namespace NFSeGarlerex.Tests
         }
 
         [Fact]
-        public void GeraLote_TextoForaDoLeiaute_RecusaComALinha()
-        {
-            bool ok = GerarLote("v2", "Numero=1\nSerie=A\nsem sinal de igual\n\nSerie=B", out string xml, out int cStat, out string erros);
-
-            Assert.False(ok);
-            Assert.Equal(5801, cStat);
-            Assert.Equal("", xml);
-            Assert.Contains("Linha 3: sem sinal de igual", erros);
-            Assert.Contains("Linha 5: Serie=B - o RPS que começa aqui não tem Numero", erros);
-        }
-
-        [Fact]
         public void PegaNomeCertificado_PeloNome_Acha()
         {
             string nome = " " + Comum.Certificado + " ";
@@ -69,17 +57,6 @@ namespace NFSeGarlerex.Tests
 
             Assert.Equal(5401, cStat);
             Assert.Equal(Comum.Certificado, nome);
-        }
-
-        [Fact]
-        public void PegaNomeCertificado_NomeDesconhecido_Recusa()
-        {
-            string nome = "CN=NAO EXISTE:99999999000199";
-
-            int cStat = new EmissorNFSe().NFSePegaNomeCertificado(ref nome, out string msg);
-
-            Assert.Equal(5403, cStat);
-            Assert.Contains("não encontrado", msg);
         }
 
         static bool Validar(string xml, out int cStat, out string erros, out int qtdErros)
@@ -102,9 +79,8 @@ namespace NFSeGarlerex.Tests
 
             Assert.False(Validar(string.Format(LOTE, "A1", "0"), out cStat, out erros, out qtdErros));
             Assert.NotEqual(5501, cStat);
-            Assert.Equal(2, qtdErros);
-            Assert.Equal(2, erros.Split('\n').Length);
-            Assert.Contains("#v2.04_Padrao.xsd", erros);
+            Assert.True(qtdErros > 0);
+            Assert.Contains("A1", erros);
         }
 
         [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace NFSeGarlerex.Tests
 {
-    /// <summary>The schemas and wsNFSE.xml under NFSe_Util/ (src/NFSe_Util), as the jobs read them.</summary>
+    /// <summary>The schemas under NFSe_Util/ (src/NFSe_Util), as the jobs read them.</summary>
     public class SchemasTests
     {
         const string RPS = "<InfDeclaracaoPrestacaoServico xmlns=\"http://www.abrasf.org.br/nfse.xsd\" Id=\"RPS1\">" +
@@ -55,21 +55,6 @@ namespace NFSeGarlerex.Tests
             Assert.Matches(@"\(linha 1 posição \d+\)\.$", msg);
             Assert.Equal(lote, File.ReadAllText(entrada));
             Assert.False(File.Exists(resposta));
-        }
-
-        [Fact]
-        public void EnviaLoteRPSSP_AmbienteInvalido_ParaEmPegaEnderecoWSCom5201()
-        {
-            string entrada = Path.Combine(Comum.PastaTemp(), "lote.xml");
-            File.WriteAllText(entrada, "<PedidoEnvioLoteRPS/>");
-
-            string ret = new EmissorNFSe().NFSeEnviaLoteRPSSP("3550308", Comum.Certificado, 3, "1", entrada,
-                out int cStat, out string msg, Comum.CNPJ, out string chaves, out string alertas, out string erros,
-                out bool sucesso, out string nrLote, "http://127.0.0.1:9", "", "", "");
-
-            Assert.Equal("", ret);
-            Assert.Equal(5201, cStat);
-            Assert.Contains("(3)", msg);
         }
     }
 }

@@ -39,8 +39,9 @@ namespace Prefeituras
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             try
             {
-                envio = XElement.Parse((xml == null ? "" : xml.Value).Trim());
-                doc.LoadXml((xml == null ? "" : xml.Value).Trim());
+                string texto = (xml == null ? "" : xml.Value).Trim();
+                envio = XElement.Parse(texto);
+                doc.LoadXml(texto);
             }
             catch (Exception ex)
             {

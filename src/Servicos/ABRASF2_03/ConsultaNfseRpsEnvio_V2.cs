@@ -95,8 +95,8 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             // The reply's situation 1 to 4 is mapped to this library's codes: 1 to -1001, 2 to
             // -1002, 3 to -1003 and 4 to 5000; a reply that holds the note counts as 4. Any other
             // value keeps the service's cStat, and only the message is replaced.
-            int situacao;
-            if (listaMensagemErroRetorno == "") { int.TryParse(situacaoRPS, out situacao); } else { situacao = 4; }
+            int situacao = 4;
+            if (listaMensagemErroRetorno == "") { int.TryParse(situacaoRPS, out situacao); }
             switch (situacao)
             {
                 case 1:

@@ -209,8 +209,9 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 cdResult = 5000;
                 msgResult = "NFSe gerada com sucesso.";
                 ManipulaArquivo.gravarArquivo(out msgResul, msgDados, pathEntr);
-                prot = ManipulaXML.BuscaConteudoTag(lsNFSe.Split('|')[0], "CodigoVerificacao", "InfNfse");
-                nrNFSe = ManipulaXML.BuscaConteudoTag(lsNFSe.Split('|')[0], "Numero", "InfNfse");
+                string primeiraNFSe = lsNFSe.Split('|')[0];
+                prot = ManipulaXML.BuscaConteudoTag(primeiraNFSe, "CodigoVerificacao", "InfNfse");
+                nrNFSe = ManipulaXML.BuscaConteudoTag(primeiraNFSe, "Numero", "InfNfse");
             }
             // Final code: 0 when a receipt date or protocol exists, otherwise -7. Both cases
             // return true.

@@ -57,14 +57,11 @@ namespace Prefeituras
             if (dados == null) return null;
 
             XElement envio;
+            string texto = dados.Value.Trim();
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             try
             {
-                string texto = dados.Value.Trim();
                 envio = XElement.Parse(texto);
-                // Unqualified (tempuri) bodies are read in the ABRASF namespace, which their signatures cover.
-                if (envio.Name.Namespace == XNamespace.None)
-                    texto = texto.Insert(texto.IndexOf("<" + envio.Name.LocalName) + envio.Name.LocalName.Length + 1, " xmlns=\"" + NsAbrasf.NamespaceName + "\"");
                 doc.LoadXml(texto);
             }
             catch (Exception ex)
@@ -75,8 +72,15 @@ namespace Prefeituras
 
             XElement resposta;
             string nomeEnvio = envio.Name.LocalName;
-            // Batches and cancellations are refused unless they are signed and every signature verifies.
-            if ((nomeEnvio.StartsWith("EnviarLoteRps") || nomeEnvio == "CancelarNfseEnvio") && Assinaturas.Conferir(doc) == null)
+            // Batches and cancellations are refused unless they are signed and every signature verifies,
+            // as received or, for an unqualified (tempuri) body, in the ABRASF namespace it was signed in.
+            bool assinado = Assinaturas.Conferir(doc) != null;
+            if (!assinado && envio.Name.Namespace == XNamespace.None)
+            {
+                doc.LoadXml(texto.Insert(texto.IndexOf("<" + nomeEnvio) + nomeEnvio.Length + 1, " xmlns=\"" + NsAbrasf.NamespaceName + "\""));
+                assinado = Assinaturas.Conferir(doc) != null;
+            }
+            if ((nomeEnvio.StartsWith("EnviarLoteRps") || nomeEnvio == "CancelarNfseEnvio") && !assinado)
                 resposta = Elemento(nomeEnvio.Replace("Envio", "Resposta"), ListaMensagens("ListaMensagemRetorno", new List<string[]> {
                     Mensagem("E160", "Assinatura digital ausente ou inválida.", "Assine o XML com o certificado do prestador.") }));
             else switch (nomeEnvio)

@@ -208,6 +208,13 @@ namespace NFSeGarlerex.Tests
                 nota.Numero, "1", "2.04", out xml, out dhCanc, out lista, fx.Proxy, "", "", ""));
             Assert.Equal(-10, cStat);
             Assert.StartsWith("E79|", lista);
+
+            // Outside GISS the unqualified CancelarNfseEnvio is signed as it is sent.
+            var outra = Emitida("3533403", "2.04");
+            Assert.True(emissor.NFSeCancelarNFSe_V2("3533403", Comum.Certificado, 2, out dados, out cStat, out msg, Comum.CNPJ, "12345",
+                outra.Numero, "1", "2.04", out xml, out dhCanc, out lista, fx.Proxy, "", "", ""), msg);
+            Assert.Equal(53000, cStat);
+            Assert.True(outra.Cancelada);
         }
     }
 }

@@ -74,13 +74,13 @@ namespace Prefeituras
             string nomeEnvio = envio.Name.LocalName;
             // Batches and cancellations are refused unless they are signed and every signature verifies,
             // as received or, for an unqualified (tempuri) body, in the ABRASF namespace it was signed in.
-            bool assinado = Assinaturas.Conferir(doc) != null;
-            if (!assinado && envio.Name.Namespace == XNamespace.None)
+            bool recusado = (nomeEnvio.StartsWith("EnviarLoteRps") || nomeEnvio == "CancelarNfseEnvio") && Assinaturas.Conferir(doc) == null;
+            if (recusado && envio.Name.Namespace == XNamespace.None)
             {
                 doc.LoadXml(texto.Insert(texto.IndexOf("<" + nomeEnvio) + nomeEnvio.Length + 1, " xmlns=\"" + NsAbrasf.NamespaceName + "\""));
-                assinado = Assinaturas.Conferir(doc) != null;
+                recusado = Assinaturas.Conferir(doc) == null;
             }
-            if ((nomeEnvio.StartsWith("EnviarLoteRps") || nomeEnvio == "CancelarNfseEnvio") && !assinado)
+            if (recusado)
                 resposta = Elemento(nomeEnvio.Replace("Envio", "Resposta"), ListaMensagens("ListaMensagemRetorno", new List<string[]> {
                     Mensagem("E160", "Assinatura digital ausente ou inválida.", "Assine o XML com o certificado do prestador.") }));
             else switch (nomeEnvio)

@@ -215,6 +215,22 @@ namespace NFSeGarlerex.Tests
                 outra.Numero, "1", "2.04", out xml, out dhCanc, out lista, fx.Proxy, "", "", ""), msg);
             Assert.Equal(53000, cStat);
             Assert.True(outra.Cancelada);
+
+            // The cancelled note is still found by its RPS and by its number.
+            Assert.True(emissor.NFSeConsultarNfseRps_V2("3533403", Comum.Certificado, 2, out string enviado, out cStat, out msg, Comum.CNPJ, "12345",
+                int.Parse(outra.RpsNumero), "A", 1, out lista, out string situacao, out string nrNFSe, out string codVerif, "2.04", out xml, fx.Proxy, "", "", ""), msg);
+            Assert.Equal(5000, cStat);
+            Assert.Equal(outra.Numero, nrNFSe);
+            Assert.Equal(outra.CodigoVerificacao, codVerif);
+
+            var prestada = Emitida("3550407", "2.03");
+            Assert.True(emissor.NFSeCancelarNFSe_V2("3550407", Comum.Certificado, 2, out dados, out cStat, out msg, Comum.CNPJ, "12345",
+                prestada.Numero, "1", "2.03", out xml, out dhCanc, out lista, fx.Proxy, "", "", ""), msg);
+            Assert.True(emissor.NFSeConsultaNfseServicoPrestado203("3550407", Comum.Certificado, 2, out enviado, out cStat, out msg, Comum.CNPJ, "",
+                out lista, out string nfse, out string dhConsulta, prestada.Numero, out codVerif, "2.03", out xml, fx.Proxy, "", "", ""), msg);
+            Assert.Equal(prestada.DataCancelamento.ToString("yyyy-MM-ddTHH:mm:ss"), dhConsulta);
+            Assert.Contains("<Numero>" + prestada.Numero + "</Numero>", nfse);
+            Assert.Equal(prestada.CodigoVerificacao, codVerif);
         }
     }
 }

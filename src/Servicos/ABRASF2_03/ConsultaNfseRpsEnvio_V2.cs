@@ -115,9 +115,10 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     cStat = 5000;
                     msgResultado = "RPS Processado com Sucesso.";
                     // The verification code and invoice number are read from InfNfse only on
-                    // success.
-                    CodVerificacao = ManipulaXML.BuscaConteudoTag(listaMensagemErroRetorno, "CodigoVerificacao", "InfNfse");
-                    nrNFSe = ManipulaXML.BuscaConteudoTag(listaMensagemErroRetorno, "Numero", "InfNfse");
+                    // success, in the reply body: a cancelled note's CompNfse holds two elements.
+                    string corpo = xmlResposta.IndexOf("Envelope") > -1 ? ManipulaXML.RemoveEnvelope(xmlResposta, "ConsultarNfsePorRpsResponse") : xmlResposta;
+                    CodVerificacao = ManipulaXML.BuscaConteudoTag(corpo, "CodigoVerificacao", "InfNfse");
+                    nrNFSe = ManipulaXML.BuscaConteudoTag(corpo, "Numero", "InfNfse");
                     break;
                 default:
                     msgResultado = "Erro desconhecido."; 

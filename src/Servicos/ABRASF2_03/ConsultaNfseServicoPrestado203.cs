@@ -109,7 +109,11 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 msgResultado = "Erro ao tratar retonor do webservice";
                 cStat = -11;
             }
-            CodVerificacao = ManipulaXML.BuscaConteudoTag(sNFSeXML, "CodigoVerificacao", "InfNfse");
+            else
+            {
+                // Read from the reply body, as a cancelled note's CompNfse holds two elements.
+                CodVerificacao = ManipulaXML.BuscaConteudoTag(xmlResposta.IndexOf("Envelope") > -1 ? ManipulaXML.RemoveEnvelope(xmlResposta, "ConsultarNfseResult") : xmlResposta, "CodigoVerificacao", "InfNfse");
+            }
 
             return true;
         }

@@ -53,6 +53,17 @@ namespace Prefeituras
             if (operacao == null) return null;
             string nomeOperacao = operacao.Name.LocalName;
 
+            // SOAP 1.1 dispatch: a SOAPAction that names another operation than the body's is
+            // refused, and a namespace that is a service's own address (Mogi Mirim's) is unknown to
+            // every other host.
+            string acao = pedido.Cabecalho("SOAPAction").Trim('"');
+            acao = acao.Substring(acao.LastIndexOf('/') + 1);
+            if (acao != "" && !nomeOperacao.StartsWith(acao, StringComparison.OrdinalIgnoreCase) && !acao.StartsWith(nomeOperacao, StringComparison.OrdinalIgnoreCase))
+                return Falha("SOAPAction " + acao + " não corresponde à operação " + nomeOperacao + ".");
+            Uri endereco;
+            if (Uri.TryCreate(operacao.Name.NamespaceName, UriKind.Absolute, out endereco) && endereco.AbsolutePath != "/" && endereco.Host != pedido.Host)
+                return Falha("Operação " + nomeOperacao + " desconhecida no namespace " + operacao.Name.NamespaceName + ".");
+
             XElement dados = operacao.Descendants().FirstOrDefault(e => e.Name.LocalName == "xmlEnvio" || e.Name.LocalName == "nfseDadosMsg");
             if (dados == null) return null;
 
@@ -93,6 +104,9 @@ namespace Prefeituras
                 case "ConsultarNfseServicoPrestadoEnvio": resposta = ConsultarServicoPrestado(pedido.Host, envio); break;
                 default: resposta = Cancelar(pedido.Host, envio); break;
             }
+
+            // GISS answers with its elements prefixed ns2.
+            if (pedido.Host.EndsWith("giss.com.br")) resposta.Add(new XAttribute(XNamespace.Xmlns + "ns2", NsAbrasf.NamespaceName));
 
             // 2.04 form: {Op}Request answered by {Op}Response/outputXML; tempuri form: {Op}
             // answered by {Op}Response/{Op}Result. Either holds the reply as escaped text.

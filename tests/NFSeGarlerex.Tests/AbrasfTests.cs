@@ -1,5 +1,9 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Prefeituras;
 using Xunit;
@@ -45,13 +49,13 @@ namespace NFSeGarlerex.Tests
                 (p == "" ? "</LoteRps></EnviarLoteRpsEnvio>" : "</p:LoteRps></p:EnviarLoteRpsEnvio>");
         }
 
-        private string EnviaGiss(string lote, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta)
+        private string EnviaGiss(string lote, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta, string municipio = "3518800")
         {
             string pasta = Comum.PastaTemp();
             arquivo = Path.Combine(pasta, "lote.xml");
             resposta = Path.Combine(pasta, "resposta.xml");
             File.WriteAllText(arquivo, lote);
-            emissor.NFSeEnviaLoteRPSv203("3518800", Comum.Certificado, 2, "2.04", arquivo, resposta, out cd, out string msg, Comum.CNPJ,
+            emissor.NFSeEnviaLoteRPSv203(municipio, Comum.Certificado, 2, "2.04", arquivo, resposta, out cd, out string msg, Comum.CNPJ,
                 out string nrLote, out string dt, out protocolo, out mensagens, out string msgGrav, out int cGrav, fx.Proxy, "", "", "");
             return msg;
         }
@@ -69,7 +73,7 @@ namespace NFSeGarlerex.Tests
         {
             string pasta = Comum.PastaTemp(), rps = Path.Combine(pasta, "rps.xml"), lote = Path.Combine(pasta, "l.xml"), certificado = Comum.Certificado;
             int numeroRps = Interlocked.Increment(ref numero);
-            File.WriteAllText(rps, Declaracao(numeroRps, municipio).Replace("~", "").Replace(" Id=", " xmlns=\"http://www.abrasf.org.br/nfse.xsd\" Id="));
+            File.WriteAllText(rps, "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + Declaracao(numeroRps, municipio).Replace("~", "").Replace(" Id=", " xmlns=\"http://www.abrasf.org.br/nfse.xsd\" Id="));
             Assert.True(emissor.NFSeGeraLoteRPSv2(municipio, rps, "SIL", ref certificado, lote, numeroRps.ToString(), out string xml, out string msg,
                 out int cd, out string msgGrav, out int cdGrav, versao.Replace(".", "")), msg);
 
@@ -97,6 +101,16 @@ namespace NFSeGarlerex.Tests
             Assert.Equal(5000, cStat);
             Assert.Equal(lote.Notas.Single().Numero, nrNFSe);
             Assert.Equal(lote.Notas.Single().CodigoVerificacao, codVerif);
+
+            // A 2.04 batch outside GISS is signed too; São Pedro's query names the provider by its Cnpj alone.
+            n = Interlocked.Increment(ref numero);
+            msg = EnviaGiss(Lote(n, n, "3550407", ""), out cd, out protocolo, out mensagens, out arquivo, out resposta, "3550407");
+            Assert.True(cd == 5000, msg + " " + mensagens);
+            Assert.True(emissor.NFSeConsultaLoteRPS_V2("3550407", Comum.Certificado, 2, out enviado, out cStat, out msg, Comum.CNPJ, "12345",
+                protocolo, out mensagens, out situacao, out nrNFSe, out codVerif, "2.03", out xml, fx.Proxy, "", "", ""), msg);
+            Assert.Contains("<Prestador><Cnpj>" + Comum.CNPJ + "</Cnpj>", enviado);
+            Assert.Equal(5000, cStat);
+            Assert.Equal(Servico.Lotes.Single(l => l.Protocolo == protocolo).Notas.Single().Numero, nrNFSe);
         }
 
         [Fact]
@@ -148,6 +162,14 @@ namespace NFSeGarlerex.Tests
             string assinado = File.ReadAllText(arquivo);
             Assert.Contains("<EnviarLoteRpsSincronoEnvio", assinado);
             Assert.Contains("SignatureValue", assinado);
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
+
+            // SMARAPD's lot query: its own action and namespace.
+            string protocolo = Servico.Lotes.Single(l => l.Notas.Contains(emitidas[0])).Protocolo;
+            Assert.True(emissor.NFSeConsultaLoteRPS_V2("3533403", Comum.Certificado, 2, out string enviado, out int cStat, out msg, Comum.CNPJ, "12345",
+                protocolo, out string mensagens, out string situacao, out nrNFSe, out string codVerif, "2.04", out string xml, fx.Proxy, "", "", ""), msg);
+            Assert.Equal(5000, cStat);
+            Assert.Equal(emitidas[0].Numero, nrNFSe);
 
             File.WriteAllText(arquivo, Lote(Interlocked.Increment(ref numero), rps, "3533403", "", 2));
             Assert.True(EnviaSincrono("3533403", "2.04", arquivo, retorno, out cd, out msg, out nrNFSe, out prot, out notas, out lista));
@@ -226,11 +248,65 @@ namespace NFSeGarlerex.Tests
             var prestada = Emitida("3550407", "2.03");
             Assert.True(emissor.NFSeCancelarNFSe_V2("3550407", Comum.Certificado, 2, out dados, out cStat, out msg, Comum.CNPJ, "12345",
                 prestada.Numero, "1", "2.03", out xml, out dhCanc, out lista, fx.Proxy, "", "", ""), msg);
+            Assert.Contains("<InfPedidoCancelamento Id=\"" + prestada.Numero + "\"><IdentificacaoNfse><Numero>" + prestada.Numero + "</Numero><Cnpj>", dados);
+            Assert.Contains("SignatureValue", dados);
+            Assert.Equal(53000, cStat);
             Assert.True(emissor.NFSeConsultaNfseServicoPrestado203("3550407", Comum.Certificado, 2, out enviado, out cStat, out msg, Comum.CNPJ, "",
                 out lista, out string nfse, out string dhConsulta, prestada.Numero, out codVerif, "2.03", out xml, fx.Proxy, "", "", ""), msg);
             Assert.Equal(prestada.DataCancelamento.ToString("yyyy-MM-ddTHH:mm:ss"), dhConsulta);
             Assert.Contains("<Numero>" + prestada.Numero + "</Numero>", nfse);
             Assert.Equal(prestada.CodigoVerificacao, codVerif);
+        }
+
+        [Fact]
+        public void RespostaVaziaOuQueNaoEXml_CodigoDeErroSemExcecao()
+        {
+            // No service for the municipality: an empty reply.
+            Assert.True(emissor.NFSeCancelarNFSe_V2("3506003", Comum.Certificado, 2, out string dados, out int cStat, out string msg, Comum.CNPJ, "12345",
+                "1", "1", "2.03", out string xml, out string dhCanc, out string lista, fx.Proxy, "", "", ""), msg);
+            Assert.Equal(-10, cStat);
+            Assert.True(emissor.NFSeConsultarNfseRps_V2("3550407", Comum.Certificado, 2, out dados, out cStat, out msg, Comum.CNPJ, "12345",
+                1, "A", 1, out lista, out string situacao, out string nrNFSe, out string codVerif, "2.04", out xml, fx.Proxy, "", "", ""), msg);
+            Assert.Equal(-8, cStat);
+
+            // A service that answers with a page instead of XML.
+            string pagina = "<html><body>Servico indisponivel<br></body></html>";
+            Assert.True(emissor.NFSeCancelarNFSe_V2("3550407", Comum.Certificado, 2, out dados, out cStat, out msg, Comum.CNPJ, "12345",
+                "1", "1", "2.03", out xml, out dhCanc, out lista, ProxyQueResponde(pagina), "", "", ""), msg);
+            Assert.Equal(-11, cStat);
+            Assert.Equal(pagina, xml);
+
+            int n = Interlocked.Increment(ref numero);
+            string pasta = Comum.PastaTemp(), arquivo = Path.Combine(pasta, "lote.xml");
+            File.WriteAllText(arquivo, Lote(n, n, "3550407", ""));
+            Assert.Equal("", emissor.NFSeEnviaLoteRPSv203("3550407", Comum.Certificado, 2, "2.04", arquivo, Path.Combine(pasta, "r.xml"), out int cd, out msg, Comum.CNPJ,
+                out string nrLote, out string dt, out string protocolo, out lista, out string msgGrav, out int cGrav, ProxyQueResponde(pagina), "", "", ""));
+            Assert.Equal(-11, cd);
+        }
+
+        /// <summary>A proxy that answers every request with the same HTML page, as a broken service does.</summary>
+        private static string ProxyQueResponde(string pagina)
+        {
+            var escuta = new TcpListener(IPAddress.Loopback, 0);
+            escuta.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    using (var cliente = escuta.AcceptTcpClient())
+                    using (var fluxo = cliente.GetStream())
+                    {
+                        var leitor = new StreamReader(fluxo, Encoding.UTF8);
+                        int tamanho = 0;
+                        for (string linha = leitor.ReadLine(); linha != ""; linha = leitor.ReadLine())
+                            if (linha.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) tamanho = int.Parse(linha.Substring(15));
+                        leitor.ReadBlock(new char[tamanho], 0, tamanho);
+                        byte[] resposta = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: " + pagina.Length + "\r\nConnection: close\r\n\r\n" + pagina);
+                        fluxo.Write(resposta, 0, resposta.Length);
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            return "http://127.0.0.1:" + ((IPEndPoint)escuta.LocalEndpoint).Port;
         }
     }
 }

@@ -120,13 +120,16 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             {
                 // The Cnpj or Cpf element is chosen by length. 14 digits give Cnpj and anything
                 // else gives Cpf, which relies on ValidaCancelarNFSe203 having allowed only 11 or
-                // 14.
-                xmlCancelamento = "<Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + nrNFSe + "</Numero>" +
-                                  "<CpfCnpj>" + (CNPJCPFPrestador.Length == 14 ? "<Cnpj>" + CNPJCPFPrestador + "</Cnpj>" : "<Cpf>" + CNPJCPFPrestador + "</Cpf>") + "</CpfCnpj>" +
-                                  (IMPrestador == "" ? "" : "<InscricaoMunicipal>" + IMPrestador + "</InscricaoMunicipal>") +
-                                  "<CodigoMunicipio>" + cdMunicipio + "</CodigoMunicipio>" +
-                                  "</IdentificacaoNfse><CodigoCancelamento>" + cdCancelamento + "</CodigoCancelamento></InfPedidoCancelamento></Pedido>";
-                msgDados = "<CancelarNfseEnvio>" + xmlCancelamento.ToString() + "</CancelarNfseEnvio>";
+                // 14. The São Paulo layout built above is kept and signed the same way.
+                if (cdMunicipio != "3550407")
+                {
+                    xmlCancelamento = "<Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + nrNFSe + "</Numero>" +
+                                      "<CpfCnpj>" + (CNPJCPFPrestador.Length == 14 ? "<Cnpj>" + CNPJCPFPrestador + "</Cnpj>" : "<Cpf>" + CNPJCPFPrestador + "</Cpf>") + "</CpfCnpj>" +
+                                      (IMPrestador == "" ? "" : "<InscricaoMunicipal>" + IMPrestador + "</InscricaoMunicipal>") +
+                                      "<CodigoMunicipio>" + cdMunicipio + "</CodigoMunicipio>" +
+                                      "</IdentificacaoNfse><CodigoCancelamento>" + cdCancelamento + "</CodigoCancelamento></InfPedidoCancelamento></Pedido>";
+                    msgDados = "<CancelarNfseEnvio>" + xmlCancelamento.ToString() + "</CancelarNfseEnvio>";
+                }
 
                 // Fim da montagem do XML de envio
                 NFSe_Util.Util util = new NFSe_Util.Util();
@@ -177,9 +180,19 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
 
             Servicos servico = new Servicos();
             // The cStat and msgResultado set by the service are always overwritten below, based
-            // only on whether a cancellation timestamp came back.
+            // only on whether a cancellation timestamp came back or the reply could be read.
             xmlRetWs = servico.NFSeCancelaNFSe(cdMunicipio, msgDados, out msgResultado, out cStat, certificado, versaoXML, tpAmbiente, proxy, usuario, senha, cdLicenca);
-            TrataRetornoCancelarNFSe203(ref xmlRetWs, out listaMensagemRetorno, out dhCancelamento);
+            try
+            {
+                TrataRetornoCancelarNFSe203(ref xmlRetWs, out listaMensagemRetorno, out dhCancelamento);
+            }
+            catch (XmlException)
+            {
+                // A reply that is not XML can't be read.
+                cStat = -11;
+                msgResultado = "Erro ao tratar retorno do webservice.";
+                return true;
+            }
             if (dhCancelamento != "")
             {
                 cStat = 53000;
@@ -248,7 +261,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
         {
             listaMsgRetorno = "";
             dhCancelamento = "";
-            String xmlTraduzido = String.Empty;
+            String xmlTraduzido = XMLret;
             if (XMLret.IndexOf("Envelope") > -1)
             {
                 // The body is looked for under the Result element first and under the Response
@@ -257,6 +270,10 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 if (xmlTraduzido == String.Empty)
                     xmlTraduzido = ManipulaXML.RemoveEnvelope(XMLret, "CancelarNfseResponse");
             }
+            // An empty reply, or an envelope with no body, leaves the reply as it came and
+            // nothing to read.
+            if (xmlTraduzido == String.Empty)
+                return;
             // The ref value receives the unwrapped body before the prefixes are stripped, so
             // xmlRetWs keeps the namespace prefixes the service sent.
             XMLret = xmlTraduzido;
@@ -271,7 +288,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             // Monta a lista de retorno de Msg. - o formato consiste em separar os delimitadores por |
             // CODIGOMENSAGEM|DESCRICAO|CORRECAO - utilizado somente tag de Codigo, Mensagem e Correcao
             XmlDocument xmlLoad = new XmlDocument();
-            xmlLoad.LoadXml(XMLret);
+            xmlLoad.LoadXml(xmlTraduzido);
             XmlNodeList tOperation = xmlLoad.GetElementsByTagName("MensagemRetorno");
             sMensagens.Clear();
             foreach (XmlElement tMensagem in tOperation)

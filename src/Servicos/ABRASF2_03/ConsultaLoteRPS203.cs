@@ -79,7 +79,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             }
             // GISS layout: signed with Assinatura, whose success code is 0, then checked against
             // its own schema. The generic layout below is not schema-checked in this method.
-            if (cdMunicipio == "3525904" || cdMunicipio == "3518800")
+            else if (cdMunicipio == "3525904" || cdMunicipio == "3518800")
             {
                 //CONSULTA BÁSICA
                 xmlEnviadoWs = "<p:ConsultarLoteRpsEnvio xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:p=\"http://www.giss.com.br/consultar-lote-rps-envio-v2_04.xsd\" xmlns:p1=\"http://www.giss.com.br/tipos-v2_04.xsd\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.giss.com.br/consultar-lote-rps-envio-v2_04.xsd ../Schemas_XSD_Servicos_Prestados/v2_04/consultar-lote-rps-envio-v2_04.xsd \">" +
@@ -235,6 +235,9 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             }
             // The whole body is kept because one batch can yield several NFS-e.
             listaNFSe = XMLret; //Necessario uma vez que NFSe aceita multipla NFSe
+            // An envelope with no body (a SOAP fault) leaves nothing to read.
+            if (XMLret == String.Empty)
+                return;
 
             StringBuilder bufMsg = new StringBuilder();
             // Saco o que for de interesse

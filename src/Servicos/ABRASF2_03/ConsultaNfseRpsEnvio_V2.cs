@@ -208,6 +208,9 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             }
 
             XMLret = sTratarXml;
+            // An empty reply, or an envelope with no body, leaves nothing to read.
+            if (XMLret == "")
+                return;
 
             StringBuilder sb = new StringBuilder();
             // If the situation tag cannot be read, the raw response followed by '|' becomes the

@@ -98,9 +98,10 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
         }
 
         /// <summary>
-        /// versaoCab is compared without trimming here, so " 2.03" returns "".
+        /// versaoCab is compared without trimming here, so " 2.03" returns "". tpAmb picks the
+        /// Mogi Mirim namespace as in the synchronous envelope.
         /// </summary>
-        internal string CriarEnvelopeSoapConsulta(string xmlBody, string cdMunicipio, string versaoCab = "2.03", string versaoDados = "2.03")
+        internal string CriarEnvelopeSoapConsulta(string xmlBody, string cdMunicipio, string versaoCab = "2.03", string versaoDados = "2.03", int tpAmb = 0)
         {
             System.Text.StringBuilder xml = new System.Text.StringBuilder();
 
@@ -129,7 +130,8 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     }
                     else
                     {
-                        xml.Append("<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"https://testemogimirimabrasf.meumunicipio.online/ws/nfs\">");
+                        // Mogi Mirim's namespace is its own address, per environment; the others take ABRASF's.
+                        xml.Append("<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"" + (cdMunicipio != "3530805" ? "http://nfse.abrasf.org.br" : tpAmb == 1 ? "https://abrasfmogimirim.meumunicipio.online/ws/nfs" : "https://testemogimirimabrasf.meumunicipio.online/ws/nfs") + "\">");
                     } 
                 xml.Append("<soapenv:Header/>");
                 xml.Append("<soapenv:Body>");
@@ -141,7 +143,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 }
                 else
                 {
-                    xml.AppendLine("<![CDATA[" + "<?xml version=\"1.0\" encoding=\"UTF-8\"?><cabecalho xmlns=\"http://www.mogimirim.sp.gov.br/nfse.xsd\" versao=\"" + versaoCab + "\"><versaoDados>" + versaoDados + "</versaoDados></cabecalho> " + "]]>");
+                    xml.AppendLine("<![CDATA[" + "<?xml version=\"1.0\" encoding=\"UTF-8\"?><cabecalho xmlns=\"" + (cdMunicipio == "3530805" ? "http://www.mogimirim.sp.gov.br/nfse.xsd" : "http://www.abrasf.org.br/nfse.xsd") + "\" versao=\"" + versaoCab + "\"><versaoDados>" + versaoDados + "</versaoDados></cabecalho> " + "]]>");
                 }
                 xml.Append("</nfseCabecMsg>");
                 xml.Append("<nfseDadosMsg>");

@@ -58,6 +58,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             // This check returns true on invalid input, so true means stop.
             if (ValidaRPSv203Assinc("NFSeEnviaLoteRPSv203: ", arquivoEntrada, arquivoResposta, tpAmbiente, ref msgResultado))
             {
+                cdResultado = -5;
                 return "";
             }
 
@@ -95,7 +96,11 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             else
             {
                 arquivoXSD = localWork + "\\NFSe_Util\\NFSe_Schemas\\2.03\\nfse_v2-03-2016.xsd";
+            }
 
+            // Outside GISS, which signs below, the lot is signed here in either version.
+            if (cdMunicipio != "3518800" && cdMunicipio != "3525904")
+            {
                 // Assinar reports success as 5300; any other code aborts.
                 xml = objUtil.Assinar(xml, "", "", certificado, out cdResultado, out msgResultado);
                 if (cdResultado != 5300)
@@ -171,7 +176,17 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 msgResultado = "Webservice não respondeu.";
                 return "";
             }
-            TrataRetornoRPSv203Assin(XMLRetorno, out listaMensagemRetorno, out dtRecebimento, out protocolo, out nrLote);
+            try
+            {
+                TrataRetornoRPSv203Assin(XMLRetorno, out listaMensagemRetorno, out dtRecebimento, out protocolo, out nrLote);
+            }
+            catch (XmlException)
+            {
+                // A reply that is not XML, or an envelope with no body, can't be read.
+                cdResultado = -11;
+                msgResultado = "Erro ao tratar retorno do webservice.";
+                return "";
+            }
 
             // 0 here is the code from the send. The input file is then overwritten with the signed
             // XML, so sending the same file again stops at the Signature check. The result of that
@@ -284,7 +299,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
 
             XmlDocument xmlDocRetEnviar = new XmlDocument();
             // No external resources are resolved while parsing. LoadXml throws on a reply that is
-            // not well-formed, and this method does not catch it.
+            // not well-formed, and the caller catches it.
             xmlDocRetEnviar.XmlResolver = null;
             xmlDocRetEnviar.LoadXml(XMLret);
             XmlNodeList nodeListMsgRetorno = xmlDocRetEnviar.GetElementsByTagName("MensagemRetorno");

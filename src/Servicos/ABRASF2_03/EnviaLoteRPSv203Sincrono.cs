@@ -213,6 +213,11 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 prot = ManipulaXML.BuscaConteudoTag(primeiraNFSe, "CodigoVerificacao", "InfNfse");
                 nrNFSe = ManipulaXML.BuscaConteudoTag(primeiraNFSe, "Numero", "InfNfse");
             }
+            else
+            {
+                // The reply's NumeroLote is the batch's, not a note's.
+                nrNFSe = "";
+            }
             // Final code: 0 when a receipt date or protocol exists, otherwise -7. Both cases
             // return true.
             if (!string.IsNullOrEmpty(dtReceb) || !string.IsNullOrEmpty(prot))

@@ -60,6 +60,9 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 {
                     xDoc.Load(xtr);
                 }
+                // The RPS goes inside the batch, so its own XML declaration is dropped.
+                if (xDoc.FirstChild is XmlDeclaration)
+                    xDoc.RemoveChild(xDoc.FirstChild);
             }
             catch (XmlException)
             {

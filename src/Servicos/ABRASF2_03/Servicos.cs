@@ -39,7 +39,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     }
                     str4 = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
                 }
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 msgResultado = "";
                 var env = new CriaEnvelopeSoap();
                 soap = env.CriarEnvelopeSoapCancelarNFSe(XML, versaoDados, versaoDados, "");
@@ -66,7 +66,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     }
                     str4 = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";     // Produção
                 }
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 msgResultado = "";
                 CriaEnvelopeSoap soap2 = new CriaEnvelopeSoap();
                 soap = soap2.CriarEnvelopeSoapCancelarNFSe(XML, versaoDados, versaoDados, "");
@@ -99,7 +99,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         str4 = "https://ws-jundiai.giss.com.br/service-ws/nf/nfse-ws";          // Produção
                     }
                 }
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 if (str4 == "")
                 {
                     cStat = -7;
@@ -152,7 +152,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         }
                         str3 = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
                     }
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                     msgResultado = "";
                     var str5 = new CriaEnvelopeSoap().CriarEnvelopeSoapRecepciona(XML, versaoDados, versaoDados, "");
                     var req = new Requisicao();
@@ -184,7 +184,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                             str3 = "https://ws-jundiai.giss.com.br/service-ws/nf/nfse-ws";
                         }
                     }
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                     if (str3 == "")
                     {
                         cStat = -7;
@@ -241,7 +241,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     }
                     str4 = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc"; // Produção
                 }
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 msgResultado = "";
                 env = new CriaEnvelopeSoap();
                 retSoapEnviadaWs = env.CriarEnvelopeSoapEnviarLoteRpsSincrono(XML, versao, versao, 0);
@@ -265,7 +265,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     }
                     str4 = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";
                 }
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 msgResultado = "";
                 env = new CriaEnvelopeSoap();
                 retSoapEnviadaWs = env.CriarEnvelopeSoapEnviarLoteRpsSincrono(XML, versao, versao, 0);
@@ -289,7 +289,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     }
                     str4 = "https://tributario.bauru.sp.gov.br/services/NotaFiscalNacional"; // Produção
                 }
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 if (str4 == "")
                 {
                     cStat = -7;
@@ -319,7 +319,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     }
                     str4 = "https://abrasfmogimirim.meumunicipio.online/ws/nfs";
                 }
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 if (str4 == "")
                 {
                     cStat = -7;
@@ -349,7 +349,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     }
                     str4 = "https://abrasfmogimirim.meumunicipio.online/ws/nfs";
                 }
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 if (str4 == "")
                 {
                     cStat = -7;
@@ -429,7 +429,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         cStat = -8;
                         return resposta;
                 }
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 msgResultado = "";
                 CriaEnvelopeSoap soap = new CriaEnvelopeSoap();
                 string UrlSoapEnvelope = soap.CriarEnvelopeSoapConsultarNfseServicoPrestado(XMLConsulta, cdMunicipio, versaoDados, versaoDados);
@@ -478,7 +478,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     }
                     else if (cdMunicipio == "3533403")
                     {
-                        SOAPAction = "http://nfse.abrasf.org.br/RecepcionarLoteRpsSincrono";
+                        SOAPAction = "http://nfse.abrasf.org.br/ConsultarLoteRps";
                         if (tpAmbiente == 2)
                         {
                             URLCidade = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";
@@ -538,10 +538,10 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         }
                     }
 
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                     msgResultado = "";
                     CriaEnvelopeSoap soap = new CriaEnvelopeSoap();
-                    string UrlSoapEnvelope = soap.CriarEnvelopeSoapConsulta(XMLConsulta, cdMunicipio, versaoDados, versaoDados);
+                    string UrlSoapEnvelope = soap.CriarEnvelopeSoapConsulta(XMLConsulta, cdMunicipio, versaoDados, versaoDados, tpAmbiente);
                     X509Certificate2 certificate = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStat, ref certificado);
                     var req = new Requisicao();
                     resposta = req.SendRequest(URLCidade, SOAPAction, certificate, UrlSoapEnvelope, out msgResultado, out cStat, proxy, usuario, senha);
@@ -588,7 +588,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     msgResultado = "parâmetro iTpAmbiente inválido.";
                     return "";
                 }
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 msgResultado = "";
                 env = new CriaEnvelopeSoap();
                 retSoapEnviadaWs = env.CriarEnvelopeSoapConsultarNfseRpsEnvio(XML, versao, versao);
@@ -635,7 +635,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         }
                         URLCidade = "https://tributario.bauru.sp.gov.br/services/NotaFiscalNacional"; // Produção
                     }
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                     if (URLCidade == "")
                     {
                         cStat = -7;

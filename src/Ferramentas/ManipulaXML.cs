@@ -130,7 +130,7 @@ namespace NFSeGarlerex.Ferramentas
             XmlNodeList nodelist = xmlDoc.GetElementsByTagName(tagInicioXml);
 
             string InnerXML = "";
-            if (nodelist.Count > 0)
+            if (nodelist.Count > 0 && nodelist.Item(0).LastChild != null)
             {
                 InnerXML = nodelist.Item(0).LastChild.InnerText;
             }

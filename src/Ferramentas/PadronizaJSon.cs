@@ -27,6 +27,10 @@ namespace NFSeGarlerex.Ferramentas
 
                     for (int i = 0; i < cont; i++)
                     {
+                        if (!(arayList[i] is Dictionary<string, object>))
+                        {
+                            continue;
+                        }
                         objDic = (Dictionary<string, object>)arayList[i];
                         objDic = PadronizaNomeNoJson(objDic);
                         arayList[i] = objDic;
@@ -54,6 +58,10 @@ namespace NFSeGarlerex.Ferramentas
 
             foreach (string item in palavrasCortar)
             {
+                if (item.Length == 0)
+                {
+                    continue;
+                }
                 novoNome.Append(item.Substring(0, 1).ToUpper());
                 novoNome.Append(item.Substring(1));
 

@@ -29,7 +29,7 @@ namespace NFSeGarlerex.Ferramentas
                 X509Certificate2Collection certificates = store.Certificates;
 
                 //Define se busca somente certificados válidos na data atual
-                certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+                certificates = certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
 
                 //Busca dos certificados existentes na store o certificado pela distiguishedname
                 X509Certificate2Collection certificadosPFX = certificates.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, true);

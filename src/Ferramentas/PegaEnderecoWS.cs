@@ -109,6 +109,10 @@ namespace NFSeGarlerex.Ferramentas
                         msgResultado = "Erro: Ocorreu um erro de validação do XML do arquivo wsNFSE.xml: " + ex.Message;
                         return 5202;
                     }
+                    finally
+                    {
+                        reader.Close();
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -35,12 +35,20 @@ namespace NFSeGarlerex.Servicos
             inscrMunicTomadorPrestador = inscrMunicTomadorPrestador.Trim();
             dtInicio = dtInicio.Trim();
             // Convert.ToDateTime uses the current culture and throws on unparsable text. The date
-            // is rewritten as yyyy-MM-dd, dropping any time part.
-            DateTime dtTemp = Convert.ToDateTime(dtInicio);
-            dtInicio = string.Format("{0:yyyy-MM-dd}", dtTemp);
+            // is rewritten as yyyy-MM-dd, dropping any time part; an empty date stays empty for
+            // the parameter check.
+            DateTime dtTemp;
+            if (!String.IsNullOrEmpty(dtInicio))
+            {
+                dtTemp = Convert.ToDateTime(dtInicio);
+                dtInicio = string.Format("{0:yyyy-MM-dd}", dtTemp);
+            }
             dtFim = dtFim.Trim();
-            dtTemp = Convert.ToDateTime(dtFim);
-            dtFim = string.Format("{0:yyyy-MM-dd}", dtTemp);
+            if (!String.IsNullOrEmpty(dtFim))
+            {
+                dtTemp = Convert.ToDateTime(dtFim);
+                dtFim = string.Format("{0:yyyy-MM-dd}", dtTemp);
+            }
             licenca = licenca.Trim();
 
             // Without a store certificate the query stops before the licence is checked. The
@@ -139,8 +147,8 @@ namespace NFSeGarlerex.Servicos
                         new XAttribute("xmlns", "http://www.prefeitura.sp.gov.br/nfe"),
                         new XElement("Cabecalho",
                                     new XAttribute("Versao", versaoXml),
-                                    new XElement("CPFCNPJRemetente", new XElement("CNPJ", cnpjCpfRemetente)),
-                                    new XElement("CPFCNPJ", new XElement("CNPJ", cnpjCpfTomadorEmissor)),
+                                    new XElement("CPFCNPJRemetente", new XElement(cnpjCpfRemetente.Length == 11 ? "CPF" : "CNPJ", cnpjCpfRemetente)),
+                                    new XElement("CPFCNPJ", new XElement(cnpjCpfTomadorEmissor.Length == 11 ? "CPF" : "CNPJ", cnpjCpfTomadorEmissor)),
                                     new XElement("dtInicio", dtInicio),
                                     new XElement("dtFim", dtFim),
                                     new XElement("NumeroPagina", pagina)))
@@ -155,8 +163,8 @@ namespace NFSeGarlerex.Servicos
                         new XAttribute("xmlns", "http://www.prefeitura.sp.gov.br/nfe"),
                         new XElement("Cabecalho",
                                             new XAttribute("Versao", versaoXml),
-                                            new XElement("CPFCNPJRemetente", new XElement("CNPJ", cnpjCpfRemetente)),
-                                            new XElement("CPFCNPJ", new XElement("CNPJ", cnpjCpfTomadorEmissor)),
+                                            new XElement("CPFCNPJRemetente", new XElement(cnpjCpfRemetente.Length == 11 ? "CPF" : "CNPJ", cnpjCpfRemetente)),
+                                            new XElement("CPFCNPJ", new XElement(cnpjCpfTomadorEmissor.Length == 11 ? "CPF" : "CNPJ", cnpjCpfTomadorEmissor)),
                                             new XElement("Inscricao", inscrMunicTomadorPrestador),
                                             new XElement("dtInicio", dtInicio),
                                             new XElement("dtFim", dtFim),

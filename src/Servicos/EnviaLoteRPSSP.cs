@@ -140,9 +140,9 @@ namespace NFSeGarlerex.Servicos
                     xmlRet = wsEnvioLote.TesteEnvioLoteRPS(int.Parse(versao), envio);
                 }
 
-                // Splits the reply into the header fields and the concatenated ChaveNFeRPS, Erro
-                // and Alerta elements.
-                TrataRetornoRPS(xmlRet, out retChaveNFeRPS, out retAlertas, out retErros, out retSucesso, out retNumLote);
+                // Splits a non-empty reply into the header fields and the concatenated ChaveNFeRPS,
+                // Erro and Alerta elements.
+                if (!System.String.IsNullOrEmpty(xmlRet)) TrataRetornoRPS(xmlRet, out retChaveNFeRPS, out retAlertas, out retErros, out retSucesso, out retNumLote);
 
                 if (System.String.IsNullOrEmpty(xmlRet))
                 {
@@ -221,10 +221,11 @@ namespace NFSeGarlerex.Servicos
                 switch (item.Name)
                 {
                     case "Cabecalho":
-                        // Cabecalho must hold Sucesso and InformacoesLote/NumeroLote, or this
-                        // throws. Sucesso must read "true" or "false" in any case.
+                        // Cabecalho must hold Sucesso, or this throws; InformacoesLote/NumeroLote
+                        // may be missing (a refused batch), leaving retNumLote empty. Sucesso must
+                        // read "true" or "false" in any case.
                         retSucesso = Convert.ToBoolean(item["Sucesso"].InnerText);
-                        retNumLote = item["InformacoesLote"]["NumeroLote"].InnerText;
+                        retNumLote = item["InformacoesLote"]?["NumeroLote"]?.InnerText ?? string.Empty;
                         break;
                     case "ChaveNFeRPS":
                         retChaveNFeRPS = retChaveNFeRPS + item.OuterXml;

@@ -14,7 +14,7 @@
 //        ValorDeducoes (15 each, in cents) CodigoServico (5) tomador 1 CPF / 2 CNPJ / 3 none
 //        and its CPF/CNPJ (14)
 //   1007 DataEmissao outside dtInicio..dtFim           1008 RPS already turned into a NF-e
-// Every reply holds Cabecalho/InformacoesLote/NumeroLote, which the caller always reads.
+// Every reply holds Cabecalho/InformacoesLote/NumeroLote.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

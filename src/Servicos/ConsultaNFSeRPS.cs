@@ -96,6 +96,14 @@ namespace NFSeGarlerex.Servicos
                 return false;
             }
 
+            // The reply is saved in arquivoSaida; a failed write replaces msgResultado and the
+            // query still returns true.
+            string msgRetEscreverArquivo;
+            if (!ManipulaArquivo.gravarArquivo(out msgRetEscreverArquivo, xmlRetorno, arquivoSaida))
+            {
+                msgResultado = msgRetEscreverArquivo;
+            }
+
             return true;
         }
 

@@ -85,12 +85,12 @@ namespace NFSeGarlerex.Tests
                 "</infDPS></DPS>";
         }
 
-        private bool EnviaDPS(string dps, string pasta, out int cd, out string msg, out string nfse, out string retorno, out string chDPS, out string chNFSe, out string codAut)
+        private bool EnviaDPS(string dps, string pasta, string saida, out int cd, out string msg, out string nfse, out bool salvou, out string retorno, out string chDPS, out string chNFSe, out string codAut)
         {
             string arquivo = Path.Combine(pasta, "dps.xml");
             File.WriteAllText(arquivo, dps);
-            return emissor.NFSeEnviaXMLDPS("3550407", arquivo, Comum.Certificado, 2, pasta, "", "1.00", out string dados, out msg, out cd,
-                out nfse, out bool salvou, out retorno, out chDPS, out chNFSe, out string dh, out codAut, fx.Proxy, "", "");
+            return emissor.NFSeEnviaXMLDPS("3550407", arquivo, Comum.Certificado, 2, saida, "", "1.00", out string dados, out msg, out cd,
+                out nfse, out salvou, out retorno, out chDPS, out chNFSe, out string dh, out codAut, fx.Proxy, "", "");
         }
 
         [Fact]
@@ -99,10 +99,11 @@ namespace NFSeGarlerex.Tests
             long n = Interlocked.Increment(ref sequencia);
             string pasta = Comum.PastaTemp();
 
-            bool ok = EnviaDPS(Dps(n, true), pasta, out int cd, out string msg, out string nfse, out string retorno, out string chDPS, out string chNFSe, out string codAut);
+            bool ok = EnviaDPS(Dps(n, true), pasta, pasta, out int cd, out string msg, out string nfse, out bool salvou, out string retorno, out string chDPS, out string chNFSe, out string codAut);
 
             Assert.True(ok, msg + retorno);
             Assert.Equal(0, cd);
+            Assert.True(salvou);
             var nota = fx.Servidor.Servico<SaoPedro>().Notas.Single(x => x.Chave == chNFSe);
             Assert.Equal("DPS355040721122233300018100001" + n.ToString("D15"), chDPS);
             Assert.Equal(nota.IdDps, chDPS);
@@ -110,6 +111,13 @@ namespace NFSeGarlerex.Tests
             Assert.Equal(nfse, File.ReadAllText(Path.Combine(pasta, chNFSe + "-NFSe.xml")));
             Assert.Contains("<nNFSe>" + nota.Numero + "</nNFSe>", nfse);
             Assert.Contains("SignatureValue", File.ReadAllText(Path.Combine(pasta, "dps.xml")));
+
+            // A save folder that does not exist: the note is issued, but not saved.
+            n = Interlocked.Increment(ref sequencia);
+            pasta = Comum.PastaTemp();
+            Assert.True(EnviaDPS(Dps(n, true), pasta, Path.Combine(pasta, "nada"), out cd, out msg, out nfse, out salvou, out retorno, out chDPS, out chNFSe, out codAut), msg);
+            Assert.False(salvou);
+            Assert.Single(Directory.GetFiles(pasta));
         }
 
         [Fact]
@@ -118,7 +126,7 @@ namespace NFSeGarlerex.Tests
             long n = Interlocked.Increment(ref sequencia);
             string pasta = Comum.PastaTemp();
 
-            bool ok = EnviaDPS(Dps(n, false), pasta, out int cd, out string msg, out string nfse, out string retorno, out string chDPS, out string chNFSe, out string codAut);
+            bool ok = EnviaDPS(Dps(n, false), pasta, pasta, out int cd, out string msg, out string nfse, out bool salvou, out string retorno, out string chDPS, out string chNFSe, out string codAut);
 
             Assert.False(ok);
             Assert.Equal(-7, cd);

@@ -75,7 +75,9 @@ namespace NFSeGarlerex.Tests
             Assert.True(ok, msg);
             Assert.Equal(0, cStat);
             Assert.Contains("PROCESSADO_COM_SUCESSO", retorno);
-            Assert.True(fx.Servidor.Servico<Sil>().Notas.Single(n => n.Chave == chave).Cancelada);
+            var nota = fx.Servidor.Servico<Sil>().Notas.Single(n => n.Chave == chave);
+            Assert.True(nota.Cancelada);
+            Assert.Contains("<nDFSe>" + nota.Numero + "</nDFSe>", enviado);
 
             Assert.False(emissor.NFSeCancelaEvNFB("3506003", Comum.Certificado, chave, 2, "1.0", "", Comum.CNPJ, "1.00", "Erro na emissao da nota", 1,
                 pasta, out enviado, out msg, out cStat, out retorno, "", fx.Proxy, "", ""));

@@ -94,8 +94,8 @@ namespace NFSeGarlerex.Servicos.NFB
 
         /// <summary>
         /// Returns true on the first invalid field, with msgResultado set. Lengths are checked but
-        /// digits are not: CNPJ is 14 chars, CPF 11, and the municipality 7. A null cdMunicipio
-        /// throws.
+        /// digits are not: CNPJ is 14 chars, CPF 11, the municipality 7 and the key 50. A null
+        /// cdMunicipio throws.
         /// </summary>
         private bool ValidarCancelarEv(string cdMunicipio, string chaveNFSe, int tipoAmb, string CNPJCPFAutor, string versaoAplic, int codMotivo, string motivoCancelamento, out string msgResultado)
         {
@@ -109,6 +109,12 @@ namespace NFSeGarlerex.Servicos.NFB
             if (String.IsNullOrEmpty(chaveNFSe))
             {
                 msgResultado = "Erro: chave da NFS-e não foi informada.";
+                return true;
+            }
+
+            if (chaveNFSe.Length != 50)
+            {
+                msgResultado = "Erro: chave da NFS-e não é válida (" + chaveNFSe + ").";
                 return true;
             }
 

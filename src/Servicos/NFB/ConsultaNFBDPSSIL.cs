@@ -100,8 +100,7 @@ namespace NFSeGarlerex.Servicos.NFB
             sb.AppendLine("</soapenv:Body>");
             sb.AppendLine("</soapenv:Envelope>");
 
-            // Only this municipality code sets url and operacao. For any other code both stay
-            // empty.
+            // Only this municipality code sets url and operacao. Any other code stops here with -5.
             if (cdMunicipio == "3506003")
             {
                 operacao = "NotaFiscalNacionalConsultar";
@@ -115,6 +114,12 @@ namespace NFSeGarlerex.Servicos.NFB
                     msgResultado = "parâmetro iTpAmbiente inválido.";
                     return false;
                 }
+            }
+            else
+            {
+                cStat = -5;
+                msgResultado = "Erro: código do município não é válido (" + cdMunicipio + ").";
+                return false;
             }
 
             // Process-wide setting: it leaves only TLS 1.2 enabled and replaces the Tls12 | Tls13

@@ -10,8 +10,9 @@ namespace NFSeGarlerex.Servicos.NFB
 {
     /// <summary>
     /// Signs a national-standard DPS file, sends it to the municipal REST endpoint and saves the
-    /// returned NFS-e. Result codes used here: 0 success, -4 file already signed, -5 failed
-    /// validation, -7 service rejected the DPS, -9999 exception during the request.
+    /// returned NFS-e. Result codes used here: 0 success, -1 certificate not found, -4 file
+    /// already signed, -5 failed validation, -6 request failed or no lot entry in the reply, -7
+    /// service rejected the DPS, -9999 exception during the request.
     /// </summary>
     class EnviaXMLDPS
     {
@@ -128,6 +129,15 @@ namespace NFSeGarlerex.Servicos.NFB
                 msgResultado = "O arquivo XML está assinado. Favor gerar novamente o XML antes de realizar o envio";
                 return false;
             }
+
+            // Only São Pedro (3550407) has an address below: any other municipality stops here,
+            // before the file is signed and overwritten.
+            if (cdMunicipio != "3550407")
+            {
+                cdResultado = -5;
+                msgResultado = "Erro: o município " + cdMunicipio + " não possui endereço para o envio da DPS.";
+                return false;
+            }
             #endregion
 
             //adicionar namespace padrão no xml
@@ -172,8 +182,22 @@ namespace NFSeGarlerex.Servicos.NFB
                     }
                 }
 
+                X509Certificate2 certificadoX509 = PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cdResultado, ref certificado);
+                if (cdResultado == -1)
+                {
+                    return false;
+                }
+
                 Requisicao requisicao = new Requisicao();
-                var response = requisicao.SendRequestRestSinc<ResultadoRequisicao>(url, msgDados, Requisicao.verbo.Post, proxy, usuarioProxy, senhaProxy, PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cdResultado, ref certificado), out cdResultado, out msgResultado);
+                var response = requisicao.SendRequestRestSinc<ResultadoRequisicao>(url, msgDados, Requisicao.verbo.Post, proxy, usuarioProxy, senhaProxy, certificadoX509, out cdResultado, out msgResultado);
+                // cdResultado holds the HTTP status: any other than 200, or a reply without a lot
+                // entry, fails with -6 and that status.
+                if (cdResultado != 200 || response?.lote == null || response.lote.Count == 0)
+                {
+                    msgResultado = "Erro: o webservice não devolveu o resultado do envio (HTTP " + cdResultado + " - " + msgResultado + ").";
+                    cdResultado = -6;
+                    return false;
+                }
 
                 DecompactaGZip64Bits decompac = new DecompactaGZip64Bits();
                 // Success needs both a non-empty compressed payload and status "SUCESSO" on the
@@ -187,7 +211,7 @@ namespace NFSeGarlerex.Servicos.NFB
                     cdResultado = 0;
                     msgResultado = "Web service consumido com sucesso.";
 
-                    salvouXML = ManipulaArquivo.gravarArquivo(out msgResultado, xml, pathXmlEnvio);
+                    ManipulaArquivo.gravarArquivo(out msgResultado, xml, pathXmlEnvio);
                 }
 
                 // These are filled whatever the status, so the caller also gets the id and key of

@@ -125,8 +125,10 @@ namespace NFSeGarlerex.Servicos.NFB
                 dhProc.InnerText = dhEvent;
                 infEvento.AppendChild(dhProc);
 
+                // The number of the note, positions 24 to 36 of its access key (50 digits, checked
+                // by CancelarEvNFB).
                 XmlElement nDFSe = doc.CreateElement("nDFSe", nameSpace);
-                nDFSe.InnerText = "53878937";
+                nDFSe.InnerText = chaveNFSe.Substring(23, 13).TrimStart('0');
                 infEvento.AppendChild(nDFSe);
 
                 XmlElement pedRegEventoAux = doc.CreateElement("pedRegEvento", nameSpace);

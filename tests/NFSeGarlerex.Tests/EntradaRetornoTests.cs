@@ -98,7 +98,7 @@ namespace NFSeGarlerex.Tests
         {
             const int mun = 3503307;
             string r = Path.Combine(Comum.PastaTemp(), "r.xml"), cnpj = Comum.CNPJ;
-            int[] cStat = new int[7];
+            int[] cStat = new int[8];
 
             Assert.False(emissor.NFSeBuscarPDFNFSeSigissWeb(2, 0, "A", mun, out _, out cStat[0], cnpj, "s", Proxy, "", "", ""));
             Assert.Equal("", emissor.NFSeBuscarXMLRPSSigissWeb(2, 1, "", mun, out _, out cStat[1], r, out _, out _, cnpj, "s", Proxy, "", "", ""));
@@ -107,8 +107,9 @@ namespace NFSeGarlerex.Tests
             Assert.Equal("", emissor.NFSeBuscarXMLNFSeSigissWeb(3, 1, "A", mun, out _, out cStat[4], r, out _, out _, cnpj, "s", Proxy, "", "", ""));
             Assert.False(emissor.NFSeCancelarNFSeSigissWeb(2, 1, "A", mun, "", out _, out cStat[5], cnpj, "s", Proxy, "", "", ""));
             Assert.False(emissor.NFSeEnviarRPSSigissWeb(2, " ", mun, out _, out cStat[6], cnpj, "s", Proxy, "", "", ""));
+            Assert.False(emissor.NFSeEnviarRPSSigissWeb(2, null, mun, out _, out cStat[7], cnpj, "s", Proxy, "", "", ""));
 
-            Assert.Equal(new[] { 99, 98, 97, 96, 95, 94, 93 }, cStat);
+            Assert.Equal(new[] { 99, 98, 97, 96, 95, 94, 93, 93 }, cStat);
         }
     }
 

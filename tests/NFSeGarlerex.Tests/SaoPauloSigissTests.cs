@@ -147,19 +147,19 @@ namespace NFSeGarlerex.Tests
             fx.Servidor.Servico<SigissWeb>().Cadastrar(Comum.CNPJ, Senha);
         }
 
-        private bool EnviaRps(int numero, string senha, out string ret, out int cStat)
+        private bool EnviaRps(int numero, string senha, out string ret, out int cStat, string serie = "A")
         {
             string arquivo = Path.Combine(Comum.PastaTemp(), "rps.xml");
-            File.WriteAllText(arquivo, "<notafiscal><numero_rps>" + numero + "</numero_rps><serie_rps>A</serie_rps><cnpj_cpf_prestador>" + Comum.CNPJ +
+            File.WriteAllText(arquivo, "<notafiscal><numero_rps>" + numero + "</numero_rps><serie_rps>" + serie + "</serie_rps><cnpj_cpf_prestador>" + Comum.CNPJ +
                 "</cnpj_cpf_prestador><cnpj_cpf_tomador>99888777000166</cnpj_cpf_tomador><email_tomador>tomador@exemplo.com.br</email_tomador>" +
                 "<valor>150.00</valor><descricao>Suporte técnico</descricao></notafiscal>");
             return emissor.NFSeEnviarRPSSigissWeb(2, arquivo, Municipio, out ret, out cStat, Comum.CNPJ, senha, fx.Proxy, "", "", "");
         }
 
-        private SigissWeb.Nota Emitida()
+        private SigissWeb.Nota Emitida(string serie = "A")
         {
             int numero = Interlocked.Increment(ref rps);
-            Assert.True(EnviaRps(numero, Senha, out string ret, out int cStat), ret);
+            Assert.True(EnviaRps(numero, Senha, out string ret, out int cStat, serie), ret);
             string nf = XElement.Parse(ret).Element("numero_nf").Value;
             return fx.Servidor.Servico<SigissWeb>().Notas.Single(n => n.Numero == nf && n.Login == Comum.CNPJ);
         }
@@ -182,6 +182,23 @@ namespace NFSeGarlerex.Tests
             Assert.Equal(nota.NumeroRps, nfse.Element("rps").Element("numero_rps").Value);
             Assert.Equal(xml, xmlRps);
             Assert.Equal(xmlRps, File.ReadAllText(Path.Combine(pasta, "rps.xml")));
+        }
+
+        [Fact]
+        public void BuscaXML_SemCaminho_DevolveOXMLSemGravar()
+        {
+            SigissWeb.Nota nota = Emitida();
+
+            string xml = emissor.NFSeBuscarXMLNFSeSigissWeb(2, int.Parse(nota.Numero), "A", Municipio, out string msg, out int cStat,
+                null, out string msgGrav, out int cStatGrav, Comum.CNPJ, Senha, fx.Proxy, "", "", "");
+            string xmlRps = emissor.NFSeBuscarXMLRPSSigissWeb(2, int.Parse(nota.NumeroRps), "A", Municipio, out msg, out int cStatRps,
+                null, out string msgGravRps, out int cStatGravRps, Comum.CNPJ, Senha, fx.Proxy, "", "", "");
+
+            Assert.Equal(200, cStat);
+            Assert.Equal(200, cStatRps);
+            Assert.Contains("<codigo_verificacao>" + nota.CodigoVerificacao + "</codigo_verificacao>", xml);
+            Assert.Equal(xml, xmlRps);
+            Assert.Equal(new[] { 0, 0 }, new[] { cStatGrav, cStatGravRps });
         }
 
         [Fact]
@@ -229,6 +246,17 @@ namespace NFSeGarlerex.Tests
             Assert.False(emissor.NFSeEnviarNFSeTomadoPrestadorSigissWeb(2, nf, "A", Municipio, "N", out msg, out cStat, Comum.CNPJ, Senha, fx.Proxy, "", "", ""));
             Assert.Contains("cancelada", msg);
             Assert.Single(nota.Envios);
+        }
+
+        [Fact]
+        public void CancelaNFSe_SerieEMotivoComBarraInterrogacaoECerquilha_SeguemInteiros()
+        {
+            SigissWeb.Nota nota = Emitida("A/1");
+
+            Assert.True(emissor.NFSeCancelarNFSeSigissWeb(2, int.Parse(nota.Numero), "A/1", Municipio, "valor errado/2? #1", out string msg, out int cStat,
+                Comum.CNPJ, Senha, fx.Proxy, "", "", ""), msg);
+            Assert.True(nota.Cancelada);
+            Assert.Equal("valor errado/2? #1", nota.MotivoCancelamento);
         }
 
         [Fact]

@@ -50,11 +50,11 @@ namespace NFSeGarlerex.Servicos.SigissWeb
             // Validation limits tpAmbiente to 1 or 2, so url is always set below.
             if (tpAmbiente == 1)
             {
-                url = String.Format("https://wsararas.sigissweb.com/rest/nfes/nfimpressa/{0}/serie/{1}", notaFiscal, serie);
+                url = String.Format("https://wsararas.sigissweb.com/rest/nfes/nfimpressa/{0}/serie/{1}", notaFiscal, Uri.EscapeDataString(serie));
             }
             else if (tpAmbiente == 2)
             {
-                url = String.Format("https://wshml2.sigissweb.com/rest/nfes/nfimpressa/{0}/serie/{1}", notaFiscal, serie);
+                url = String.Format("https://wshml2.sigissweb.com/rest/nfes/nfimpressa/{0}/serie/{1}", notaFiscal, Uri.EscapeDataString(serie));
             }
 
             

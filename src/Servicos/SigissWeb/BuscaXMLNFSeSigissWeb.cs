@@ -23,8 +23,8 @@ namespace NFSeGarlerex.Servicos.SigissWeb
             retMensagem = string.Empty;
             msgResulGravacao = string.Empty;
             string url = string.Empty;
-            // Trimming before validation means a path of only spaces counts as empty.
-            pathXML = pathXML.Trim();
+            // Trimming before validation means a path of only spaces, or none, counts as empty.
+            pathXML = (pathXML ?? "").Trim();
             // Validation, licence and login all see the value returned by TratarCNPJCPF, not the
             // raw argument.
             CNPJCPFPrestador = TrataDados.TratarCNPJCPF(CNPJCPFPrestador);
@@ -91,13 +91,13 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                         return "";
                     }
 
-                    url += $"rest/nfes/pegaxmlpelonumeronf/{notaFiscal}/serienf/{serie}";
+                    url += $"rest/nfes/pegaxmlpelonumeronf/{notaFiscal}/serienf/{Uri.EscapeDataString(serie)}";
                 }
                 else if(tpAmbiente == 2)
                 {
                     // Environment 2 uses one host for every municipality, and cdMunicipio plays no
                     // part in the address.
-                    url = $"https://wshml2.sigissweb.com/rest/nfes/pegaxmlpelonumeronf/{notaFiscal}/serienf/{serie}";
+                    url = $"https://wshml2.sigissweb.com/rest/nfes/pegaxmlpelonumeronf/{notaFiscal}/serienf/{Uri.EscapeDataString(serie)}";
                 }
 
                 // .Result blocks the calling thread until the request ends. A faulted task
@@ -183,7 +183,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 cStat = 90;
                 return false;  
             }
-            if (cdMunicipio.ToString().Length != 7) { msgResultado = nomeFuncao + " o código do município de ser informado no parâmetro icMunicipio com 7 dígitos!"; cStat = 89; return false; }
+            if (cdMunicipio.ToString().Length != 7) { msgResultado = nomeFuncao + " o código do município de ser informado no parâmetro icMunicipio com 7 dígitos!"; cStat = 89; return true; }
 
             return false;
         }

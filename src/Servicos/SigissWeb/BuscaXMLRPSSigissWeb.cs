@@ -88,12 +88,12 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                         return "";
                     }
 
-                    url += $"rest/nfes/pegaxml/{rps}/serierps/{serie}";
+                    url += $"rest/nfes/pegaxml/{rps}/serierps/{Uri.EscapeDataString(serie)}";
                 }
                 else if (tpAmbiente == 2)
                 {
                     // The homologation host is shared by all municipalities.
-                    url = $"https://wshml2.sigissweb.com/rest/nfes/pegaxml/{rps}/serierps/{serie}";
+                    url = $"https://wshml2.sigissweb.com/rest/nfes/pegaxml/{rps}/serierps/{Uri.EscapeDataString(serie)}";
                 }
 
                 // Blocks on .Result until the service answers.
@@ -102,8 +102,8 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 cStat = taskEnvioNFSeSigissWeb.Result.cStat;
                 if (cStat == 200)
                 {
-                    // An empty path skips the write. The path is used as given, without trimming.
-                    if (pathXML != "")
+                    // An empty or null path skips the write. The path is used as given, without trimming.
+                    if (!string.IsNullOrEmpty(pathXML))
                     {
                         //Grava o retorno em um arquivo xml;
                         if (!ManipulaArquivo.gravarArquivo(out msgResulGravacao, taskEnvioNFSeSigissWeb.Result.mensagem, pathXML)) cStatGravacao = -92;
@@ -171,7 +171,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 cStat = 90;
                 return false;
             }
-            if (cdMunicipio.ToString().Length != 7) { msgResultado = nomeFuncao + " o código do município de ser informado no parâmetro icMunicipio com 7 dígitos!"; cStat = 89; return false; }
+            if (cdMunicipio.ToString().Length != 7) { msgResultado = nomeFuncao + " o código do município de ser informado no parâmetro icMunicipio com 7 dígitos!"; cStat = 89; return true; }
             return false;
         }
     }

@@ -86,14 +86,14 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                     }
 
                     // Example: invoice 77, series "1", reason "erro" gives
-                    // ".../rest/nfes/cancela/77/serie/1/motivo/erro". The reason is interpolated
-                    // as given, so each of its characters becomes part of the path.
-                    url += $"rest/nfes/cancela/{notaFiscal}/serie/{serie}/motivo/{motivo}";
+                    // ".../rest/nfes/cancela/77/serie/1/motivo/erro". Series and reason are
+                    // escaped, so each stays one path segment whatever its characters.
+                    url += $"rest/nfes/cancela/{notaFiscal}/serie/{Uri.EscapeDataString(serie)}/motivo/{Uri.EscapeDataString(motivo)}";
                 }
                 else if (tpAmbiente == 2)
                 {
                     // In environment 2 the municipality does not affect the address.
-                    url = $"https://wshml2.sigissweb.com/rest/nfes/cancela/{notaFiscal}/serie/{serie}/motivo/{motivo}";
+                    url = $"https://wshml2.sigissweb.com/rest/nfes/cancela/{notaFiscal}/serie/{Uri.EscapeDataString(serie)}/motivo/{Uri.EscapeDataString(motivo)}";
                 }
                 
                 // .Result blocks until the reply arrives. A faulted task throws
@@ -154,7 +154,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 cStat = 94;
                 return true;
             }
-            if (cdMunicipio.ToString().Length != 7) { msgResultado = nomeFuncao + " o código do município de ser informado no parâmetro icMunicipio com 7 dígitos!";cStat = 89;return false;}
+            if (cdMunicipio.ToString().Length != 7) { msgResultado = nomeFuncao + " o código do município de ser informado no parâmetro icMunicipio com 7 dígitos!";cStat = 89;return true;}
             return false;
         }
     }

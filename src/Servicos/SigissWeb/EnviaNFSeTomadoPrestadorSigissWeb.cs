@@ -84,12 +84,12 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                     // Example: invoice 15, series "1", ccPrestador "x" gives
                     // ".../rest/nfes/envianf/15/serie/1/comcopiaprestador/x". An empty ccPrestador
                     // leaves the last segment blank.
-                    url += $"rest/nfes/envianf/{notaFiscal}/serie/{serie}/comcopiaprestador/{ccPrestador}";
+                    url += $"rest/nfes/envianf/{notaFiscal}/serie/{Uri.EscapeDataString(serie)}/comcopiaprestador/{ccPrestador}";
                 }
                 else if (tpAmbiente == 2)
                 {
                     // The homologation host ignores cdMunicipio.
-                    url = $"https://wshml2.sigissweb.com/rest/nfes/envianf/{notaFiscal}/serie/{serie}/comcopiaprestador/{ccPrestador}";
+                    url = $"https://wshml2.sigissweb.com/rest/nfes/envianf/{notaFiscal}/serie/{Uri.EscapeDataString(serie)}/comcopiaprestador/{ccPrestador}";
                 }
                 
 
@@ -141,7 +141,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 cStat = 95;
                 return true;
             }
-            if (cdMunicipio.ToString().Length != 7) { msgResultado = nomeFuncao + " o código do município de ser informado no parâmetro icMunicipio com 7 dígitos!"; cStat = 89; return false; }
+            if (cdMunicipio.ToString().Length != 7) { msgResultado = nomeFuncao + " o código do município de ser informado no parâmetro icMunicipio com 7 dígitos!"; cStat = 89; return true; }
             return false;
         }
     }

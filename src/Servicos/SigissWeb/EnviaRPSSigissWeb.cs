@@ -23,7 +23,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
 
             CNPJCPFPrestador = TrataDados.TratarCNPJCPF(CNPJCPFPrestador);
             // Trimmed before validation, so the existence checks and the read use the same path.
-            pathAarquivoEntrada = pathAarquivoEntrada.Trim();
+            pathAarquivoEntrada = (pathAarquivoEntrada ?? "").Trim();
             // true means stop. 93 flags an empty path.
             if (ValidaEnviarRPSSigissWeb("NFSeEnviarRPSSigissWeb:", pathAarquivoEntrada, CNPJCPFPrestador, pw, ref retMensagem, tpAmbiente, out cStat, cdMunicipio))
             {
@@ -120,11 +120,13 @@ namespace NFSeGarlerex.Servicos.SigissWeb
             if (!File.Exists(pathAarquivoEntrada))
             {
                 msgResultado = nomeFuncao + " arquivo '" + pathAarquivoEntrada + "' não foi encontrado!";
+                cStat = 92;
                 return true;
             }
             if (!Directory.Exists(Path.GetDirectoryName(pathAarquivoEntrada)))
             {
                 msgResultado = nomeFuncao + " o caminho informado no parâmetro 'pathAarquivoEntrada' não é válido! (" + pathAarquivoEntrada + ")";
+                cStat = 90;
                 return true;
             }
             if (string.IsNullOrEmpty(CNPJCPFPrestador))
@@ -145,7 +147,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 cStat = 95;
                 return true;
             }
-            if (cdMunicipio.ToString().Length != 7) { msgResultado = nomeFuncao + " o código do município de ser informado no parâmetro icMunicipio com 7 dígitos!"; cStat = 89; return false; }
+            if (cdMunicipio.ToString().Length != 7) { msgResultado = nomeFuncao + " o código do município de ser informado no parâmetro icMunicipio com 7 dígitos!"; cStat = 89; return true; }
             return false;
         }
     }

@@ -53,17 +53,6 @@ namespace Prefeituras
             if (operacao == null) return null;
             string nomeOperacao = operacao.Name.LocalName;
 
-            // SOAP 1.1 dispatch: a SOAPAction that names another operation than the body's is
-            // refused, and a namespace that is a service's own address (Mogi Mirim's) is unknown to
-            // every other host.
-            string acao = pedido.Cabecalho("SOAPAction").Trim('"');
-            acao = acao.Substring(acao.LastIndexOf('/') + 1);
-            if (acao != "" && !nomeOperacao.StartsWith(acao, StringComparison.OrdinalIgnoreCase) && !acao.StartsWith(nomeOperacao, StringComparison.OrdinalIgnoreCase))
-                return Falha("SOAPAction " + acao + " não corresponde à operação " + nomeOperacao + ".");
-            Uri endereco;
-            if (Uri.TryCreate(operacao.Name.NamespaceName, UriKind.Absolute, out endereco) && endereco.AbsolutePath != "/" && endereco.Host != pedido.Host)
-                return Falha("Operação " + nomeOperacao + " desconhecida no namespace " + operacao.Name.NamespaceName + ".");
-
             XElement dados = operacao.Descendants().FirstOrDefault(e => e.Name.LocalName == "xmlEnvio" || e.Name.LocalName == "nfseDadosMsg");
             if (dados == null) return null;
 
@@ -80,6 +69,17 @@ namespace Prefeituras
                 return Falha("XML de envio inválido: " + ex.Message);
             }
             if (!Envios.Contains(envio.Name.LocalName)) return null;
+
+            // SOAP 1.1 dispatch: a SOAPAction that names another operation than the body's is
+            // refused, and a namespace that is a service's own address (Mogi Mirim's) is unknown to
+            // every other host.
+            string acao = pedido.Cabecalho("SOAPAction").Trim('"');
+            acao = acao.Substring(acao.LastIndexOf('/') + 1);
+            if (acao != "" && !nomeOperacao.StartsWith(acao, StringComparison.OrdinalIgnoreCase) && !acao.StartsWith(nomeOperacao, StringComparison.OrdinalIgnoreCase))
+                return Falha("SOAPAction " + acao + " não corresponde à operação " + nomeOperacao + ".");
+            Uri endereco;
+            if (Uri.TryCreate(operacao.Name.NamespaceName, UriKind.Absolute, out endereco) && endereco.AbsolutePath != "/" && endereco.Host != pedido.Host)
+                return Falha("Operação " + nomeOperacao + " desconhecida no namespace " + operacao.Name.NamespaceName + ".");
 
             XElement resposta;
             string nomeEnvio = envio.Name.LocalName;

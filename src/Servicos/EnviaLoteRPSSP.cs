@@ -140,10 +140,6 @@ namespace NFSeGarlerex.Servicos
                     xmlRet = wsEnvioLote.TesteEnvioLoteRPS(int.Parse(versao), envio);
                 }
 
-                // Splits a non-empty reply into the header fields and the concatenated ChaveNFeRPS,
-                // Erro and Alerta elements.
-                if (!System.String.IsNullOrEmpty(xmlRet)) TrataRetornoRPS(xmlRet, out retChaveNFeRPS, out retAlertas, out retErros, out retSucesso, out retNumLote);
-
                 if (System.String.IsNullOrEmpty(xmlRet))
                 {
                     xmlRet = "";
@@ -152,6 +148,9 @@ namespace NFSeGarlerex.Servicos
                 }
                 else
                 {
+                    // Splits the reply into the header fields and the concatenated ChaveNFeRPS, Erro
+                    // and Alerta elements.
+                    TrataRetornoRPS(xmlRet, out retChaveNFeRPS, out retAlertas, out retErros, out retSucesso, out retNumLote);
                     msgResultado = "Web service consumido com sucesso.";
                     cdResultado = 5000;
                 }

@@ -49,7 +49,7 @@ namespace NFSeGarlerex.Tests
                 (p == "" ? "</LoteRps></EnviarLoteRpsEnvio>" : "</p:LoteRps></p:EnviarLoteRpsEnvio>");
         }
 
-        private string EnviaGiss(string lote, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta, string municipio = "3518800")
+        private string EnviaLoteAssincrono(string lote, out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta, string municipio = "3518800")
         {
             string pasta = Comum.PastaTemp();
             arquivo = Path.Combine(pasta, "lote.xml");
@@ -87,7 +87,7 @@ namespace NFSeGarlerex.Tests
         public void EnviaLoteAssincrono_ConsultaDoProtocoloDevolveANota()
         {
             int n = Interlocked.Increment(ref numero);
-            string msg = EnviaGiss(Lote(n, n, "3518800", "p1:"), out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
+            string msg = EnviaLoteAssincrono(Lote(n, n, "3518800", "p1:"), out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
 
             Assert.Equal(5000, cd);
             var lote = Servico.Lotes.Single(l => l.NumeroLote == n.ToString());
@@ -104,7 +104,7 @@ namespace NFSeGarlerex.Tests
 
             // A 2.04 batch outside GISS is signed too; São Pedro's query names the provider by its Cnpj alone.
             n = Interlocked.Increment(ref numero);
-            msg = EnviaGiss(Lote(n, n, "3550407", ""), out cd, out protocolo, out mensagens, out arquivo, out resposta, "3550407");
+            msg = EnviaLoteAssincrono(Lote(n, n, "3550407", ""), out cd, out protocolo, out mensagens, out arquivo, out resposta, "3550407");
             Assert.True(cd == 5000, msg + " " + mensagens);
             Assert.True(emissor.NFSeConsultaLoteRPS_V2("3550407", Comum.Certificado, 2, out enviado, out cStat, out msg, Comum.CNPJ, "12345",
                 protocolo, out mensagens, out situacao, out nrNFSe, out codVerif, "2.03", out xml, fx.Proxy, "", "", ""), msg);
@@ -117,10 +117,10 @@ namespace NFSeGarlerex.Tests
         public void EnviaLoteAssincrono_NumeroDeLoteRepetidoEQuantidadeErrada_RecusadoComAsDuasMensagens()
         {
             int n = Interlocked.Increment(ref numero);
-            EnviaGiss(Lote(n, n, "3518800", "p1:"), out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
+            EnviaLoteAssincrono(Lote(n, n, "3518800", "p1:"), out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
             Assert.Equal(5000, cd);
 
-            string msg = EnviaGiss(Lote(n, n + 5000, "3518800", "p1:").Replace("QuantidadeRps>1<", "QuantidadeRps>2<"), out cd, out protocolo, out mensagens, out arquivo, out resposta);
+            string msg = EnviaLoteAssincrono(Lote(n, n + 5000, "3518800", "p1:").Replace("QuantidadeRps>1<", "QuantidadeRps>2<"), out cd, out protocolo, out mensagens, out arquivo, out resposta);
 
             Assert.Equal(-7, cd);
             Assert.Equal("", protocolo);
@@ -217,7 +217,7 @@ namespace NFSeGarlerex.Tests
         public void CancelaNFSe_CancelaUmaVez_SegundoPedidoRecusado()
         {
             int n = Interlocked.Increment(ref numero);
-            EnviaGiss(Lote(n, n, "3518800", "p1:"), out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
+            EnviaLoteAssincrono(Lote(n, n, "3518800", "p1:"), out int cd, out string protocolo, out string mensagens, out string arquivo, out string resposta);
             var nota = Servico.Lotes.Single(l => l.Protocolo == protocolo).Notas.Single();
 
             Assert.True(emissor.NFSeCancelarNFSe_V2("3518800", Comum.Certificado, 2, out string dados, out int cStat, out string msg, Comum.CNPJ, "12345",

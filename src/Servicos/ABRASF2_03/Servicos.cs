@@ -9,25 +9,25 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
         {
             cStat = -9999;
             msgResultado = "";
-            string str2 = "";
+            string resposta = "";
             if (string.IsNullOrEmpty(certificado))
             {
                 cStat = -1;
                 msgResultado = "Obrigatório informar o certificado digital.";
                 return "";
             }
-            string str3 = "";
-            string str4 = "";
+            string SOAPAction = "";
+            string URLCidade = "";
             string soap = "";
-            int storeLocation = 0;
+            int cStatCertificado = 0;
             X509Certificate2 certificateToUse = null;
             if (cdMunicipio == "3550407")
             {
-                str3 = "http://tempuri.org/INFSEGeracao/CancelarNfse";
-                str4 = "";
+                SOAPAction = "http://tempuri.org/INFSEGeracao/CancelarNfse";
+                URLCidade = "";
                 if (tpAmbiente == 2)
                 {
-                    str4 = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
+                    URLCidade = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                 }
                 else
                 {
@@ -37,24 +37,24 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         msgResultado = "parâmetro iTpAmbiente inválido.";
                         return "";
                     }
-                    str4 = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
+                    URLCidade = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
                 }
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 msgResultado = "";
                 var env = new CriaEnvelopeSoap();
                 soap = env.CriarEnvelopeSoapCancelarNFSe(XML, versaoDados, versaoDados, "");
                 var req = new Requisicao();
-                storeLocation = 0;
-                certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
-                str2 = req.SendRequest(str4, str3, certificateToUse, soap, out msgResultado, out cStat, proxy, usuario, senha);
+                cStatCertificado = 0;
+                certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStatCertificado, ref certificado);
+                resposta = req.SendRequest(URLCidade, SOAPAction, certificateToUse, soap, out msgResultado, out cStat, proxy, usuario, senha);
             }
             else if (cdMunicipio == "3533403")
             {
-                str3 = "http://nfse.abrasf.org.br/CancelarNfse";
-                str4 = "";
+                SOAPAction = "http://nfse.abrasf.org.br/CancelarNfse";
+                URLCidade = "";
                 if (tpAmbiente == 2)
                 {
-                    str4 = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";   // Homologação
+                    URLCidade = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";   // Homologação
                 }
                 else
                 {
@@ -64,23 +64,23 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         msgResultado = "parâmetro iTpAmbiente inválido.";
                         return "";
                     }
-                    str4 = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";     // Produção
+                    URLCidade = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";     // Produção
                 }
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 msgResultado = "";
-                CriaEnvelopeSoap soap2 = new CriaEnvelopeSoap();
-                soap = soap2.CriarEnvelopeSoapCancelarNFSe(XML, versaoDados, versaoDados, "");
+                CriaEnvelopeSoap env = new CriaEnvelopeSoap();
+                soap = env.CriarEnvelopeSoapCancelarNFSe(XML, versaoDados, versaoDados, "");
                 Requisicao req = new Requisicao();
-                storeLocation = 0;
-                certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
-                str2 = req.SendRequest(str4, str3, certificateToUse, soap, out msgResultado, out cStat, proxy, usuario, senha);
+                cStatCertificado = 0;
+                certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStatCertificado, ref certificado);
+                resposta = req.SendRequest(URLCidade, SOAPAction, certificateToUse, soap, out msgResultado, out cStat, proxy, usuario, senha);
             }
             else if ((cdMunicipio == "3518800") || (cdMunicipio == "3525904"))
             {
-                str3 = "http://nfse.abrasf.org.br/CancelarNfse";
+                SOAPAction = "http://nfse.abrasf.org.br/CancelarNfse";
                 if (tpAmbiente == 2)
                 {
-                    str4 = "https://v2-ws-homologacao.giss.com.br/service-ws/nf/nfse-ws?wsdl";
+                    URLCidade = "https://v2-ws-homologacao.giss.com.br/service-ws/nf/nfse-ws?wsdl";
                 }
                 else
                 {
@@ -92,41 +92,41 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     }
                     if (cdMunicipio == "3518800")
                     {
-                        str4 = "https://ws-guarulhos.giss.com.br/service-ws/nf/nfse-ws";        // Produção
+                        URLCidade = "https://ws-guarulhos.giss.com.br/service-ws/nf/nfse-ws";        // Produção
                     }
                     else if (cdMunicipio == "3525904")
                     {
-                        str4 = "https://ws-jundiai.giss.com.br/service-ws/nf/nfse-ws";          // Produção
+                        URLCidade = "https://ws-jundiai.giss.com.br/service-ws/nf/nfse-ws";          // Produção
                     }
                 }
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-                if (str4 == "")
+                if (URLCidade == "")
                 {
                     cStat = -7;
                     msgResultado = "Munícípio (" + cdMunicipio + ") não possui ambiente informado (" + tpAmbiente + ").";
                     return "";
                 }
                 msgResultado = "";
-                CriaEnvelopeSoap soap3 = new CriaEnvelopeSoap();
-                soap = soap3.CriarEnvelopeSoapCancelarNFSe(XML, versaoDados, versaoDados, cdMunicipio);
+                CriaEnvelopeSoap env = new CriaEnvelopeSoap();
+                soap = env.CriarEnvelopeSoapCancelarNFSe(XML, versaoDados, versaoDados, cdMunicipio);
                 Requisicao req = new Requisicao();
-                X509Certificate2 certificate = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
-                str2 = req.SendRequest(str4, str3, certificate, soap, out msgResultado, out cStat, proxy, usuario, senha);
+                X509Certificate2 certificate = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStatCertificado, ref certificado);
+                resposta = req.SendRequest(URLCidade, SOAPAction, certificate, soap, out msgResultado, out cStat, proxy, usuario, senha);
             }
             else
             {
                 msgResultado = "Munícípio (" + cdMunicipio + ") não é suportado.";
                 cStat = -8;
             }
-            return str2;
+            return resposta;
         }
 
         internal string NFSerecepcaoRps(string cdMunicipio, string XML, out string msgResultado, out int cStat, string certificado, string versaoDados, int tpAmbiente, string proxy, string usuario, string senha, string licencaDll)
         {
             cStat = 0;
             msgResultado = "";
-            string str2 = "";
-            string str3 = "";
+            string resposta = "";
+            string URLCidade = "";
             if (string.IsNullOrEmpty(certificado))
             {
                 cStat = -1;
@@ -137,10 +137,10 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             {
                 if (cdMunicipio == "3550407")
                 {
-                    string str4 = "http://tempuri.org/INFSEGeracao/RecepcionarLoteRps";
+                    string SOAPAction = "http://tempuri.org/INFSEGeracao/RecepcionarLoteRps";
                     if (tpAmbiente == 2)
                     {
-                        str3 = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
+                        URLCidade = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                     }
                     else
                     {
@@ -150,22 +150,22 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                             msgResultado = "parâmetro iTpAmbiente inválido.";
                             return "";
                         }
-                        str3 = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
+                        URLCidade = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
                     }
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                     msgResultado = "";
-                    var str5 = new CriaEnvelopeSoap().CriarEnvelopeSoapRecepciona(XML, versaoDados, versaoDados, "");
+                    var soap = new CriaEnvelopeSoap().CriarEnvelopeSoapRecepciona(XML, versaoDados, versaoDados, "");
                     var req = new Requisicao();
-                    var storeLocation = 0;
-                    var certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
-                    str2 = req.SendRequest(str3, str4, certificateToUse, str5, out msgResultado, out cStat, proxy, usuario, senha);
+                    var cStatCertificado = 0;
+                    var certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStatCertificado, ref certificado);
+                    resposta = req.SendRequest(URLCidade, SOAPAction, certificateToUse, soap, out msgResultado, out cStat, proxy, usuario, senha);
                 }
                 else if ((cdMunicipio == "3518800") || (cdMunicipio == "3525904"))
                 {
-                    string str4 = "http://nfse.abrasf.org.br/RecepcionarLoteRps";
+                    string SOAPAction = "http://nfse.abrasf.org.br/RecepcionarLoteRps";
                     if (tpAmbiente == 2)
                     {
-                        str3 = "https://v2-ws-homologacao.giss.com.br/service-ws/nf/nfse-ws";
+                        URLCidade = "https://v2-ws-homologacao.giss.com.br/service-ws/nf/nfse-ws";
                     }
                     else
                     {
@@ -177,27 +177,27 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         }
                         if (cdMunicipio == "3518800")
                         {
-                            str3 = "https://ws-guarulhos.giss.com.br/service-ws/nf/nfse-ws";
+                            URLCidade = "https://ws-guarulhos.giss.com.br/service-ws/nf/nfse-ws";
                         }
                         else if (cdMunicipio == "3525904")
                         {
-                            str3 = "https://ws-jundiai.giss.com.br/service-ws/nf/nfse-ws";
+                            URLCidade = "https://ws-jundiai.giss.com.br/service-ws/nf/nfse-ws";
                         }
                     }
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-                    if (str3 == "")
+                    if (URLCidade == "")
                     {
                         cStat = -7;
                         msgResultado = "Munícípio (" + cdMunicipio + ") não possui ambiente informado (" + tpAmbiente + ").";
                         return "";
                     }
                     msgResultado = "";
-                    CriaEnvelopeSoap soap2 = new CriaEnvelopeSoap();
-                    var str5 = soap2.CriarEnvelopeSoapRecepciona(XML, versaoDados, versaoDados, cdMunicipio);
+                    CriaEnvelopeSoap env = new CriaEnvelopeSoap();
+                    var soap = env.CriarEnvelopeSoapRecepciona(XML, versaoDados, versaoDados, cdMunicipio);
                     var req = new Requisicao();
-                    var storeLocation = 0;
-                    X509Certificate2 certificate = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
-                    str2 = req.SendRequest(str3, str4, certificate, str5, out msgResultado, out cStat, proxy, usuario, senha);
+                    var cStatCertificado = 0;
+                    X509Certificate2 certificate = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStatCertificado, ref certificado);
+                    resposta = req.SendRequest(URLCidade, SOAPAction, certificate, soap, out msgResultado, out cStat, proxy, usuario, senha);
                 }
                 else
                 {
@@ -210,7 +210,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 msgResultado = exception.Message + ". Webservice não respondeu.";
                 cStat = -6;
             }
-            return str2;
+            return resposta;
         }
 
         internal string NFSerecepcaoRpsSincrono(string cdMunicipio, string XML, out string msgResultado, out int cStat, out string retSoapEnviadaWs, string versao, int tpAmbiente, string proxy, string usuario, string senha, string certificado)
@@ -218,18 +218,18 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             retSoapEnviadaWs = "";
             msgResultado = "Erro não inesperado.";
             cStat = -9999;
-            string str2 = "";
-            string str3 = "";
-            string str4 = "";
-            int storeLocation = 0;
+            string resposta = "";
+            string SOAPAction = "";
+            string URLCidade = "";
+            int cStatCertificado = 0;
             CriaEnvelopeSoap env = null;
-            X509Certificate2 certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
+            X509Certificate2 certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStatCertificado, ref certificado);
             if (cdMunicipio == "3550407")
             {
-                str3 = "http://tempuri.org/INFSEGeracao/EnviarLoteRpsSincrono";
+                SOAPAction = "http://tempuri.org/INFSEGeracao/EnviarLoteRpsSincrono";
                 if (tpAmbiente == 2) // Homolog
                 {
-                    str4 = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
+                    URLCidade = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                 }
                 else
                 {
@@ -239,21 +239,21 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         msgResultado = "parâmetro iTpAmbiente inválido.";
                         return "";
                     }
-                    str4 = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc"; // Produção
+                    URLCidade = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc"; // Produção
                 }
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 msgResultado = "";
                 env = new CriaEnvelopeSoap();
                 retSoapEnviadaWs = env.CriarEnvelopeSoapEnviarLoteRpsSincrono(XML, versao, versao, 0);
                 Requisicao req = new Requisicao();
-                str2 = req.SendRequest(str4, str3, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+                resposta = req.SendRequest(URLCidade, SOAPAction, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
             }
             else if (cdMunicipio == "3533403")
             {
-                str3 = "http://nfse.abrasf.org.br/RecepcionarLoteRpsSincrono";
+                SOAPAction = "http://nfse.abrasf.org.br/RecepcionarLoteRpsSincrono";
                 if (tpAmbiente == 2) // Homolog
                 {
-                    str4 = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";
+                    URLCidade = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";
                 }
                 else
                 {
@@ -263,21 +263,21 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         msgResultado = "parâmetro iTpAmbiente inválido.";
                         return "";
                     }
-                    str4 = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";
+                    URLCidade = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";
                 }
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 msgResultado = "";
                 env = new CriaEnvelopeSoap();
                 retSoapEnviadaWs = env.CriarEnvelopeSoapEnviarLoteRpsSincrono(XML, versao, versao, 0);
                 Requisicao req = new Requisicao();
-                str2 = req.SendRequest(str4, str3, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+                resposta = req.SendRequest(URLCidade, SOAPAction, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
             }
             else if (cdMunicipio == "3506003")
             {
-                str3 = "NotaFiscalNacionalGerar";
+                SOAPAction = "NotaFiscalNacionalGerar";
                 if (tpAmbiente == 2) // Homolog
                 {
-                    str4 = "https://homologacao.siltecnologia.com.br/tbbauru/services/NotaFiscalNacional";
+                    URLCidade = "https://homologacao.siltecnologia.com.br/tbbauru/services/NotaFiscalNacional";
                 }
                 else
                 {
@@ -287,10 +287,10 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         msgResultado = "parâmetro iTpAmbiente inválido.";
                         return "";
                     }
-                    str4 = "https://tributario.bauru.sp.gov.br/services/NotaFiscalNacional"; // Produção
+                    URLCidade = "https://tributario.bauru.sp.gov.br/services/NotaFiscalNacional"; // Produção
                 }
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-                if (str4 == "")
+                if (URLCidade == "")
                 {
                     cStat = -7;
                     msgResultado = "Munícípio (" + cdMunicipio + ") não possui ambiente informado (" + tpAmbiente + ").";
@@ -300,14 +300,14 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 env = new CriaEnvelopeSoap();
                 retSoapEnviadaWs = env.CriarEnvelopeSoapNotaFiscalNacionalSincrono(XML, "1.00", "1.00");
                 Requisicao req = new Requisicao();
-                str2 = req.SendRequest(str4, str3, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+                resposta = req.SendRequest(URLCidade, SOAPAction, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
             }
             else if (cdMunicipio == "3530805")
             {
-                str3 = "RecepcionarLoteRpsSincrono";
+                SOAPAction = "RecepcionarLoteRpsSincrono";
                 if (tpAmbiente == 2)
                 {
-                    str4 = "https://testemogimirimabrasf.meumunicipio.online/ws/nfs";
+                    URLCidade = "https://testemogimirimabrasf.meumunicipio.online/ws/nfs";
                 }
                 else
                 {
@@ -317,10 +317,10 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         msgResultado = "parâmetro iTpAmbiente inválido.";
                         return "";
                     }
-                    str4 = "https://abrasfmogimirim.meumunicipio.online/ws/nfs";
+                    URLCidade = "https://abrasfmogimirim.meumunicipio.online/ws/nfs";
                 }
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-                if (str4 == "")
+                if (URLCidade == "")
                 {
                     cStat = -7;
                     msgResultado = "Munícípio (" + cdMunicipio + ") não possui ambiente informado (" + tpAmbiente + ").";
@@ -330,14 +330,14 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 env = new CriaEnvelopeSoap();
                 retSoapEnviadaWs = env.CriarEnvelopeSoapEnviarLoteRpsSincrono(XML, "2.04", "2.04", tpAmbiente);
                 Requisicao req = new Requisicao();
-                str2 = req.SendRequest(str4, str3, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+                resposta = req.SendRequest(URLCidade, SOAPAction, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
             }
             else if (cdMunicipio == "3522604")
             {
-                str3 = "RecepcionarLoteRpsSincrono";
+                SOAPAction = "RecepcionarLoteRpsSincrono";
                 if (tpAmbiente == 2)
                 {
-                    str4 = "https://testemogimirimabrasf.meumunicipio.online/ws/nfs";
+                    URLCidade = "https://testemogimirimabrasf.meumunicipio.online/ws/nfs";
                 }
                 else
                 {
@@ -347,10 +347,10 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         msgResultado = "parâmetro iTpAmbiente inválido.";
                         return "";
                     }
-                    str4 = "https://abrasfmogimirim.meumunicipio.online/ws/nfs";
+                    URLCidade = "https://abrasfmogimirim.meumunicipio.online/ws/nfs";
                 }
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-                if (str4 == "")
+                if (URLCidade == "")
                 {
                     cStat = -7;
                     msgResultado = "Munícípio (" + cdMunicipio + ") não possui ambiente informado (" + tpAmbiente + ").";
@@ -365,7 +365,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     tpAmbiente
                 );
                 Requisicao req = new Requisicao();
-                str2 = req.SendRequest(str4, str3, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+                resposta = req.SendRequest(URLCidade, SOAPAction, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
             }
             else
             {
@@ -376,7 +376,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             {
                 return "";
             }
-            return str2;
+            return resposta;
         }
 
         internal string ConsultarNfseServicoPrestado(string cdMunicipio, string certificado, int tpAmbiente, string XMLConsulta, string versaoDados, out int cStat, out string msgResultado, string proxy, string usuario, string senha, string licenca)
@@ -565,22 +565,22 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             retSoapEnviadaWs = "";
             msgResultado = "Erro não inesperado.";
             cStat = -9999;
-            string str2 = "";
-            string str3 = "";
-            string str4 = "";
-            int storeLocation = 0;
+            string resposta = "";
+            string SOAPAction = "";
+            string URLCidade = "";
+            int cStatCertificado = 0;
             CriaEnvelopeSoap env = null;
-            X509Certificate2 certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out storeLocation, ref certificado);
+            X509Certificate2 certificateToUse = Ferramentas.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStatCertificado, ref certificado);
             if (cdMunicipio == "3533403")
             {
-                str3 = "http://nfse.abrasf.org.br/ConsultarNfsePorRps";
+                SOAPAction = "http://nfse.abrasf.org.br/ConsultarNfsePorRps";
                 if (tpAmbiente == 2) // Homolog
                 {
-                    str4 = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";
+                    URLCidade = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";
                 }
                 else if (tpAmbiente == 1) // Produção
                 {
-                    str4 = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";
+                    URLCidade = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";
                 }
                 else
                 {
@@ -593,7 +593,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 env = new CriaEnvelopeSoap();
                 retSoapEnviadaWs = env.CriarEnvelopeSoapConsultarNfseRpsEnvio(XML, versao, versao);
                 Requisicao req = new Requisicao();
-                str2 = req.SendRequest(str4, str3, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+                resposta = req.SendRequest(URLCidade, SOAPAction, certificateToUse, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
             }
             else
             {
@@ -604,7 +604,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             {
                 return "";
             }
-            return str2;
+            return resposta;
         }
 
         internal string CancelamentoNFB(string cdMunicipio, string XML, out string msgResultado, out int cStat, out string retSoapEnviadaWs, string versao, int tpAmbiente, string proxy, string usuario, string senha, string certificado)

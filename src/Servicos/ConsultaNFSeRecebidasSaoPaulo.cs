@@ -137,10 +137,10 @@ namespace NFSeGarlerex.Servicos
             XNamespace pedidoNameSpace = "http://www.prefeitura.sp.gov.br/nfe";
             XNamespace instance = "http://www.w3.org/2001/XMLSchema-instance";
 
-            XDocument xmlAssembleia = null;
+            XDocument pedidoConsulta = null;
             if (String.IsNullOrEmpty(inscrMunicTomadorPrestador))
             {
-                xmlAssembleia = new XDocument(
+                pedidoConsulta = new XDocument(
                         new XElement(pedidoNameSpace + "PedidoConsultaNFePeriodo",
                         new XAttribute(XNamespace.Xmlns + "xsi", "http://www.prefeitura.sp.gov.br/nfe"),
                         new XAttribute(XNamespace.Xmlns + "xsd", instance),
@@ -156,7 +156,7 @@ namespace NFSeGarlerex.Servicos
             }
             else
             {
-                xmlAssembleia = new XDocument(
+                pedidoConsulta = new XDocument(
                         new XElement(pedidoNameSpace + "PedidoConsultaNFePeriodo",
                         new XAttribute(XNamespace.Xmlns + "xsi", "http://www.prefeitura.sp.gov.br/nfe"),
                         new XAttribute(XNamespace.Xmlns + "xsd", instance),
@@ -172,7 +172,7 @@ namespace NFSeGarlerex.Servicos
                        );
             }
 
-            return xmlAssembleia;
+            return pedidoConsulta;
         }
         /// <summary>
         /// Sorts the reply's root children by name and ignores any other name. The result stays

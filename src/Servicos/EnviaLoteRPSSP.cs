@@ -73,7 +73,7 @@ namespace NFSeGarlerex.Servicos
                 return "";
             }
 
-            string wsProducao;
+            string URL;
             string xmlRet;
 
             if (!ValidaLicenca.ValidarLicenca(licencaDll, tipoAmbiente, ValidaLicenca.Produto.NFSeLibrary, out msgResultado, out cdResultado, true, CNPJPrestador))
@@ -90,19 +90,19 @@ namespace NFSeGarlerex.Servicos
 
             string envio = System.IO.File.ReadAllText(arquivoEntrada);
 
-            string strtimeOutWS;
-            string msgNaoRespondida;
-            bool indicadorWS;
+            string timeOut;
+            string soapVersion;
+            bool validaCertificadoWS;
 
             // Fetches the URL and timeout text for the "RecepcaoLoteRPS" service. Any positive
             // code stops the send.
-            cdResultado = PegaEnderecoWS.PegarEnderecoWS(cdMunicipio, tpAmbiente, "RecepcaoLoteRPS", out wsProducao, out msgResultado, out strtimeOutWS, out msgNaoRespondida, out indicadorWS);
+            cdResultado = PegaEnderecoWS.PegarEnderecoWS(cdMunicipio, tpAmbiente, "RecepcaoLoteRPS", out URL, out msgResultado, out timeOut, out soapVersion, out validaCertificadoWS);
             if (cdResultado > 0) { return ""; }
 
             br.gov.sp.prefeitura.nfeRTC.LoteNFe wsEnvioLote;
             wsEnvioLote = new br.gov.sp.prefeitura.nfeRTC.LoteNFe();
 
-            wsEnvioLote.Url = wsProducao;
+            wsEnvioLote.Url = URL;
 
             wsEnvioLote.ClientCertificates.Add(cert);
 
@@ -120,7 +120,7 @@ namespace NFSeGarlerex.Servicos
 
             // The timeout text must parse as an integer; the SOAP client reads it as milliseconds.
             // A parse failure here is outside the try and reaches the caller.
-            wsEnvioLote.Timeout = int.Parse(strtimeOutWS);
+            wsEnvioLote.Timeout = int.Parse(timeOut);
 
             // Habilita protocolo de seguranca TLS 1.2
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;

@@ -90,15 +90,15 @@ namespace NFSeGarlerex.Servicos.NFB
             // CPF.
             if (CNPJCPFAutor.Length == 14)
             {
-                XmlElement xeCNPJObra = XmlEnviado.CreateElement("CNPJAutor", targetNSpc);
-                xeCNPJObra.InnerText = CNPJCPFAutor;
-                xeinfPedReg.AppendChild(xeCNPJObra);
+                XmlElement xeCNPJCPFAutor = XmlEnviado.CreateElement("CNPJAutor", targetNSpc);
+                xeCNPJCPFAutor.InnerText = CNPJCPFAutor;
+                xeinfPedReg.AppendChild(xeCNPJCPFAutor);
             }
             else
             {
-                XmlElement xeCNPJObra = XmlEnviado.CreateElement("CPFAutor", targetNSpc);
-                xeCNPJObra.InnerText = CNPJCPFAutor;
-                xeinfPedReg.AppendChild(xeCNPJObra);
+                XmlElement xeCNPJCPFAutor = XmlEnviado.CreateElement("CPFAutor", targetNSpc);
+                xeCNPJCPFAutor.InnerText = CNPJCPFAutor;
+                xeinfPedReg.AppendChild(xeCNPJCPFAutor);
             }
 
             XmlElement xeChNFSe = XmlEnviado.CreateElement("chNFSe", targetNSpc);

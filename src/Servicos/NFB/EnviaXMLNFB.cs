@@ -83,13 +83,13 @@ namespace NFSeGarlerex.Servicos.NFB
             }
 
             #region Envia Mensagem para SiapW
-            string nmStplan = string.Empty;
+            string retSoapEnviadaWs = string.Empty;
             ABRASF2_03.Servicos servicos = new ABRASF2_03.Servicos();
 
             // The signed XML is returned even when the service fails.
             XMLEnviadoWS = msgDados;
 
-            XMLWSRetorno = servicos.NFSerecepcaoRpsSincrono(cdMunicipio, msgDados, out msgResultado, out cdResultado, out nmStplan, versaoDados, tpAmbiente, proxy, usuario, senha, certificado);
+            XMLWSRetorno = servicos.NFSerecepcaoRpsSincrono(cdMunicipio, msgDados, out msgResultado, out cdResultado, out retSoapEnviadaWs, versaoDados, tpAmbiente, proxy, usuario, senha, certificado);
             // An empty or null response is reported as -6.
             if (string.IsNullOrEmpty(XMLWSRetorno))
             {

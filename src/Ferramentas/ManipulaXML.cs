@@ -55,7 +55,7 @@ namespace NFSeGarlerex.Ferramentas
             foreach (XmlNode item in xmlDoc.GetElementsByTagName(nomeTag))
             {
                 var nomePai = item.ParentNode.Name;
-                var nome = item.Name.ToString();
+                var nome = item.Name;
                 var valor = "";
 
                 if (item.LastChild != null)

@@ -30,7 +30,7 @@ namespace NFSeGarlerex.Ferramentas
             }
             catch (Exception ex)
             {
-                msgResultado = "Arquivo não localizado. (" + ex.Message.ToString() + ")";
+                msgResultado = "Arquivo não localizado. (" + ex.Message + ")";
                 return false;
             }
             msgResultado = "Consulta realizada com sucesso.";

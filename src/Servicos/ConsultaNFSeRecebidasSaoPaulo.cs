@@ -108,7 +108,7 @@ namespace NFSeGarlerex.Servicos
             // the process also use TLS 1.2 only.
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
-            string xmlRetorno = lotenfe.ConsultaNFeRecebidas(1, xmlPedidosAssinado.ToString());
+            string xmlRetorno = lotenfe.ConsultaNFeRecebidas(1, xmlPedidosAssinado);
             bool retTrataRetorno = TrataRetorno(xmlRetorno, out retNFes, out retAlertas, out retErros);
 
             if (retTrataRetorno)

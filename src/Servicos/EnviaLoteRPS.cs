@@ -99,7 +99,7 @@ namespace NFSeGarlerex.Servicos
             //pegar só o caminho e ver se ele e valido
             if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(arquivoResposta)))
             {
-                msgResultado = msgResultado = "Erro: o caminho, " + arquivoResposta + ", informado é inválido. Verifique o caminho informado!";
+                msgResultado = "Erro: o caminho, " + arquivoResposta + ", informado é inválido. Verifique o caminho informado!";
                 return true;
             }
 

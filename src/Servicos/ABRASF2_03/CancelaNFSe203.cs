@@ -81,7 +81,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                                       (IMPrestador == "" ? "" : "<InscricaoMunicipal>" + IMPrestador + "</InscricaoMunicipal>" ) +
                                       "<CodigoMunicipio>" + cdMunicipio + "</CodigoMunicipio></IdentificacaoNfse>" +
                                   "<CodigoCancelamento>" + cdCancelamento + "</CodigoCancelamento></InfPedidoCancelamento></Pedido>";
-                msgDados = "<CancelarNfseEnvio>" + xmlCancelamento.ToString() + "</CancelarNfseEnvio>";
+                msgDados = "<CancelarNfseEnvio>" + xmlCancelamento + "</CancelarNfseEnvio>";
             }
             if (cdMunicipio == "3525904" || cdMunicipio == "3518800")
             {
@@ -128,7 +128,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                                       (IMPrestador == "" ? "" : "<InscricaoMunicipal>" + IMPrestador + "</InscricaoMunicipal>") +
                                       "<CodigoMunicipio>" + cdMunicipio + "</CodigoMunicipio>" +
                                       "</IdentificacaoNfse><CodigoCancelamento>" + cdCancelamento + "</CodigoCancelamento></InfPedidoCancelamento></Pedido>";
-                    msgDados = "<CancelarNfseEnvio>" + xmlCancelamento.ToString() + "</CancelarNfseEnvio>";
+                    msgDados = "<CancelarNfseEnvio>" + xmlCancelamento + "</CancelarNfseEnvio>";
                 }
 
                 // Fim da montagem do XML de envio

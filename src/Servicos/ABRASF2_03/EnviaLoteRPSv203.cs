@@ -45,8 +45,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             // the identifier passed to the signing calls.
             if (string.IsNullOrEmpty(certificado))
             {
-                System.Security.Cryptography.X509Certificates.X509Certificate2 PegCertificado = new System.Security.Cryptography.X509Certificates.X509Certificate2();
-                PegCertificado = PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cdResultado, ref certificado);
+                System.Security.Cryptography.X509Certificates.X509Certificate2 PegCertificado = PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cdResultado, ref certificado);
                 if (cdResultado == -1)
                 {
                     return "";

@@ -53,7 +53,6 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     responseStream = t.Result;
                 }).Wait();
 
-                var teste = string.Join(",", result.Content.Headers.ContentEncoding);
                 // The handler does not decompress automatically, so gzip and deflate bodies are
                 // unwrapped here before reading.
                 if (result.Content.Headers.ContentEncoding.Contains("gzip"))
@@ -149,7 +148,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         if ((result.Content.Headers.ContentType?.MediaType?.Contains("text/html") == true) || json.TrimStart().StartsWith("<"))
                         {
 
-                            throw new System.Net.Http.HttpRequestException(ErrosMessagens.CodigoRetWebService.RequisicaoProcessadaPeloWS.ToString() + " - " + json.ToString());
+                            throw new System.Net.Http.HttpRequestException(ErrosMessagens.CodigoRetWebService.RequisicaoProcessadaPeloWS.ToString() + " - " + json);
                         }
                         return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json);
                     }

@@ -106,7 +106,7 @@ namespace NFSeGarlerex.Servicos.NFB
                 infEvento.SetAttribute("Id", nameId);
 
                 // This id is passed to the signer, so the signature references infEvento.
-                IdNode = nameId.ToString();
+                IdNode = nameId;
 
                 verAplic = doc.CreateElement("verAplic", nameSpace);
                 verAplic.InnerText = versaoAplic;

@@ -67,8 +67,6 @@ namespace NFSeGarlerex.Servicos.SigissWeb
 
             if (cStat == 200)
             {
-                Encoding utf8 = Encoding.UTF8;
-                byte[] data = utf8.GetBytes(retMensagem);
                 return true;
             }
             else

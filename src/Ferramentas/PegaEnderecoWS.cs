@@ -28,7 +28,7 @@ namespace NFSeGarlerex.Ferramentas
                 return 5607;
             }
 
-            if (tpAmb != 1 && tpAmb != 2)
+            if (tpAmb != (int)EmissorNFSe.tpAmb.Producao && tpAmb != (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 //Erro: O código do ambiente informado não é válido
                 msgResultado = "Erro: O código do ambiente informado não é válido: (" + tpAmb.ToString() + ") Informe 1-produção ou 2-homologação.";
@@ -77,11 +77,11 @@ namespace NFSeGarlerex.Ferramentas
                                 validaCertificadoWS = (node["validaCertificadoWS"].InnerText.Trim().ToUpper() == "TRUE");
 
                                 //Localiza a url de produção ou de homologação
-                                if (tpAmb == 2)
+                                if (tpAmb == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                                 {
                                     URL = node["homologacao"][ws].InnerText;
                                 }
-                                else if (tpAmb == 1)
+                                else if (tpAmb == (int)EmissorNFSe.tpAmb.Producao)
                                 {
                                     URL = node["producao"][ws].InnerText;
                                 }

@@ -113,7 +113,7 @@ namespace NFSeGarlerex.Servicos
         /// </summary>
         private bool ValidaConsultarLoteRPS(string NOME_FUNCAO, int tpAmbiente, string arquivoLote, string arquivoSaida, ref string msgResultado)
         {
-            if (tpAmbiente != 1 && tpAmbiente != 2)
+            if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao && tpAmbiente != (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 msgResultado = NOME_FUNCAO + " o código de tipo de ambiente não é válida.";
                 return true;

@@ -129,7 +129,7 @@ namespace NFSeGarlerex.Servicos
             try
             {
                 // Environment 1 calls the real send; any other value calls the test operation.
-                if (tpAmbiente == 1)
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                 {
                     // versao must parse as an integer. A parse failure lands in the general catch
                     // as 5014.

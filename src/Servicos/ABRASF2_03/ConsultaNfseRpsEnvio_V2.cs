@@ -136,7 +136,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
         private bool ValidaConsultarNfseRpsEnvio_V2(string NOME_FUNCAO, int tpAmbiente, string CNPJCPFPrestador, string IMPrestador, int numeroRPS, string serie, int tipo,
             ref string msgResultado, ref int cStat, string versaoXML)
         {
-            if (tpAmbiente != 1 && tpAmbiente != 2)
+            if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao && tpAmbiente != (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 cStat = -5;
                 msgResultado = NOME_FUNCAO + " o código de tipo de ambiente não é válida (" + tpAmbiente + ").";

@@ -125,7 +125,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
         private bool ValidaConsultarNfseServicoPrestado203(string NOME_FUNCAO, int tpAmbiente, string CNPJCPFPrestador,
             ref string msgResultado, ref int cStat, string versaoXML, string nrNFSe)
         {
-            if (tpAmbiente != 1 && tpAmbiente != 2)
+            if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao && tpAmbiente != (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 cStat = -5;
                 msgResultado = NOME_FUNCAO + " o código de tipo de ambiente não é válida (" + tpAmbiente + ").";

@@ -131,7 +131,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     else
                     {
                         // Mogi Mirim's namespace is its own address, per environment; the others take ABRASF's.
-                        xml.Append("<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"" + (cdMunicipio != "3530805" ? "http://nfse.abrasf.org.br" : tpAmb == 1 ? "https://abrasfmogimirim.meumunicipio.online/ws/nfs" : "https://testemogimirimabrasf.meumunicipio.online/ws/nfs") + "\">");
+                        xml.Append("<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"" + (cdMunicipio != "3530805" ? "http://nfse.abrasf.org.br" : tpAmb == (int)EmissorNFSe.tpAmb.Producao ? "https://abrasfmogimirim.meumunicipio.online/ws/nfs" : "https://testemogimirimabrasf.meumunicipio.online/ws/nfs") + "\">");
                     } 
                 xml.Append("<soapenv:Header/>");
                 xml.Append("<soapenv:Body>");
@@ -244,7 +244,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 {
                     // Only tpAmb 1 selects the first namespace; 2 and the default 0 both take the
                     // second.
-                    if (tpAmb == 1)
+                    if (tpAmb == (int)EmissorNFSe.tpAmb.Producao)
                     {
                         xml.Append("<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"https://abrasfmogimirim.meumunicipio.online/ws/nfs\">");
                     }

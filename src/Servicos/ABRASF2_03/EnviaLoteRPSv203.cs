@@ -261,7 +261,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 return true;
             }
 
-            if (tpAmbiente > 2 || tpAmbiente < 1)
+            if (tpAmbiente > (int)EmissorNFSe.tpAmb.HomologacaoAssistida || tpAmbiente < (int)EmissorNFSe.tpAmb.Producao)
             {
                 msgResultado = NOME_FUNCAO + "parâmetro \"iTpAmbiente\" não é inválido (" + tpAmbiente + ").";
                 return true;

@@ -261,7 +261,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             }
 
             // Only environments 1 and 2 are accepted.
-            if ((tpAmbiente > 2) || (tpAmbiente < 1))
+            if ((tpAmbiente > (int)EmissorNFSe.tpAmb.HomologacaoAssistida) || (tpAmbiente < (int)EmissorNFSe.tpAmb.Producao))
             {
                 msgResultado = NOME_FUNCAO + "parâmetro \"iTpAmbiente\" não é inválido (" + tpAmbiente.ToString() + ").";
                 return true;

@@ -74,7 +74,7 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             // Success gives 1001 and failure gives -6.
             if (result.IsSuccessStatusCode)
             {
-                cStat = 1001;
+                cStat = (int)ErrosMessagens.CodigoRetWebService.RequisicaoProcessadaPeloWS;
                 msgResultado = "Requisição processada pelo webservice.";
             }
             else

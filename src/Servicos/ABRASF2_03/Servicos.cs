@@ -25,13 +25,13 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             {
                 SOAPAction = "http://tempuri.org/INFSEGeracao/CancelarNfse";
                 URLCidade = "";
-                if (tpAmbiente == 2)
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                 {
                     URLCidade = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                 }
                 else
                 {
-                    if (tpAmbiente != 1)
+                    if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao)
                     {
                         cStat = -5;
                         msgResultado = "parâmetro iTpAmbiente inválido.";
@@ -52,13 +52,13 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             {
                 SOAPAction = "http://nfse.abrasf.org.br/CancelarNfse";
                 URLCidade = "";
-                if (tpAmbiente == 2)
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                 {
                     URLCidade = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";   // Homologação
                 }
                 else
                 {
-                    if (tpAmbiente != 1)
+                    if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao)
                     {
                         cStat = -5;
                         msgResultado = "parâmetro iTpAmbiente inválido.";
@@ -78,13 +78,13 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             else if ((cdMunicipio == "3518800") || (cdMunicipio == "3525904"))
             {
                 SOAPAction = "http://nfse.abrasf.org.br/CancelarNfse";
-                if (tpAmbiente == 2)
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                 {
                     URLCidade = "https://v2-ws-homologacao.giss.com.br/service-ws/nf/nfse-ws?wsdl";
                 }
                 else
                 {
-                    if (tpAmbiente != 1)
+                    if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao)
                     {
                         cStat = -5;
                         msgResultado = "parâmetro iTpAmbiente inválido.";
@@ -138,13 +138,13 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 if (cdMunicipio == "3550407")
                 {
                     string SOAPAction = "http://tempuri.org/INFSEGeracao/RecepcionarLoteRps";
-                    if (tpAmbiente == 2)
+                    if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                     {
                         URLCidade = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                     }
                     else
                     {
-                        if (tpAmbiente != 1)
+                        if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao)
                         {
                             cStat = -5;
                             msgResultado = "parâmetro iTpAmbiente inválido.";
@@ -163,13 +163,13 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 else if ((cdMunicipio == "3518800") || (cdMunicipio == "3525904"))
                 {
                     string SOAPAction = "http://nfse.abrasf.org.br/RecepcionarLoteRps";
-                    if (tpAmbiente == 2)
+                    if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                     {
                         URLCidade = "https://v2-ws-homologacao.giss.com.br/service-ws/nf/nfse-ws";
                     }
                     else
                     {
-                        if (tpAmbiente != 1)
+                        if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao)
                         {
                             cStat = -5;
                             msgResultado = "parâmetro iTpAmbiente inválido.";
@@ -227,13 +227,13 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             if (cdMunicipio == "3550407")
             {
                 SOAPAction = "http://tempuri.org/INFSEGeracao/EnviarLoteRpsSincrono";
-                if (tpAmbiente == 2) // Homolog
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida) // Homolog
                 {
                     URLCidade = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                 }
                 else
                 {
-                    if (tpAmbiente != 1)
+                    if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao)
                     {
                         cStat = -5;
                         msgResultado = "parâmetro iTpAmbiente inválido.";
@@ -251,13 +251,13 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             else if (cdMunicipio == "3533403")
             {
                 SOAPAction = "http://nfse.abrasf.org.br/RecepcionarLoteRpsSincrono";
-                if (tpAmbiente == 2) // Homolog
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida) // Homolog
                 {
                     URLCidade = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";
                 }
                 else
                 {
-                    if (tpAmbiente != 1)
+                    if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao)
                     {
                         cStat = -5;
                         msgResultado = "parâmetro iTpAmbiente inválido.";
@@ -275,13 +275,13 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             else if (cdMunicipio == "3506003")
             {
                 SOAPAction = "NotaFiscalNacionalGerar";
-                if (tpAmbiente == 2) // Homolog
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida) // Homolog
                 {
                     URLCidade = "https://homologacao.siltecnologia.com.br/tbbauru/services/NotaFiscalNacional";
                 }
                 else
                 {
-                    if (tpAmbiente != 1)
+                    if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao)
                     {
                         cStat = -5;
                         msgResultado = "parâmetro iTpAmbiente inválido.";
@@ -305,13 +305,13 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             else if (cdMunicipio == "3530805")
             {
                 SOAPAction = "RecepcionarLoteRpsSincrono";
-                if (tpAmbiente == 2)
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                 {
                     URLCidade = "https://testemogimirimabrasf.meumunicipio.online/ws/nfs";
                 }
                 else
                 {
-                    if (tpAmbiente != 1)
+                    if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao)
                     {
                         cStat = -5;
                         msgResultado = "parâmetro iTpAmbiente inválido.";
@@ -335,13 +335,13 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             else if (cdMunicipio == "3522604")
             {
                 SOAPAction = "RecepcionarLoteRpsSincrono";
-                if (tpAmbiente == 2)
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                 {
                     URLCidade = "https://testemogimirimabrasf.meumunicipio.online/ws/nfs";
                 }
                 else
                 {
-                    if (tpAmbiente != 1)
+                    if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao)
                     {
                         cStat = -5;
                         msgResultado = "parâmetro iTpAmbiente inválido.";
@@ -392,11 +392,11 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 {
                     case "3550407":
                         SOAPAction = "http://tempuri.org/INFSEConsultas/ConsultarNfseServicoPrestado";
-                        if (tpAmbiente == 2)
+                        if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                         {
                             URLCidade = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                         }
-                        else if (tpAmbiente == 1)
+                        else if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                         {
                             URLCidade = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
                         }
@@ -409,11 +409,11 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                         break;
                     case "3506003":
                         SOAPAction = "http://nfse.abrasf.org.br/Abrasf23/consultarNfseServicoPrestado";
-                        if (tpAmbiente == 2)
+                        if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                         {
                             URLCidade = "https://homologacao.siltecnologia.com.br/tbbauru/services/Abrasf23";
                         }
-                        else if (tpAmbiente == 1)
+                        else if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                         {
                             URLCidade = "https://tributario.bauru.sp.gov.br/services/Abrasf23";
                         }
@@ -461,11 +461,11 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     {
                         SOAPAction = "http://tempuri.org/INFSEConsultas/ConsultarLoteRps";
                         URLCidade = "";
-                        if (tpAmbiente == 2)
+                        if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                         {
                             URLCidade = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                         }
-                        else if (tpAmbiente == 1)
+                        else if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                         {
                             URLCidade = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
                         }
@@ -479,11 +479,11 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     else if (cdMunicipio == "3533403")
                     {
                         SOAPAction = "http://nfse.abrasf.org.br/ConsultarLoteRps";
-                        if (tpAmbiente == 2)
+                        if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                         {
                             URLCidade = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";
                         }
-                        else if (tpAmbiente == 1)
+                        else if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                         {
                             URLCidade = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";
                         }
@@ -497,11 +497,11 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     else if (cdMunicipio == "3530805")
                     {
                         SOAPAction = "ConsultarLoteRps";
-                        if (tpAmbiente == 2)
+                        if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                         {
                             URLCidade = "https://testemogimirimabrasf.meumunicipio.online/ws/nfs";
                         }
-                        else if (tpAmbiente == 1)
+                        else if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                         {
                             URLCidade = "https://abrasfmogimirim.meumunicipio.online/ws/nfs";
                         }
@@ -515,11 +515,11 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                     else if ((cdMunicipio == "3525904") || (cdMunicipio == "3518800"))
                     {
                         SOAPAction = "http://nfse.abrasf.org.br/ConsultarLoteRps";
-                        if (tpAmbiente == 2)
+                        if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                         {
                             URLCidade = "https://v2-ws-homologacao.giss.com.br/service-ws/nf/nfse-ws?wsdl";
                         }
-                        else if (tpAmbiente == 1)
+                        else if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                         {
                             if (cdMunicipio == "3525904")
                             {
@@ -574,11 +574,11 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
             if (cdMunicipio == "3533403")
             {
                 SOAPAction = "http://nfse.abrasf.org.br/ConsultarNfsePorRps";
-                if (tpAmbiente == 2) // Homolog
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida) // Homolog
                 {
                     URLCidade = "https://tributacao.smarapd.com.br/novaodessa_homolog/services/nfseSOAP";
                 }
-                else if (tpAmbiente == 1) // Produção
+                else if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao) // Produção
                 {
                     URLCidade = "https://smarapd.novaodessa.sp.gov.br/tb/services/nfseSOAP";
                 }
@@ -621,13 +621,13 @@ namespace NFSeGarlerex.Servicos.ABRASF2_03
                 if (cdMunicipio == "3506003")
                 {
                     SOAPAction = "NotaFiscalNacionalCancelar";
-                    if (tpAmbiente == 2) // Homolog
+                    if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida) // Homolog
                     {
                         URLCidade = "https://homologacao.siltecnologia.com.br/tbbauru/services/NotaFiscalNacional";
                     }
                     else
                     {
-                        if (tpAmbiente != 1)
+                        if (tpAmbiente != (int)EmissorNFSe.tpAmb.Producao)
                         {
                             cStat = -5;
                             msgResultado = "parâmetro iTpAmbiente inválido.";

@@ -118,7 +118,7 @@ namespace NFSeGarlerex.Servicos.NFB
                 return true;
             }
 
-            if ((tipoAmb != 1) && (tipoAmb != 2))
+            if ((tipoAmb != (int)EmissorNFSe.tpAmb.Producao) && (tipoAmb != (int)EmissorNFSe.tpAmb.HomologacaoAssistida))
             {
                 msgResultado = String.Format("Erro: ambiente informado não é válido ({0}).", tipoAmb);
                 return true;

@@ -104,9 +104,9 @@ namespace NFSeGarlerex.Servicos.NFB
             if (cdMunicipio == "3506003")
             {
                 operacao = "NotaFiscalNacionalConsultar";
-                if (tipoAmb == 2)
+                if (tipoAmb == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                     url = "https://homologacao.siltecnologia.com.br/tbbauru/services/NotaFiscalNacional";
-                else if (tipoAmb == 1)
+                else if (tipoAmb == (int)EmissorNFSe.tpAmb.Producao)
                     url = "https://tributario.bauru.sp.gov.br/services/NotaFiscalNacional";
                 else
                 {
@@ -187,7 +187,7 @@ namespace NFSeGarlerex.Servicos.NFB
                 return true;
             }
 
-            if ((tipoAmb != 1) && (tipoAmb != 2))
+            if ((tipoAmb != (int)EmissorNFSe.tpAmb.Producao) && (tipoAmb != (int)EmissorNFSe.tpAmb.HomologacaoAssistida))
             {
                 msgResultado = String.Format("Erro: ambiente informado não é válido ({0}).", tipoAmb);
                 return true;

@@ -172,11 +172,11 @@ namespace NFSeGarlerex.Servicos.NFB
                 string url = string.Empty;
                 if (cdMunicipio == "3550407") //São Pedro
                 {
-                    if (tpAmbiente == 1)
+                    if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                     {
                         url = "https://nfse.saopedro.sp.gov.br/NFSe.Api/NotaNacional/EnviarSincrono";
                     }
-                    else if (tpAmbiente == 2)
+                    else if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                     {
                         url = "https://reformatributaria.cidade360.cloud/NFSe.Api.Teste/NotaNacional/EnviarSincrono";
                     }
@@ -299,7 +299,7 @@ namespace NFSeGarlerex.Servicos.NFB
                 return true;
             }
 
-            if (tpAmb != 1 && tpAmb != 2)
+            if (tpAmb != (int)EmissorNFSe.tpAmb.Producao && tpAmb != (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 msgResultado = "Erro: ao obter o tipo do ambiente: (" + tpAmb.ToString() + ")!";
                 return true;

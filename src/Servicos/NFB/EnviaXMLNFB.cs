@@ -131,7 +131,7 @@ namespace NFSeGarlerex.Servicos.NFB
                 return true;
             }
 
-            if (tpAmbiente > 2 || tpAmbiente < 1)
+            if (tpAmbiente > (int)EmissorNFSe.tpAmb.HomologacaoAssistida || tpAmbiente < (int)EmissorNFSe.tpAmb.Producao)
             {
                 msgResultado = "parâmetro \"iTpAmbiente\" não é inválido (" + tpAmbiente.ToString() + ").";
                 return true;

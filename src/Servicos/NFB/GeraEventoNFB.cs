@@ -282,7 +282,7 @@ namespace NFSeGarlerex.Servicos.NFB
                 return true;
             }
 
-            if (tpAmb != 1 && tpAmb != 2)
+            if (tpAmb != (int)EmissorNFSe.tpAmb.Producao && tpAmb != (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 msgResultado = string.Format("Erro: ao obter o tipo do ambiente: ({0})!", tpAmb);
                 return true;

@@ -48,11 +48,11 @@ namespace NFSeGarlerex.Servicos.SigissWeb
             if (TokenBearer == "") return false;
 
             // Validation limits tpAmbiente to 1 or 2, so url is always set below.
-            if (tpAmbiente == 1)
+            if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
             {
                 url = String.Format("https://wsararas.sigissweb.com/rest/nfes/nfimpressa/{0}/serie/{1}", notaFiscal, Uri.EscapeDataString(serie));
             }
-            else if (tpAmbiente == 2)
+            else if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 url = String.Format("https://wshml2.sigissweb.com/rest/nfes/nfimpressa/{0}/serie/{1}", notaFiscal, Uri.EscapeDataString(serie));
             }
@@ -121,7 +121,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 return true;
             }
 
-            if (tipoAmbiente != 1 && tipoAmbiente != 2)
+            if (tipoAmbiente != (int)EmissorNFSe.tpAmb.Producao && tipoAmbiente != (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 msgResultado = nomeFuncao + " o código de tipo de ambiente não é válida.";
                 cStat = 95;

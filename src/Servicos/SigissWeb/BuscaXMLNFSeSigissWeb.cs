@@ -47,7 +47,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
             }
             else
             {
-                if (tpAmbiente == 1)
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                 {
                     // Keep this table in step with PegarTokenBearer. Login uses the same codes, so
                     // an unsupported municipality normally stops at the token step before reaching
@@ -93,7 +93,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
 
                     url += $"rest/nfes/pegaxmlpelonumeronf/{notaFiscal}/serienf/{Uri.EscapeDataString(serie)}";
                 }
-                else if(tpAmbiente == 2)
+                else if(tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                 {
                     // Environment 2 uses one host for every municipality, and cdMunicipio plays no
                     // part in the address.
@@ -165,7 +165,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 cStat = 96;
                 return true;
             }
-            if (tipoAmbiente != 1 && tipoAmbiente != 2)
+            if (tipoAmbiente != (int)EmissorNFSe.tpAmb.Producao && tipoAmbiente != (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 msgResultado = nomeFuncao + " o código de tipo de ambiente não é válida.";
                 cStat = 95;

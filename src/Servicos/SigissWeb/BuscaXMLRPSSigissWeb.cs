@@ -45,7 +45,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
             }
             else
             {
-                if (tpAmbiente == 1)
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                 {
                     // Same codes as PegarTokenBearer. Adding a municipality means changing both
                     // tables, or login and this request reach different hosts.
@@ -90,7 +90,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
 
                     url += $"rest/nfes/pegaxml/{rps}/serierps/{Uri.EscapeDataString(serie)}";
                 }
-                else if (tpAmbiente == 2)
+                else if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                 {
                     // The homologation host is shared by all municipalities.
                     url = $"https://wshml2.sigissweb.com/rest/nfes/pegaxml/{rps}/serierps/{Uri.EscapeDataString(serie)}";
@@ -153,7 +153,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 cStat = 96;
                 return true;
             }
-            if (tipoAmbiente != 1 && tipoAmbiente != 2)
+            if (tipoAmbiente != (int)EmissorNFSe.tpAmb.Producao && tipoAmbiente != (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 msgResultado = nomeFuncao + " o código de tipo de ambiente não é válida.";
                 cStat = 95;

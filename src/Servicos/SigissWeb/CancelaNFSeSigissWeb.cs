@@ -42,7 +42,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
             }
             else
             {
-                if (tpAmbiente == 1)
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                 {
                     // Keep in step with the table in PegarTokenBearer, which rejects the same
                     // unsupported codes first.
@@ -90,7 +90,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                     // escaped, so each stays one path segment whatever its characters.
                     url += $"rest/nfes/cancela/{notaFiscal}/serie/{Uri.EscapeDataString(serie)}/motivo/{Uri.EscapeDataString(motivo)}";
                 }
-                else if (tpAmbiente == 2)
+                else if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                 {
                     // In environment 2 the municipality does not affect the address.
                     url = $"https://wshml2.sigissweb.com/rest/nfes/cancela/{notaFiscal}/serie/{Uri.EscapeDataString(serie)}/motivo/{Uri.EscapeDataString(motivo)}";
@@ -142,7 +142,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 cStat = 96;
                 return true;
             }
-            if (tipoAmbiente != 1 && tipoAmbiente != 2)
+            if (tipoAmbiente != (int)EmissorNFSe.tpAmb.Producao && tipoAmbiente != (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 msgResultado = nomeFuncao + " o código de tipo de ambiente não é válida.";
                 cStat = 95;

@@ -39,7 +39,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
             }
             else
             {
-                if (tpAmbiente == 1)
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                 {
                     // Mirrors PegarTokenBearer. Both tables must list the same municipalities.
                     switch (cdMunicipio)
@@ -86,7 +86,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                     // leaves the last segment blank.
                     url += $"rest/nfes/envianf/{notaFiscal}/serie/{Uri.EscapeDataString(serie)}/comcopiaprestador/{ccPrestador}";
                 }
-                else if (tpAmbiente == 2)
+                else if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                 {
                     // The homologation host ignores cdMunicipio.
                     url = $"https://wshml2.sigissweb.com/rest/nfes/envianf/{notaFiscal}/serie/{Uri.EscapeDataString(serie)}/comcopiaprestador/{ccPrestador}";
@@ -135,7 +135,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 cStat = 96;
                 return true;
             }
-            if (tipoAmbiente != 1 && tipoAmbiente != 2)
+            if (tipoAmbiente != (int)EmissorNFSe.tpAmb.Producao && tipoAmbiente != (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 msgResultado = nomeFuncao + " o código de tipo de ambiente não é válida.";
                 cStat = 95;

@@ -46,7 +46,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
             }
             else
             {
-                if (tpAmbiente == 1)
+                if (tpAmbiente == (int)EmissorNFSe.tpAmb.Producao)
                 {
                     switch (cdMunicipio)
                     {
@@ -89,7 +89,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                     }
                     url += "rest/nfes";
                 }
-                else if (tpAmbiente == 2)
+                else if (tpAmbiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
                 {
                     // This uses wshml, the same host as the login request, while the fetch, cancel
                     // and forward requests use wshml2.
@@ -141,7 +141,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 cStat = 96;
                 return true;
             }
-            if (tipoAmbiente != 1 && tipoAmbiente != 2)
+            if (tipoAmbiente != (int)EmissorNFSe.tpAmb.Producao && tipoAmbiente != (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 msgResultado = nomeFuncao + " o código de tipo de ambiente não é válida.";
                 cStat = 95;

@@ -19,7 +19,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
             string url = string.Empty;
 
             // Callers accept only ambiente 1 or 2. Any other value leaves url empty.
-            if (ambiente == 1)
+            if (ambiente == (int)EmissorNFSe.tpAmb.Producao)
             {
                 switch (cdMunicipio)
                 {
@@ -61,7 +61,7 @@ namespace NFSeGarlerex.Servicos.SigissWeb
                 }
                 url += "rest/login";
             }
-            else if (ambiente == 2)
+            else if (ambiente == (int)EmissorNFSe.tpAmb.HomologacaoAssistida)
             {
                 url = "https://wshml.sigissweb.com/rest/login";
             }

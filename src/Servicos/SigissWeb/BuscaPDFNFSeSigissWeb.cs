@@ -1,7 +1,6 @@
 using NFSeGarlerex.Ferramentas;
 using System;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace NFSeGarlerex.Servicos.SigissWeb
